@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using UnityEngine;
 
 namespace GameHost
 {
@@ -24,6 +25,9 @@ namespace GameHost
             string patcherDir = Path.Combine(BepInEx.Paths.PatcherPluginPath, ModFolder);
             Directory.CreateDirectory(patcherDir);
             File.Copy(Path.Combine(here, "GraphicsOverdrive.Patcher.dll"), Path.Combine(patcherDir, "GraphicsOverdrive.Patcher.dll"), true);
+            string pluginDir = Path.Combine(BepInEx.Paths.PluginPath, ModFolder);
+            Directory.CreateDirectory(pluginDir);
+            File.Copy(Path.Combine(here, "GraphicsOverdrive.dll"), Path.Combine(pluginDir, "GraphicsOverdrive.dll"), true);
             if (fresh)
             {
                 string payload = Path.Combine(patcherDir, "native", "linux-x64");
@@ -56,11 +60,71 @@ namespace GameHost
                 Path.Combine(BepInEx.Paths.PluginPath, ModFolder));
         }
 
-        public static int Run(string gameFolder, string scriptPath)
+        /// <summary>The game's launch: the patchers, the main menu, the plug-ins as the chainloader loads them.</summary>
+        public static void Launch(string gameFolder)
         {
             Prepare(gameFolder);
             GameLoadContext context = NewContext();
             RunPatchers(context);
+            EngineLoop.Boot(BepInEx.Paths.GameRootPath, BepInEx.Paths.ProcessName);
+            GameStandIn.OpenMainMenu();
+            BepInEx.Bootstrap.Chainloader.Reset();
+            BepInEx.Bootstrap.Chainloader.LoadPlugins(context.LoadFromAssemblyPath(
+                Path.Combine(BepInEx.Paths.PluginPath, ModFolder, "GraphicsOverdrive.dll")));
+        }
+
+        /// <summary>Runs one script line; false once the game has quit.</summary>
+        public static bool Step(string line, TextWriter output)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return !EngineLoop.QuitRequested;
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line.Substring(0, space);
+            string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            switch (verb)
+            {
+                case "frames":
+                    int count = int.Parse(rest);
+                    for (int i = 0; i < count && !EngineLoop.QuitRequested; i++) EngineLoop.RunFrame();
+                    break;
+                case "key": ScriptedInput.PressKey(Key(rest)); EngineLoop.RunFrame(); break;
+                case "hold": ScriptedInput.HoldKey(Key(rest)); break;
+                case "release": ScriptedInput.ReleaseKey(Key(rest)); break;
+                case "click": ScriptedInput.Click(rest); EngineLoop.RunFrame(); break;
+                case "type": ScriptedInput.Type(rest); EngineLoop.RunFrame(); break;
+                case "screen":
+                    foreach (string text in ScriptedInput.ScreenLines) output.WriteLine("| " + text);
+                    break;
+                case "play": GameStandIn.Play(); break;
+                case "quit": Application.Quit(); break;
+                default: throw new ArgumentException("unknown script line: " + line);
+            }
+            return !EngineLoop.QuitRequested;
+        }
+
+        private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        /// <summary>Ends the game: every object is destroyed (OnDisable/OnDestroy run) and the patches are taken off.</summary>
+        public static void Shutdown()
+        {
+            foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
+                UnityEngine.Object.DestroyImmediate(go);
+            new HarmonyLib.Harmony("host").UnpatchAll();
+        }
+
+        public static int Run(string gameFolder, string scriptPath)
+        {
+            Launch(gameFolder);
+            try
+            {
+                if (scriptPath != null)
+                    foreach (string line in File.ReadAllLines(scriptPath))
+                        if (!Step(line, System.Console.Out)) break;
+            }
+            finally
+            {
+                Shutdown();
+            }
             return 0;
         }
     }

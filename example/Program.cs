@@ -8,7 +8,7 @@ namespace GameHost
         {
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: example <game folder> [script]");
+                System.Console.Error.WriteLine("usage: example <game folder> [script]");
                 return 2;
             }
             return Host.Run(args[0], args.Length > 1 ? args[1] : null);

@@ -347,7 +347,7 @@ namespace GraphicsOverdrive
                 {
                     if (method.DeclaringType != typeof(GameCamera))
                         continue;
-                    Patches info = Harmony.GetPatchInfo(method);
+                    var info = Harmony.GetPatchInfo(method);
                     if (info == null)
                         continue;
                     foreach (string owner in info.Owners)
@@ -359,7 +359,7 @@ namespace GraphicsOverdrive
                     }
                 }
                 return String.Join(", ", owners.Select(owner =>
-                    Chainloader.PluginInfos.TryGetValue(owner, out PluginInfo plugin) ? plugin.Metadata.Name + " (" + owner + ")" : owner));
+                    Chainloader.PluginInfos.TryGetValue(owner, out var plugin) ? plugin.Metadata.Name + " (" + owner + ")" : owner));
             }
             catch (Exception ex)
             {

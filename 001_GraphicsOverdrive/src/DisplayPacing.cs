@@ -341,7 +341,7 @@ namespace GraphicsOverdrive
             int free = FreeFps;
             int cap = FrameGenRenderCap;
             // Any frame generation choice counts here, loaded or not.
-            bool fgOn = GraphicsConfig.NativeFrameGeneration != null && GraphicsConfig.NativeFrameGeneration.Value != GraphicsConfig.FrameGenChoice.None;
+            bool fgOn = GraphicsConfig.NativeFrameGeneration != null && GraphicsConfig.NativeFrameGeneration.Value != GraphicsConfig.FrameGenChoice.Off;
             string gain = "";
             // This is shown only when the free rate beats the cap by over 10%: with a cap of 60,
             // above 66.

@@ -88,7 +88,7 @@ public static class Fsr1Scaler
         if (GraphicsConfig.Scaler != null)
             GraphicsConfig.Scaler.Value = GraphicsConfig.ScalerChoice.Vanilla;
         GraphicsConfig.UpscaleFilter.Value =
-            pick == Pick.Fsr1 ? GraphicsConfig.GameScalerFilter.FSR1 : GraphicsConfig.GameScalerFilter.Default;
+            pick == Pick.Fsr1 ? GraphicsConfig.GameScalerFilter.FSR1 : GraphicsConfig.GameScalerFilter.Game;
     }
 
     public static void Tick()

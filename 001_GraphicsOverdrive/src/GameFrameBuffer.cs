@@ -113,7 +113,7 @@ internal static class GameFrameBuffer
                 harmony.Patch(target,
                     prefix != null ? new HarmonyMethod(prefix) : null,
                     postfix != null ? new HarmonyMethod(postfix) : null,
-                    null, null, null);
+                    null, null);
                 return;
             }
         }

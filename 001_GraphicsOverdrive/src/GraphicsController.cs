@@ -292,16 +292,16 @@ namespace GraphicsOverdrive
             catch (System.Exception ex) { Plugin.LogWarning($"[QualitySettings] Error applying settings: {ex.Message}"); }
         }
 
-        /// <summary>Applies the background loading priority. "Unchanged" restores the value captured before the first change.</summary>
+        /// <summary>Applies the background loading priority. "Default" restores the value captured before the first change.</summary>
         private static ThreadPriority s_originalPriority;
         private static bool s_priorityCaptured;
 
         private static void ApplyBackgroundLoadingPriority()
         {
             var target = GraphicsConfig.BackgroundLoadingPriority.Value;
-            if (target == GraphicsConfig.LoadingPriority.Unchanged)
+            if (target == GraphicsConfig.LoadingPriority.Default)
             {
-                // Restores once and clears the flag, so switching to Unchanged later does not
+                // Restores once and clears the flag, so switching to Default later does not
                 // overwrite values the game set afterwards.
                 if (s_priorityCaptured)
                 {

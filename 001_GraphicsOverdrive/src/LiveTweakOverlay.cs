@@ -1177,7 +1177,7 @@ namespace GraphicsOverdrive
                 m_presetStatusMsg = "";
                 if (!blurPreservesFps)
                 {
-                    Presets.GraphicPresets.ApplyPreset(blur, showNotification: true);
+                    Presets.GraphicPresets.ApplyPreset(blur, saveResolution: true);
                 }
                 else if (!Presets.GraphicPresets.LoadCustomPreset(blur))
                 {

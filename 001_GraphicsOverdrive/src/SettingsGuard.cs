@@ -173,6 +173,47 @@ namespace GraphicsOverdrive
             }
         }
 
+        // Frames between two sweeps for foreign camera effects (about once a second at 60 fps).
+        private const int SweepEveryFrames = 60;
+
+        // Right before the game's camera is culled, every frame: while exclusive control is on,
+        // whatever another mod (or a late game setter) changed among the settings this mod has a
+        // dial for is put back.
+        public static void BeforeMainCameraCull(PostProcessingBehaviour pp)
+        {
+            if (pp == null || !Active) return;
+            PostProcessingProfile profile = ReclaimProfile(pp);
+            // Only the game's camera is held; the profile of any other behaviour is left alone.
+            if (!ReferenceEquals(pp, s_behaviour) || profile == null) return;
+
+            for (int i = 0; i < s_fixedModels.Length; i++)
+                KeepEnabled(s_fixedModels[i], s_fixedEnabled[i], s_fixedModelNames[i]);
+
+            // Drift is judged only against values the game's profile was given by this mod.
+            if (s_postValuesKnown && PostValuesDrifted(profile, out string what))
+            {
+                profile.antialiasing.settings = s_aa;
+                profile.screenSpaceReflection.settings = s_ssr;
+                profile.bloom.settings = s_bloom;
+                profile.colorGrading.settings = s_grading;
+                profile.chromaticAberration.settings = s_ca;
+                profile.motionBlur.settings = s_mb;
+                Corrected(what, "was changed, GraphicsOverdrive's values are back");
+            }
+
+            CameraEffects effects = pp.GetComponent<CameraEffects>();
+            if (effects != null) KeepAmbientOcclusion(effects, GraphicsSettingsManager.Instance);
+            KeepQuality();
+            WorldSurfaceDials.KeepWater();
+            WorldSurfaceDials.KeepTerrain();
+
+            if (effects != null && Time.frameCount >= s_nextSweepFrame)
+            {
+                s_nextSweepFrame = Time.frameCount + SweepEveryFrames;
+                SweepForeignCameraEffects(effects);
+            }
+        }
+
         static void ReplaceProfile(PostProcessingBehaviour pp)
         {
             string other = pp.profile != null ? pp.profile.name : "none";
@@ -493,7 +534,7 @@ namespace GraphicsOverdrive
                     // Only patches whose declaring type is one of these game graphics types are
                     // counted. Patches on their base or derived types are not.
                     if (method.DeclaringType == null || !graphicsTypes.Contains(method.DeclaringType)) continue;
-                    Patches info = Harmony.GetPatchInfo(method);
+                    var info = Harmony.GetPatchInfo(method);
                     if (info == null) continue;
                     foreach (string owner in info.Owners)
                         if (owner != "com.weldevex.graphicsoverdrive") owners.Add(owner);
@@ -502,7 +543,7 @@ namespace GraphicsOverdrive
                 // An owner ID that is not a loaded BepInEx plugin GUID is listed bare. A SortedSet
                 // keeps the order stable and the names unique.
                 return string.Join(", ", owners.Select(owner =>
-                    Chainloader.PluginInfos.TryGetValue(owner, out PluginInfo info)
+                    Chainloader.PluginInfos.TryGetValue(owner, out var info)
                         ? $"{info.Metadata.Name} ({owner})"
                         : owner));
             }

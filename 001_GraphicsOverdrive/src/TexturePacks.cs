@@ -952,7 +952,7 @@ namespace GraphicsOverdrive
             var names = new List<string>();
             try
             {
-                ScanPlugins(Chainloader.PluginInfos.Keys, id => Chainloader.PluginInfos.TryGetValue(id, out PluginInfo info) ? info.Location : null, parts, names);
+                ScanPlugins(Chainloader.PluginInfos.Keys, id => Chainloader.PluginInfos.TryGetValue(id, out var info) ? info.Location : null, parts, names);
             }
             catch (Exception e)
             {

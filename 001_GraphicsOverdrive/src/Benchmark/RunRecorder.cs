@@ -551,7 +551,7 @@ namespace GraphicsOverdrive.Benchmark
             var i = r.Info ?? new SegmentInfo();
             // This argument order is the column order of every row; keep it in step with the
             // header row.
-            return CsvText.Row(
+            return CsvText.Row(new[] {
                 CsvText.Quote(i.Name), CsvText.Quote(i.Biome), CsvText.Quote(i.Weather),
                 CsvText.Quote(i.TimeOfDay), CsvText.Quote(i.Height), CsvText.Quote(i.SettingsSet),
                 CsvText.Number(i.Position.x, "F1"), CsvText.Number(i.Position.y, "F1"), CsvText.Number(i.Position.z, "F1"),
@@ -562,7 +562,7 @@ namespace GraphicsOverdrive.Benchmark
                 CsvText.Integer(r.Hitches),
                 CsvText.Number(r.VramUsedGB, "F3"), CsvText.Number(r.VramBudgetGB, "F3"),
                 CsvText.Number(r.RtGpuMs, "F3"),
-                CsvText.Number(r.FgRealFps, "F2"), CsvText.Number(r.FgGeneratedFps, "F2"));
+                CsvText.Number(r.FgRealFps, "F2"), CsvText.Number(r.FgGeneratedFps, "F2") });
         }
 
         static List<string> Guard(Func<List<string>> read)

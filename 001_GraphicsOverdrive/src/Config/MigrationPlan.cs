@@ -219,4 +219,38 @@ namespace GraphicsOverdrive.Config
       return doomed;
     }
   }
+
+  // One bound setting as the rule sees it: where it is, the type the file names, the default
+  // this build writes, whether the rule leaves it to another path, and how its values compare.
+  public sealed class SettingInfo
+  {
+    public readonly string Section;
+    public readonly string Key;
+    public readonly string TypeName;
+    public readonly string DefaultText;
+    public readonly bool Skip;
+    public readonly MigrationRule.ValueKind Kind;
+
+    public SettingInfo(string section, string key, string typeName, string defaultText, bool skip, MigrationRule.ValueKind kind)
+    {
+      Section = section;
+      Key = key;
+      TypeName = typeName;
+      DefaultText = defaultText;
+      Skip = skip;
+      Kind = kind;
+    }
+  }
+
+  // A setting the rule moves to the new default: the file's text, the default it was compared
+  // with, the new default, and the version that changed it.
+  public sealed class PlannedMove
+  {
+    public string Section;
+    public string Key;
+    public string OldText;
+    public string BaseText;
+    public string NewText;
+    public string ChangedIn;
+  }
 }

@@ -9,7 +9,7 @@ namespace GraphicsOverdrive.Native
     {
         internal static readonly int SrcDepthId = Shader.PropertyToID("_GoSrcDepth");
 
-        static Material s_material, s_rtMaterial, s_litMaterial, s_fsr1Easu, s_fsr1Rcas;
+        static Material s_material, s_rtMaterial, s_litMaterial, s_waterMaterial, s_fsr1Easu, s_fsr1Rcas;
         static bool s_tried;
 
         /// <summary>
@@ -19,6 +19,7 @@ namespace GraphicsOverdrive.Native
         internal static Material Fsr1EasuMaterial { get { if (!s_tried) { s_tried = true; Load(); } return s_fsr1Easu; } }
         internal static Material Fsr1RcasMaterial { get { if (!s_tried) { s_tried = true; Load(); } return s_fsr1Rcas; } }
         internal static Material RtLightingMaterial { get { if (!s_tried) { s_tried = true; Load(); } return s_litMaterial; } }
+        internal static Material RtWaterMaterial { get { if (!s_tried) { s_tried = true; Load(); } return s_waterMaterial; } }
         internal static Material RtShadowMaterial { get { if (!s_tried) { s_tried = true; Load(); } return s_rtMaterial; } }
         internal static Material Material { get { if (!s_tried) { s_tried = true; Load(); } return s_material; } }
         /// <summary>
@@ -85,6 +86,15 @@ namespace GraphicsOverdrive.Native
                 {
                     var lm = new Material(extLit); lm.name = "GO ray-traced lighting";
                     lm.hideFlags = HideFlags.HideAndDontSave; s_litMaterial = lm; LitWhy = "";
+                }
+
+                // The water reflections are drawn by a quad in front of the camera with this
+                // material; without it they run after the transparent pass instead.
+                var extWater = bundle.LoadAsset<Shader>("GraphicsOverdriveRtWater");
+                if (extWater != null && extWater.isSupported)
+                {
+                    var wm = new Material(extWater); wm.name = "GO ray-traced water";
+                    wm.hideFlags = HideFlags.HideAndDontSave; s_waterMaterial = wm;
                 }
 
                 var ext = bundle.LoadAsset<Shader>("GraphicsOverdriveRtShadow");

@@ -670,13 +670,6 @@ namespace GraphicsOverdrive.Native
 
     private static void CopyDepth(RenderTexture target)
     {
-      // Old path: the camera's depth texture as it is.
-      if (GraphicsConfig.FrameGenOldDepthCopy?.Value ?? false)
-      {
-        s_cb.Blit(BuiltinRenderTextureType.Depth, s_depth);
-        return;
-      }
-
       var material = DepthCopy.Material;
       if (material != null)
       {
@@ -771,6 +764,147 @@ namespace GraphicsOverdrive.Native
 
     private static unsafe void PutMatrix(float* dst, Matrix4x4 m) { for (int i = 0; i < 16; i++) dst[i] = m[i]; }
     private static unsafe void PutVector(float* dst, Vector3 v) { dst[0] = v.x; dst[1] = v.y; dst[2] = v.z; }
+
+    // The next block of the ring: the router may still read the blocks of the frames before.
+    private static unsafe FrameParams* NextBlock()
+    {
+      var p = (FrameParams*)(s_blocks + (s_frame % RingSize) * s_blockSize);
+      s_frame++;
+      *p = default;
+      p->size = (uint)s_blockSize;
+      return p;
+    }
+
+    // Before the game camera culls: jitters its projection for the upscaler and records this
+    // frame's feed into the command buffer (it runs after everything the camera renders): the
+    // depth and motion copies, the upscale, the HUD-less copy and the frame generation feed, all
+    // with this frame's block.
+    private static unsafe void OnPreCull(Camera cam)
+    {
+      if (cam == null || cam != s_cam || s_cb == null || s_blocks == IntPtr.Zero) return;
+      try
+      {
+        s_cb.Clear();
+
+        // A pending stop sends one block without a backend, so the router lets go of the
+        // textures; Tick tears the feed down once it has been issued.
+        if (s_stopPending)
+        {
+          if (!s_stopIssued)
+          {
+            FrameParams* stop = NextBlock();
+            s_cb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventUpscale, (IntPtr)stop);
+            s_cb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventFeedFrameGen, (IntPtr)stop);
+            s_stopIssued = true;
+          }
+          return;
+        }
+
+        if (!FeedWanted || !s_ready) return;
+        var target = cam.targetTexture != null ? cam.targetTexture : s_ufb != null ? GameFrameBuffer.RenderTextureOf(s_ufb) : null;
+        if (target == null) return;
+
+        // The first frames after a start only let the camera make its depth and motion images.
+        if (s_warmup > 0) { s_warmup--; return; }
+
+        bool upscale = IsActive && s_colorPtr != IntPtr.Zero && s_outputPtr != IntPtr.Zero;
+        int rw = upscale ? RenderWidth : s_depth.width, rh = upscale ? RenderHeight : s_depth.height;
+        int ow = upscale ? OutputWidth : rw, oh = upscale ? OutputHeight : rh;
+
+        // OnPostRender put the projection back after the last frame, so this is the plain one.
+        Matrix4x4 proj = cam.projectionMatrix;
+        float jx = 0f, jy = 0f;
+        if (upscale)
+        {
+          // A Halton (2, 3) sequence of 8 x (output / render)^2 phases, in render pixels.
+          float ratio = ow / (float)Mathf.Max(1, rw);
+          int phases = Mathf.Max(8, Mathf.CeilToInt(8f * ratio * ratio));
+          int index = s_frame % phases + 1;
+          jx = Halton(index, 2) - 0.5f;
+          jy = Halton(index, 3) - 0.5f;
+          Matrix4x4 jittered = proj;
+          jittered.m02 += jx * 2f / rw;
+          jittered.m12 += jy * 2f / rh;
+          cam.projectionMatrix = jittered;
+        }
+
+        // A camera cut (or the first frame) starts the history anew.
+        Vector3 pos = cam.transform.position;
+        Quaternion rot = cam.transform.rotation;
+        bool reset = s_issuedFrames == 0 || !s_haveLast
+          || Vector3.Distance(pos, s_lastPos) > CutDistance || Quaternion.Angle(rot, s_lastRot) > CutAngle;
+        s_lastPos = pos; s_lastRot = rot; s_haveLast = true;
+
+        Matrix4x4 viewProj = proj * cam.worldToCameraMatrix;
+        Matrix4x4 prev = s_havePrevViewProj && !reset ? s_prevViewProj : viewProj;
+        Matrix4x4 clipToPrevClip = prev * viewProj.inverse;
+        s_prevViewProj = viewProj;
+        s_havePrevViewProj = true;
+
+        CopyDepth(target);
+        s_cb.Blit(BuiltinRenderTextureType.MotionVectors, s_motion);
+        DepthCheck.Sample(s_cb, s_depth, cam);
+
+        bool hudless = false;
+        if (FrameGenActive)
+        {
+          hudless = HudlessThisFrame(out string hudWhy);
+          HudlessReason = hudWhy;
+        }
+
+        FrameParams* p = NextBlock();
+        p->backend = upscale ? (uint)SelectedBackend : 0u;
+        p->color = upscale ? s_colorPtr : 0;
+        p->depth = s_depthPtr;
+        p->motion = s_motionPtr;
+        p->output = upscale ? s_outputPtr : 0;
+        p->renderW = (uint)rw; p->renderH = (uint)rh;
+        p->outW = (uint)ow; p->outH = (uint)oh;
+        p->jitterX = jx; p->jitterY = jy;
+        // The motion vectors are in UV units, current minus previous; the router wants pixels.
+        p->mvScaleX = -rw; p->mvScaleY = -rh;
+        p->sharpness = GraphicsConfig.UpscalerSharpness.Value;
+        p->frameTimeMs = Time.unscaledDeltaTime * 1000f;
+        p->nearPlane = cam.nearClipPlane; p->farPlane = cam.farClipPlane;
+        p->fovY = cam.fieldOfView * Mathf.Deg2Rad;
+        p->exposure = 1f;
+        p->flags = (reset ? FlagReset : 0u) | (SystemInfo.usesReversedZBuffer ? FlagDepthInverted : 0u);
+        p->quality = (uint)GraphicsConfig.UpscalerQuality.Value;
+        p->preset = (uint)GraphicsConfig.DlssPreset.Value;
+        p->fgBackend = FrameGenActive ? (uint)SelectedFrameGen : 0u;
+        p->fgFlags = SystemInfo.graphicsUVStartsAtTop ? FgFlagInputsFlipY | (hudless ? FgFlagHudlessFlipY : 0u) : 0u;
+        p->aspect = cam.aspect;
+        PutMatrix(p->viewToClip, proj);
+        PutMatrix(p->clipToView, proj.inverse);
+        PutMatrix(p->clipToPrevClip, clipToPrevClip);
+        PutMatrix(p->prevClipToClip, clipToPrevClip.inverse);
+        PutVector(p->cameraPos, pos);
+        PutVector(p->cameraUp, cam.transform.up);
+        PutVector(p->cameraRight, cam.transform.right);
+        PutVector(p->cameraForward, cam.transform.forward);
+        p->hudless = hudless ? s_hudlessPtr : 0;
+        p->fgTargetFps = DisplayPacing.FrameGenTargetFps;
+        p->fgConfigFlags = (DisplayPacing.FillActive ? NativeBridge.FgCfgFill : 0u) | (hudless ? NativeBridge.FgCfgHudless : 0u);
+
+        if (upscale) s_cb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventUpscale, (IntPtr)p);
+        // The HUD-less image is the upscaled 3D view before the UI is drawn over it.
+        if (hudless) s_cb.Blit(s_output, s_hudless);
+        if (FrameGenActive) s_cb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventFeedFrameGen, (IntPtr)p);
+
+        // After the first upscaled frame the raw images can show the output (Tick swaps them).
+        if (upscale && s_issuedFrames == 0) s_swapPending = true;
+        s_issuedFrames++;
+
+        FrameCapture.OnFrame(s_cb, s_depth, s_motion, upscale ? s_output : null, cam.transform.forward,
+          FormattableString.Invariant($"jitter {jx:F4} {jy:F4} reset {(reset ? 1 : 0)} render {rw}x{rh} output {ow}x{oh} near {cam.nearClipPlane:F3} far {cam.farClipPlane:F1} fovY {cam.fieldOfView:F2}"));
+      }
+      catch (Exception ex)
+      {
+        // Never let the feed break the camera.
+        if (IsActive) Fail("unexpected error: " + ex.Message);
+        if (FrameGenActive) FailFrameGen("unexpected error: " + ex.Message);
+      }
+    }
 
     private static void OnPostRender(Camera cam)
     {

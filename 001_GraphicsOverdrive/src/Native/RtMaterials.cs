@@ -364,7 +364,7 @@ internal static partial class RtMaterials
             // Blit scales the whole texture into a 64x64 point-filtered tile, so the average comes
             // from 4096 samples whatever the source size.
             e.rt = new RenderTexture(Tile, Tile, 0, RenderTextureFormat.ARGB32,
-                Linear ? RenderTextureReadWrite.Linear : RenderTextureReadWrite.sRGB)
+                Linear ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear)
             { name = "GO RT material tile", filterMode = FilterMode.Point };
             e.rt.Create();
             Graphics.Blit(e.tex, e.rt);
@@ -387,7 +387,7 @@ internal static partial class RtMaterials
         try
         {
             e.emRt = new RenderTexture(Tile, Tile, 0, RenderTextureFormat.ARGB32,
-                Linear ? RenderTextureReadWrite.Linear : RenderTextureReadWrite.sRGB)
+                Linear ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear)
             { name = "GO RT emission tile", filterMode = FilterMode.Point };
             e.emRt.Create();
             Graphics.Blit(e.emTex, e.emRt);
@@ -544,6 +544,44 @@ internal static partial class RtMaterials
                 Submit(e, false, 0, -1f, 0f, 0f);
             }
         }
+    }
+
+    // Hands one material to the router: the tinted tile when one was read (flags say whether its
+    // texels are sRGB), otherwise only the flat colour. A negative r means the tint alone.
+    private static unsafe bool Submit(Entry e, bool tile, uint flags, float r, float g, float b)
+    {
+        var desc = new RtAbi.RtMaterialDesc
+        {
+            id = e.id,
+            width = tile ? (uint)Tile : 0u,
+            height = tile ? (uint)Tile : 0u,
+            flags = flags,
+        };
+        desc.albedo[0] = r < 0f ? e.tint.r : r;
+        desc.albedo[1] = r < 0f ? e.tint.g : g;
+        desc.albedo[2] = r < 0f ? e.tint.b : b;
+        desc.emission[0] = e.emission.x;
+        desc.emission[1] = e.emission.y;
+        desc.emission[2] = e.emission.z;
+        desc.st[0] = e.st.x;
+        desc.st[1] = e.st.y;
+        desc.st[2] = e.st.z;
+        desc.st[3] = e.st.w;
+        desc.sway[0] = e.sway.x;
+        desc.sway[1] = e.sway.y;
+        desc.sway[2] = e.sway.z;
+        bool ok;
+        fixed (uint* texels = s_texels)
+        {
+            desc.texels = tile ? texels : null;
+            ok = RtAbi.go_rt_submit_material(&desc) == 1;
+        }
+        // A submitted tile marks the entry ready, so a later failed re-read keeps it.
+        if (ok && tile)
+        {
+            e.state = State.Ready;
+        }
+        return ok;
     }
 
     private sealed class Entry

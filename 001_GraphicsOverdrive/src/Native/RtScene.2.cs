@@ -88,6 +88,116 @@ namespace GraphicsOverdrive.Native
             }
         }
 
+        static readonly List<uint> s_upIndices = new List<uint>();
+        static readonly List<RtAbi.RtSubmeshDesc> s_upSubmeshes = new List<RtAbi.RtSubmeshDesc>();
+
+        // Hands one variant's mesh to the router under the key: positions, UVs where the mesh has
+        // them, and the triangles of the included submeshes, each opaque or alpha-tested with its
+        // mask. The data comes from the mesh itself, or from its GPU read-back when the mesh is not
+        // readable. Returns 1 when uploaded, -2 while the read-back is on its way, -3 when the
+        // mesh cannot be read, -1 when the router asks to stop for this frame, and 0 when it is
+        // refused (why says why).
+        static unsafe int UploadMesh(Variant v, ulong key, out string why)
+        {
+            why = "";
+            Mesh m = v.mesh;
+            GpuMesh g = null;
+            Vector3[] positions;
+            Vector2[] uvs;
+            if (m.isReadable)
+            {
+                positions = m.vertices;
+                uvs = m.HasVertexAttribute(VertexAttribute.TexCoord0) ? m.uv : null;
+            }
+            else
+            {
+                g = GpuData(m);
+                if (g == null || (!g.ready && !g.failed)) return -2;
+                if (g.failed) return -3;
+                positions = g.positions;
+                uvs = g.uvs;
+            }
+            int n = positions != null ? positions.Length : 0;
+            if (n == 0) { why = "no vertices"; return 0; }
+            if (uvs != null && uvs.Length < n) uvs = null;
+
+            s_upIndices.Clear();
+            s_upSubmeshes.Clear();
+            int submeshes = g != null ? g.subStart.Length : Math.Min(m.subMeshCount, 64);
+            for (int i = 0; i < submeshes; i++)
+            {
+                if ((v.include & 1UL << i) == 0) continue;
+                if ((g != null ? g.topology[i] : m.GetTopology(i)) != MeshTopology.Triangles) continue;
+                int start = s_upIndices.Count;
+                if (g != null)
+                {
+                    for (int k = g.subStart[i], end = g.subStart[i] + g.subCount[i]; k < end; k++)
+                        s_upIndices.Add((uint)(g.indices[k] + g.baseVertex[i]));
+                }
+                else
+                {
+                    foreach (int index in m.GetIndices(i)) s_upIndices.Add((uint)index);
+                }
+                int count = s_upIndices.Count - start;
+                if (count < 3)
+                {
+                    s_upIndices.RemoveRange(start, count);
+                    continue;
+                }
+                bool alpha = (v.alphaBits & 1UL << i) != 0;
+                var sub = new RtAbi.RtSubmeshDesc
+                {
+                    indexStart = (uint)start,
+                    indexCount = (uint)count,
+                    flags = alpha ? RtAbi.GeomAlpha : RtAbi.GeomOpaque,
+                    alphaMask = alpha ? v.maskIds[i] : 0u
+                };
+                Vector4 st = alpha ? v.st[i] : new Vector4(1f, 1f, 0f, 0f);
+                sub.st[0] = st.x; sub.st[1] = st.y; sub.st[2] = st.z; sub.st[3] = st.w;
+                s_upSubmeshes.Add(sub);
+            }
+            if (s_upSubmeshes.Count == 0) { why = "no triangles to trace"; return 0; }
+
+            var pos = new float[n * 3];
+            for (int i = 0; i < n; i++) { pos[i * 3] = positions[i].x; pos[i * 3 + 1] = positions[i].y; pos[i * 3 + 2] = positions[i].z; }
+            float[] uv = null;
+            if (uvs != null)
+            {
+                uv = new float[n * 2];
+                for (int i = 0; i < n; i++) { uv[i * 2] = uvs[i].x; uv[i * 2 + 1] = uvs[i].y; }
+            }
+            uint[] indices = s_upIndices.ToArray();
+            RtAbi.RtSubmeshDesc[] subs = s_upSubmeshes.ToArray();
+
+            int rc;
+            fixed (float* pp = pos)
+            fixed (float* pu = uv)
+            fixed (uint* pi = indices)
+            fixed (RtAbi.RtSubmeshDesc* ps = subs)
+            {
+                var desc = new RtAbi.RtMeshDesc
+                {
+                    size = (uint)sizeof(RtAbi.RtMeshDesc),
+                    vertexCount = (uint)n,
+                    key = key,
+                    positions = pp,
+                    indices = pi,
+                    indexCount = (uint)indices.Length,
+                    submeshCount = (uint)subs.Length,
+                    submeshes = ps,
+                    uvs = pu
+                };
+                Array.Clear(s_err, 0, s_err.Length);
+                rc = RtAbi.go_rt_submit_mesh(&desc, s_err, s_err.Length);
+            }
+            if (rc == 1) return 1;
+            if (rc < 0) return -1;
+            int length = Array.IndexOf(s_err, (byte)0);
+            why = System.Text.Encoding.UTF8.GetString(s_err, 0, length < 0 ? s_err.Length : length);
+            if (why.Length == 0) why = "refused by the router";
+            return 0;
+        }
+
         /// <summary>
         /// Positions and UVs can be decoded only from 16- or 32-bit floats with at least two
         /// components.

@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 
 namespace GraphicsOverdrive.Native
@@ -17,6 +18,29 @@ namespace GraphicsOverdrive.Native
             if (v.flip) flags |= 2;
             s.sentKey = v.key;
             QueueOp(i, 1, in s.sent, flags);
+        }
+
+        // Appends one instance operation for the next Flush: set places the slot's mesh (the key
+        // it was last sent with) at the matrix, with its mask, category and material set; remove
+        // takes it away.
+        static unsafe void QueueOp(int slot, byte op, in Matrix4x4 m, byte flags)
+        {
+            if (s_opCount == s_ops.Length) Array.Resize(ref s_ops, s_ops.Length * 2);
+            ref var s = ref s_slots[slot];
+            ref var o = ref s_ops[s_opCount++];
+            o = default;
+            o.slot = (uint)slot;
+            o.op = op;
+            o.meshKey = s.sentKey;
+            o.flags = flags;
+            if (op != RtAbi.OpSet) return;
+            o.mask = s.mask;
+            o.category = s.category;
+            o.materialSet = s.matSet;
+            // The top three rows of the matrix; the bottom row is always 0 0 0 1.
+            o.rows[0] = m.m00; o.rows[1] = m.m01; o.rows[2] = m.m02; o.rows[3] = m.m03;
+            o.rows[4] = m.m10; o.rows[5] = m.m11; o.rows[6] = m.m12; o.rows[7] = m.m13;
+            o.rows[8] = m.m20; o.rows[9] = m.m21; o.rows[10] = m.m22; o.rows[11] = m.m23;
         }
 
         static unsafe void Flush(ulong frameId)

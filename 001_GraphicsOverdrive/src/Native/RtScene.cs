@@ -516,6 +516,7 @@ namespace GraphicsOverdrive.Native
             if (!s_active) return;
             UpdateDynamic();
             Flush(frameId);
+            SubmitSkinned(frameId);
         }
 
         // ------------------------------------------------------------ GATHER
@@ -1375,6 +1376,55 @@ namespace GraphicsOverdrive.Native
                 s.sent = m;
                 QueueSet(i);
             }
+        }
+
+        static readonly Stopwatch s_skinSw = new Stopwatch();
+
+        // Every live skinned instance hands over its deformed vertices each frame: the renderer's
+        // skinned vertex buffer is copied into the slot's own buffer, which the router reads to
+        // rebuild the mesh, placed at the root bone. The wrappers of the renderers' buffers are
+        // kept until the frame has rendered (DisposeSkinWrappers).
+        static unsafe void SubmitSkinned(ulong frameId)
+        {
+            s_skinCount = 0;
+            if (s_skinLive.Count == 0) return;
+            s_skinSw.Restart();
+            foreach (int i in s_skinLive)
+            {
+                ref var s = ref s_slots[i];
+                // Nothing is sent before the mesh is uploaded, nor while the character is hidden.
+                if (!s.used || s.sentKey == 0 || s.hidden || s.renderer == null) continue;
+                var skin = (SkinnedMeshRenderer)s.renderer;
+                Mesh mesh = skin.sharedMesh;
+                GraphicsBuffer vb = mesh != null ? skin.GetVertexBuffer() : null;
+                if (vb == null) { SkinFetchNull++; continue; }
+                s_skinWrappers.Add(vb);
+                if (s.copy == null || s.copy.count != vb.count || s.copy.stride != vb.stride)
+                {
+                    ReleaseCopy(ref s);
+                    s.copy = new GraphicsBuffer(GraphicsBuffer.Target.Raw | GraphicsBuffer.Target.CopyDestination, vb.count, vb.stride);
+                    s.copyPtr = s.copy.GetNativeBufferPtr();
+                }
+                Graphics.CopyBuffer(vb, s.copy);
+
+                if (s_skinCount == s_skin.Length) Array.Resize(ref s_skin, s_skin.Length * 2);
+                ref var rec = ref s_skin[s_skinCount++];
+                rec = default;
+                var m = InstanceMatrix(in s);
+                rec.rows[0] = m.m00; rec.rows[1] = m.m01; rec.rows[2] = m.m02; rec.rows[3] = m.m03;
+                rec.rows[4] = m.m10; rec.rows[5] = m.m11; rec.rows[6] = m.m12; rec.rows[7] = m.m13;
+                rec.rows[8] = m.m20; rec.rows[9] = m.m21; rec.rows[10] = m.m22; rec.rows[11] = m.m23;
+                rec.vertexBuffer = s.copyPtr;
+                rec.meshKey = s.sentKey;
+                rec.slot = (uint)i;
+                rec.vertexCount = (uint)mesh.vertexCount;
+                rec.stride = (uint)vb.stride;
+                rec.positionOffset = (uint)mesh.GetVertexAttributeOffset(UnityEngine.Rendering.VertexAttribute.Position);
+            }
+            SkinFetchUs = s_skinSw.Elapsed.TotalMilliseconds * 1000.0;
+            if (s_skinCount == 0) return;
+            fixed (RtAbi.RtSkinned* recs = s_skin)
+                RtAbi.go_rt_submit_skinned(recs, (uint)s_skinCount, frameId);
         }
 
         internal static void DisposeSkinWrappers()

@@ -624,7 +624,7 @@ namespace GraphicsOverdrive.Native
                     GraphicsSettingsManager mgr = GraphicsSettingsManager.Instance;
                     // Gives the AO back as the game's settings want it. With no settings manager,
                     // it is switched on.
-                    ssao.enabled = mgr == null || mgr.ActiveSettings.m_ssao != GraphicsSettings.SSAO.Off;
+                    ssao.enabled = mgr == null || mgr.ActiveSettings.m_ssao != SSAO.Off;
                 }
             }
         }
@@ -928,6 +928,31 @@ namespace GraphicsOverdrive.Native
             ReleaseHalf();
         }
 
+        // One step of a stop, once per tick. The first sends the router a frame block without
+        // FlagEnabled, so it drops the scene and lets go of the textures; once the blocks still in
+        // the ring have passed and the router no longer reports itself running, the textures go.
+        static unsafe void StopStep()
+        {
+            if (s_stopFrames == 0 && s_blocks != IntPtr.Zero)
+            {
+                if (s_stopCb == null)
+                    s_stopCb = new CommandBuffer { name = "GraphicsOverdrive ray tracing stop" };
+                RtAbi.RtFrameBlock* b = NextBlock();
+                *b = default;
+                b->size = (uint)s_blockSize;
+                b->abi = RtAbi.Abi;
+                b->frameId = (ulong)Time.frameCount;
+                s_stopCb.Clear();
+                s_stopCb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventRtFrame, (IntPtr)b);
+                Graphics.ExecuteCommandBuffer(s_stopCb);
+            }
+            s_stopFrames++;
+            if (s_stopFrames <= RingSize)
+                return;
+            if (Get(NativeBridge.RtStatus(), "rt2.state") != "running")
+                FinishStop();
+        }
+
         // ---------------------------------------------------------------- camera callbacks
 
         static unsafe RtAbi.RtFrameBlock* NextBlock()
@@ -976,10 +1001,10 @@ namespace GraphicsOverdrive.Native
             {
                 RtScene.SubmitFrame((ulong)Time.frameCount);
                 // The lit path is not ready, so point lights are left alone. Traced point lights
-                // suppress the game's lights, and other traced lighting only asks for ShortRange.
-                RtLights.Mode mode = !LightingReady(cam) ? RtLights.Mode.None
-                    : LightsWanted ? RtLights.Mode.Suppress
-                    : LightingWanted ? RtLights.Mode.ShortRange : RtLights.Mode.None;
+                // suppress the game's lights, and other traced lighting only asks for ListOnly.
+                RtLights.Mode mode = !LightingReady(cam) ? RtLights.Mode.Off
+                    : LightsWanted ? RtLights.Mode.TakeOver
+                    : LightingWanted ? RtLights.Mode.ListOnly : RtLights.Mode.Off;
                 RtLights.BeforeRender(cam.transform.position, Range, mode);
             }
             catch (Exception ex)
@@ -1043,6 +1068,254 @@ namespace GraphicsOverdrive.Native
                 && s_normPtr != IntPtr.Zero && s_histPtr != IntPtr.Zero
                 && s_giPtr != IntPtr.Zero && s_reflPtr != IntPtr.Zero
                 && s_waterPtr != IntPtr.Zero && s_lvisPtr != IntPtr.Zero;
+        }
+
+        static readonly int s_visId = Shader.PropertyToID("_GoVisTex");
+        static readonly int s_rtDepthId = Shader.PropertyToID("_GoDepthTex");
+        static readonly int s_histId = Shader.PropertyToID("_GoHistTex");
+        static readonly int s_wind1Id = Shader.PropertyToID("_GlobalWind1");
+        static readonly int s_wind2Id = Shader.PropertyToID("_GlobalWind2");
+        static readonly int s_windAlphaId = Shader.PropertyToID("_GlobalWindAlpha");
+        static readonly int s_waveFactorBigId = Shader.PropertyToID("_WaveFactorBig");
+
+        static unsafe void Put(float* dst, Matrix4x4 m) { for (int i = 0; i < 16; i++) dst[i] = m[i]; }
+        static unsafe void Put(float* dst, Vector3 v) { dst[0] = v.x; dst[1] = v.y; dst[2] = v.z; }
+        static unsafe void Put(float* dst, Vector4 v) { dst[0] = v.x; dst[1] = v.y; dst[2] = v.z; dst[3] = v.w; }
+
+        // The game camera's frame, recorded just before it renders: what the traced lighting does
+        // this frame, the frame block the router traces from (issued as EventRtFrame after the
+        // scene depth is copied), the shader inputs, and the passes on the camera and the sun.
+        static unsafe void RecordFrame(Camera cam)
+        {
+            s_camCb.Clear();
+            s_lightCb.Clear();
+            s_litCb.Clear();
+            s_finalCb.Clear();
+            s_waterCb.Clear();
+            s_shadowMapCb.Clear();
+            s_matsCb.Clear();
+            s_histRecorded = false;
+            if (s_depth == null || s_vis == null || s_light == null)
+                return;
+
+            int w = s_depth.width, h = s_depth.height;
+            Vector3 camPos = cam.transform.position, camFwd = cam.transform.forward;
+            GraphicsConfig.RtShadowMode sm = GraphicsConfig.RtSunShadows.Value;
+            GraphicsConfig.RtGiMode gi = GraphicsConfig.RtGlobalIllumination.Value;
+            s_lastLightCasts = LightCasts(s_light);
+            bool shadows = ShadowsWanted && s_lastLightCasts;
+
+            // What the traced lighting does this frame.
+            bool lighting = LightingWanted && LightingReady(cam);
+            s_litWhy = !LightingWanted || lighting ? ""
+                : DepthCopy.RtLightingMaterial == null ? "shader missing: " + DepthCopy.LitWhy
+                : !cam.allowHDR ? "needs HDR on the game camera" : "waiting for its textures";
+            float waterLevel = WaterLevel();
+            float waterTime = WaterTime();
+            s_giOn = lighting && GiWanted;
+            s_reflOn = lighting && ReflWanted;
+            s_lightsOn = lighting && LightsWanted && RtLights.Taken > 0;
+            // Water only with a known water level within the traced range of the camera.
+            s_waterOn = lighting && WaterWanted && !float.IsNaN(waterLevel) && Mathf.Abs(camPos.y - waterLevel) < TracedEnd;
+            // The lights listed (not taken over) still light what the rays hit.
+            s_hitLightsOn = lighting && RtLights.Listed > 0 && (s_giOn || s_reflOn || s_waterOn);
+            // Beyond the traced range the game's shadow map fills in (Hybrid and RtOnly).
+            s_farOn = shadows && GraphicsConfig.RtFarShadows.Value && sm != GraphicsConfig.RtShadowMode.On;
+
+            // ---- the frame block
+            RtAbi.RtFrameBlock* b = NextBlock();
+            *b = default;
+            b->size = (uint)s_blockSize;
+            b->abi = RtAbi.Abi;
+            b->frameId = (ulong)Time.frameCount;
+            uint flags = RtAbi.FlagEnabled;
+            if (s_resetPending) { flags |= RtAbi.FlagReset; s_resetPending = false; }
+            if (shadows) flags |= RtAbi.FlagShadows;
+            if (SystemInfo.usesReversedZBuffer) flags |= RtAbi.FlagReversedZ;
+            if (SystemInfo.graphicsUVStartsAtTop) flags |= RtAbi.FlagFlipY;
+            if (s_giOn) flags |= RtAbi.FlagGi;
+            if (s_reflOn) flags |= RtAbi.FlagReflect;
+            if (s_lightsOn) flags |= RtAbi.FlagLights;
+            if (s_waterOn) flags |= RtAbi.FlagWater;
+            if (GraphicsConfig.RtVegetationSway.Value) flags |= RtAbi.FlagSway;
+            if (RtLights.LightModel > 0.5f) flags |= RtAbi.FlagToon;
+            b->flags = flags;
+            b->memoryCapMB = MemoryCapMB;
+            b->maxBuildTriangles = MaxBuildTriangles;
+
+            // Positions go to the router relative to the camera's 64 m cell, so they stay precise
+            // in floats far from the world origin.
+            double ax = Math.Floor(camPos.x / AnchorCell) * AnchorCell;
+            double ay = Math.Floor(camPos.y / AnchorCell) * AnchorCell;
+            double az = Math.Floor(camPos.z / AnchorCell) * AnchorCell;
+            b->anchor[0] = ax; b->anchor[1] = ay; b->anchor[2] = az;
+            Vector3 anchor = new Vector3((float)ax, (float)ay, (float)az);
+
+            b->depthTexture = s_depthPtr;
+            b->visTexture = s_visPtr;
+            b->texGeneration = s_texGen;
+            b->width = (uint)w;
+            b->height = (uint)h;
+            b->cullMask = RtAbi.MaskTraced;
+            // In Hybrid a ray that hits a proxy box keeps the game's own shadow there.
+            b->proxyMask = sm == GraphicsConfig.RtShadowMode.Hybrid ? RtAbi.MaskProxy : 0u;
+            Matrix4x4 viewProj = cam.projectionMatrix * cam.worldToCameraMatrix;
+            Put(b->clipToAnchored, (viewProj * Matrix4x4.Translate(anchor)).inverse);
+            Put(b->cameraPos, camPos - anchor);
+            b->range = Range;
+            Put(b->toLight, -s_light.transform.forward);
+            b->rayLength = TracedEnd + RtScene.CasterMargin;
+            b->shadowValue = 1f - s_light.shadowStrength;
+            b->normalBias = NormalBias;
+            b->normalBiasPerM = NormalBiasPerM;
+            b->fadeStart = FadeStart;
+
+            // Each light is 16 floats: position (anchored) and range, colour and radius,
+            // direction and outer cone, inner cone, near plane, spot, flags.
+            int lights = s_lightsOn || s_hitLightsOn ? Math.Min(RtLights.Count, RtAbi.MaxLights) : 0;
+            b->lightCount = (uint)lights;
+            for (int i = 0; i < lights; i++)
+            {
+                float* l = b->lights + i * 16;
+                Put(l, RtLights.Position[i] - anchor);
+                l[3] = RtLights.Range[i];
+                l[4] = RtLights.Colour[i].r; l[5] = RtLights.Colour[i].g; l[6] = RtLights.Colour[i].b;
+                l[7] = RtLights.Radius[i];
+                Put(l + 8, RtLights.Direction[i]);
+                l[11] = RtLights.CosOuter[i];
+                l[12] = RtLights.CosInner[i];
+                l[13] = RtLights.NearPlane[i];
+                l[14] = RtLights.Spot[i] ? RtAbi.LightSpot : RtAbi.LightPoint;
+                ((uint*)l)[15] = RtLights.Flags[i];
+            }
+
+            b->normalTexture = s_normPtr;
+            b->historyTexture = s_histPtr;
+            b->giTexture = s_giPtr;
+            b->reflTexture = s_reflPtr;
+            b->halfWidth = s_norm != null ? (uint)s_norm.width : 0u;
+            b->halfHeight = s_norm != null ? (uint)s_norm.height : 0u;
+            b->frameIndex = (uint)Time.frameCount;
+            // The history is usable only when the last frame recorded it.
+            b->historyValid = s_histFrame == Time.frameCount - 1 ? 1u : 0u;
+            Color sun = LightColour(s_light);
+            b->sunColor[0] = sun.r; b->sunColor[1] = sun.g; b->sunColor[2] = sun.b;
+            b->giRayLength = gi == GraphicsConfig.RtGiMode.Full ? GiRayLength : AoRayLength;
+            AmbientSH(s_sh);
+            for (int k = 0; k < 7; k++)
+                Put(b->sh + k * 4, s_sh[k]);
+            b->reflMinSmoothness = ReflMinSmoothness;
+            b->reflRayLength = ReflRayLength;
+            b->lightRadiusScale = GraphicsConfig.RtPointLightSoftness != null ? Mathf.Clamp(GraphicsConfig.RtPointLightSoftness.Value, 0f, 3f) : 1f;
+            Put(b->cameraForward, camFwd);
+            b->lightMask = RtAbi.MaskTraced;
+            b->lightScale = (uint)s_texScale;
+            b->giMode = (gi == GraphicsConfig.RtGiMode.Full ? RtAbi.GiFull : gi == GraphicsConfig.RtGiMode.AmbientOcclusion ? RtAbi.GiAo : 0u)
+                | TestGiFilterBits;
+
+            // The wind and the waves as the game's shaders get them, so the traced trees and water
+            // move like the drawn ones.
+            b->swayTime = Time.time;
+            Put(b->wind1, TestMode ? TestWind : Shader.GetGlobalVector(s_wind1Id));
+            Put(b->wind2, Shader.GetGlobalVector(s_wind2Id));
+            b->windAlpha = Shader.GetGlobalFloat(s_windAlphaId);
+            b->waterLevel = waterLevel;
+            b->waterTexture = s_waterPtr;
+            b->waterTime = waterTime;
+            b->waveFactorBig = Shader.GetGlobalFloat(s_waveFactorBigId);
+            for (int k = 0; k < s_waveDirs.Length; k++)
+            {
+                b->waveDirs[k * 2] = s_waveDirs[k].x;
+                b->waveDirs[k * 2 + 1] = s_waveDirs[k].y;
+            }
+            b->lightVisTexture = s_lvisPtr;
+
+            // ---- shader inputs
+            Shader.SetGlobalVector(s_fullId, new Vector4(w, h, 1f / w, 1f / h));
+            if (s_norm != null)
+                Shader.SetGlobalVector(s_halfId, new Vector4(s_norm.width, s_norm.height, 1f / s_norm.width, 1f / s_norm.height));
+            Shader.SetGlobalVector(s_scaleId, new Vector4(s_texScale, 1f / s_texScale, TracedEnd, FadeStart));
+            Shader.SetGlobalMatrix(s_invVpId, viewProj.inverse);
+            Shader.SetGlobalVector(s_camPosId, new Vector4(camPos.x, camPos.y, camPos.z, 1f));
+            Shader.SetGlobalVector(s_camFwdId, new Vector4(camFwd.x, camFwd.y, camFwd.z, 0f));
+            Shader.SetGlobalVectorArray(s_shId, s_sh);
+            Shader.SetGlobalVector(s_giParamsId, new Vector4(GraphicsConfig.RtGiStrength.Value,
+                GraphicsConfig.RtGiSparkleLimit.Value, GraphicsConfig.RtTrailClip.Value, s_giOn ? 1f : 0f));
+            Shader.SetGlobalVector(s_reflParamsId, new Vector4(ReflMinSmoothness, ReflRayLength, s_reflOn ? 1f : 0f, s_waterOn ? 1f : 0f));
+            Shader.SetGlobalVectorArray(s_lightPosId, RtLights.ShaderPos);
+            Shader.SetGlobalVectorArray(s_lightColorId, RtLights.ShaderColor);
+            Shader.SetGlobalVectorArray(s_lightDirId, RtLights.ShaderDir);
+            Shader.SetGlobalVectorArray(s_lightExtraId, RtLights.ShaderExtra);
+            Shader.SetGlobalFloat(s_lightCountId, s_lightsOn ? RtLights.Count : 0);
+            Shader.SetGlobalFloat(s_lightModelId, RtLights.LightModel);
+            GameFog(out Vector4 fog0, out Vector4 fog1, out Vector4 fog2);
+            Shader.SetGlobalVector(s_fog0Id, fog0);
+            Shader.SetGlobalVector(s_fog1Id, fog1);
+            Shader.SetGlobalVector(s_fog2Id, fog2);
+            Shader.SetGlobalVector(s_waterId, new Vector4(waterLevel, waterTime, s_waterOn ? 1f : 0f, 0f));
+            Shader.SetGlobalTexture(s_rtDepthId, s_depth);
+            Shader.SetGlobalTexture(s_visId, s_vis);
+            if (lighting)
+            {
+                Shader.SetGlobalTexture(s_normId, s_norm);
+                Shader.SetGlobalTexture(s_histId, s_hist);
+                Shader.SetGlobalTexture(s_giId, s_gi);
+                Shader.SetGlobalTexture(s_reflId, s_refl);
+                Shader.SetGlobalTexture(s_waterTexId, s_water);
+                Shader.SetGlobalTexture(s_lightVisId, s_lvis);
+            }
+
+            // ---- the camera: scene depth, the normal pack, then the router traces
+            Material shadowMat = DepthCopy.RtShadowMaterial;
+            Material litMat = DepthCopy.RtLightingMaterial;
+            if (cam.targetTexture != null)
+                s_camCb.SetGlobalTexture(DepthCopy.SrcDepthId, cam.targetTexture, RenderTextureSubElement.Depth);
+            s_camCb.Blit(BuiltinRenderTextureType.None, s_depth, shadowMat, PassDepth);
+            s_depthCheck.Sample(s_camCb, s_depth, cam);
+            if (lighting)
+                s_camCb.Blit(BuiltinRenderTextureType.None, s_norm, litMat, LitPack);
+            s_camCb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventRtFrame, (IntPtr)b);
+
+            // ---- the sun: the traced visibility goes into its screen-space shadow mask (On keeps
+            // the darker of both, Hybrid and RtOnly replace it within the range)
+            if (shadows)
+                s_lightCb.Blit(BuiltinRenderTextureType.None, BuiltinRenderTextureType.CurrentActive, shadowMat,
+                    sm == GraphicsConfig.RtShadowMode.On ? PassMin : PassReplace);
+            if (s_farOn)
+            {
+                EnsureShadowCopies();
+                s_shadowMapCb.Blit(BuiltinRenderTextureType.CurrentActive, s_shadowCopy, shadowMat, PassShadowCopy);
+                s_matsCb.Blit(BuiltinRenderTextureType.None, s_shadowMats, shadowMat, PassShadowMats);
+                Shader.SetGlobalTexture(s_shadowCopyId, s_shadowCopy);
+                Shader.SetGlobalTexture(s_shadowMatsId, s_shadowMats);
+                Shader.SetGlobalVector(s_copySizeId, new Vector4(ShadowCopySize, ShadowCopySize, 1f / ShadowCopySize, 1f / ShadowCopySize));
+                // The far field starts a little inside the traced end, so the two overlap.
+                Shader.SetGlobalVector(s_farParamsId, new Vector4(1f, TracedEnd - FarMargin, QualitySettings.shadowDistance, 0f));
+                Shader.SetGlobalVector(s_farCascadesId, new Vector4(QualitySettings.shadowCascades, QualitySettings.shadowDistance, 0f, 0f));
+            }
+            else
+                Shader.SetGlobalVector(s_farParamsId, Vector4.zero);
+
+            // ---- the traced lighting
+            if (!lighting)
+                return;
+            if (s_giOn)
+                s_litCb.Blit(BuiltinRenderTextureType.None, BuiltinRenderTextureType.CameraTarget, litMat, LitGi);
+            if (s_lightsOn)
+                s_litCb.Blit(BuiltinRenderTextureType.None, BuiltinRenderTextureType.CameraTarget, litMat, LitLights);
+            if (s_giOn)
+                s_litCb.Blit(BuiltinRenderTextureType.None, BuiltinRenderTextureType.CameraTarget, litMat, LitSpecOcc);
+            if (s_reflOn)
+                s_finalCb.Blit(BuiltinRenderTextureType.None, BuiltinRenderTextureType.CameraTarget, litMat, LitReflect);
+            // This frame's lighting is kept for the next frame to build on.
+            s_finalCb.Blit(BuiltinRenderTextureType.None, s_hist, litMat, LitHistory);
+            s_histRecorded = true;
+            // Without the water quad the water reflections go on after the transparent pass.
+            if (s_waterOn && !WaterQuadUsable)
+            {
+                s_waterCb.Blit(BuiltinRenderTextureType.None, BuiltinRenderTextureType.CameraTarget, litMat, LitWater);
+                s_waterCb.Blit(BuiltinRenderTextureType.None, BuiltinRenderTextureType.CameraTarget, litMat, LitWaterGlare);
+            }
         }
 
         // ---------------------------------------------------------------- globals

@@ -526,7 +526,7 @@ namespace GraphicsOverdrive.Tune
                 // is and in the direction it is heading.
                 pts.Add(center + r * (-left * Mathf.Cos(a) + fwd * Mathf.Sin(a)));
             }
-            m_probeTrack = new TourTrack(pts, closed: true, maxStep: 1.5f);
+            m_probeTrack = new TourTrack(pts, closed: true, step: 1.5f);
             m_probeSpeed = speed;
             m_probeActive = true;
             m_probeLap = lapSeconds;

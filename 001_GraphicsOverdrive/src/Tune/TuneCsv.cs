@@ -4,25 +4,6 @@ using GraphicsOverdrive.Benchmark;
 namespace GraphicsOverdrive.Tune
 {
     /// <summary>
-    /// One row of the run export.
-    /// </summary>
-    public readonly struct TuneCsvRow
-    {
-        public readonly TuneEntryInfo Info;
-        public readonly TuneCheckResult Result;
-        public readonly double[] FramesSeconds;
-        public readonly string Fingerprint;
-
-        public TuneCsvRow(TuneEntryInfo info, TuneCheckResult result, double[] framesSeconds, string fingerprint)
-        {
-            Info = info;
-            Result = result;
-            FramesSeconds = framesSeconds;
-            Fingerprint = fingerprint;
-        }
-    }
-
-    /// <summary>
     /// The tune's run export, written through the benchmark harness's own
     /// <see cref="RunRecorder"/> with a <c>tune</c> kind.
     /// </summary>
@@ -60,7 +41,7 @@ namespace GraphicsOverdrive.Tune
             // Notes go in before the rows.
             foreach (string n in notes) s_recorder.AddNote(n);
             foreach (TuneCsvRow r in rows)
-                s_recorder.AddResult(r.Info, r.Result, r.FramesSeconds, r.Fingerprint);
+                s_recorder.AddResult(r.Info, r.Result, r.FramesSeconds, r.Fingerprint, "");
             s_recorder.Finish();
             // The recorder stays open after Finish until Reset, so later Writes go to the same
             // folder.

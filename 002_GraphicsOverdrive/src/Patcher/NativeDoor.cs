@@ -29,7 +29,7 @@ namespace GraphicsOverdrive.Patcher
     {
         internal const string LayerName = "VK_LAYER_WELDEVEX_graphics_overdrive";
         private const string LibBase = "VkLayer_weldevex_graphicsoverdrive";
-        private const string PluginGuid = "com.weldevex.graphicsoverdrive";
+        public const string PluginGuid = "com.weldevex.graphicsoverdrive";
         private const int StrikeLimit = 2;
         private const string StrikesSince = "1.1.1";
         private const int StageFull = 0;

@@ -1,0 +1,281 @@
+// Stand-in for the Unity engine: Transform (parent, children, local and world position/rotation/scale).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum Space { World, Self }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform m_parent;
+        internal readonly List<Transform> m_children = new List<Transform>();
+        private Vector3 m_localPosition = Vector3.zero;
+        private Quaternion m_localRotation = Quaternion.identity;
+        private Vector3 m_localScale = Vector3.one;
+
+        public bool hasChanged { get; set; }
+
+        public Transform parent
+        {
+            get => m_parent;
+            set => SetParent(value, true);
+        }
+
+        public Transform root
+        {
+            get
+            {
+                Transform t = this;
+                while (t.m_parent != null) t = t.m_parent;
+                return t;
+            }
+        }
+
+        public int childCount => m_children.Count;
+
+        public Transform GetChild(int index) => m_children[index];
+
+        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
+
+        public void SetSiblingIndex(int index)
+        {
+            if (m_parent == null) return;
+            m_parent.m_children.Remove(this);
+            m_parent.m_children.Insert(Math.Clamp(index, 0, m_parent.m_children.Count), this);
+        }
+
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (ReferenceEquals(p, m_parent)) return;
+            for (Transform t = p; t != null; t = t.m_parent)
+                if (ReferenceEquals(t, this)) return;
+            bool wasActive = gameObject.activeInHierarchy;
+            Vector3 pos = position;
+            Quaternion rot = rotation;
+            Vector3 scale = lossyScale;
+            m_parent?.m_children.Remove(this);
+            m_parent = p;
+            p?.m_children.Add(this);
+            if (worldPositionStays)
+            {
+                position = pos;
+                rotation = rot;
+                Vector3 ps = p != null ? p.lossyScale : Vector3.one;
+                m_localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+            if (p != null) gameObject.m_scene = p.gameObject.m_scene;
+            bool nowActive = gameObject.activeInHierarchy;
+            if (wasActive != nowActive) gameObject.HierarchyActiveChanged(nowActive);
+            hasChanged = true;
+        }
+
+        private static float Div(float a, float b) => b == 0f ? a : a / b;
+
+        public void DetachChildren()
+        {
+            foreach (Transform c in m_children.ToArray()) c.SetParent(null, true);
+        }
+
+        public bool IsChildOf(Transform p)
+        {
+            for (Transform t = this; t != null; t = t.m_parent)
+                if (ReferenceEquals(t, p)) return true;
+            return false;
+        }
+
+        public Transform Find(string n)
+        {
+            string[] parts = n.Split('/');
+            Transform t = this;
+            foreach (string part in parts)
+            {
+                Transform found = null;
+                foreach (Transform c in t.m_children)
+                    if (c.gameObject.NameCore() == part) { found = c; break; }
+                if (found == null) return null;
+                t = found;
+            }
+            return t;
+        }
+
+        public Transform FindChild(string n) => Find(n);
+
+        public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
+
+        public Vector3 localPosition
+        {
+            get => m_localPosition;
+            set { m_localPosition = value; hasChanged = true; }
+        }
+
+        public Quaternion localRotation
+        {
+            get => m_localRotation;
+            set { m_localRotation = Quaternion.Normalize(value); hasChanged = true; }
+        }
+
+        public Vector3 localScale
+        {
+            get => m_localScale;
+            set { m_localScale = value; hasChanged = true; }
+        }
+
+        public Vector3 localEulerAngles
+        {
+            get => m_localRotation.eulerAngles;
+            set => localRotation = Quaternion.Euler(value);
+        }
+
+        public Vector3 position
+        {
+            get => m_parent == null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
+            set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
+            set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
+        }
+
+        public Vector3 eulerAngles
+        {
+            get => rotation.eulerAngles;
+            set => rotation = Quaternion.Euler(value);
+        }
+
+        public Vector3 lossyScale
+        {
+            get
+            {
+                Vector3 s = m_localScale;
+                for (Transform t = m_parent; t != null; t = t.m_parent) s = Vector3.Scale(s, t.m_localScale);
+                return s;
+            }
+        }
+
+        public Vector3 forward
+        {
+            get => rotation * Vector3.forward;
+            set => rotation = Quaternion.LookRotation(value);
+        }
+
+        public Vector3 up
+        {
+            get => rotation * Vector3.up;
+            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
+        }
+
+        public Vector3 right
+        {
+            get => rotation * Vector3.right;
+            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
+        }
+
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                Matrix4x4 local = Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale);
+                return m_parent == null ? local : m_parent.localToWorldMatrix * local;
+            }
+        }
+
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
+        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
+        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+
+        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
+        {
+            position = this.position;
+            rotation = this.rotation;
+        }
+
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
+        {
+            this.localPosition = localPosition;
+            this.localRotation = localRotation;
+        }
+
+        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
+
+        public void Translate(Vector3 translation, Space relativeTo)
+        {
+            if (relativeTo == Space.World) position += translation;
+            else position += TransformDirection(translation);
+        }
+
+        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
+
+        public void Translate(Vector3 translation, Transform relativeTo)
+        {
+            position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
+        }
+
+        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
+
+        public void Rotate(Vector3 eulers, Space relativeTo)
+        {
+            Quaternion q = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self) localRotation = localRotation * q;
+            else rotation = q * rotation;
+        }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
+
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
+
+        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
+
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            Quaternion q = Quaternion.AngleAxis(angle, axis);
+            if (relativeTo == Space.Self) localRotation = localRotation * q;
+            else rotation = q * rotation;
+        }
+
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            Quaternion q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+
+        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            Vector3 dir = worldPosition - position;
+            if (dir.sqrMagnitude < 1e-12f) return;
+            rotation = Quaternion.LookRotation(dir, worldUp);
+        }
+
+        internal override void DestroyNow()
+        {
+            // A transform goes only with its object.
+        }
+    }
+}
