@@ -886,10 +886,12 @@ namespace GraphicsOverdrive.Native
         p->fgTargetFps = DisplayPacing.FrameGenTargetFps;
         p->fgConfigFlags = (DisplayPacing.FillActive ? NativeBridge.FgCfgFill : 0u) | (hudless ? NativeBridge.FgCfgHudless : 0u);
 
-        if (upscale) s_cb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventUpscale, (IntPtr)p);
+        // Both sides get every frame; a backend of 0 tells the side that is off (or just went off)
+        // to let go of its textures.
+        s_cb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventUpscale, (IntPtr)p);
         // The HUD-less image is the upscaled 3D view before the UI is drawn over it.
         if (hudless) s_cb.Blit(s_output, s_hudless);
-        if (FrameGenActive) s_cb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventFeedFrameGen, (IntPtr)p);
+        s_cb.IssuePluginEventAndData(NativeBridge.RenderEvent, NativeBridge.EventFeedFrameGen, (IntPtr)p);
 
         // After the first upscaled frame the raw images can show the output (Tick swaps them).
         if (upscale && s_issuedFrames == 0) s_swapPending = true;

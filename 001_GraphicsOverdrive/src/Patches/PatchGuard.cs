@@ -14,11 +14,8 @@ namespace GraphicsOverdrive.Patches
 
         public static void Report(string patch, Exception ex)
         {
-            // Patches can run off the main thread (loading), so the set is locked.
-            lock (s_reported)
-            {
-                if (!s_reported.Add(patch ?? "")) return;
-            }
+            // HashSet.Add is false for a name already reported.
+            if (!s_reported.Add(patch ?? "")) return;
             Plugin.LogError("[GraphicsOverdrive] '" + patch + "' failed (later failures of it are not logged): " + ex);
         }
     }

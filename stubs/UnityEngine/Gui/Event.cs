@@ -28,8 +28,6 @@ namespace UnityEngine
 
         public char character { get; set; }
 
-        public int button { get; set; }
-
         /// <summary>The text the script types in this event's pass (null for every other event).</summary>
         internal string typed;
 

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine: immediate-mode GUI controls with explicit rects. Each control drawn in the Repaint
-// pass records one screen line; buttons answer the scripted click.
+// Stand-in for the Unity engine: IMGUI controls with explicit rects; each drawn control records one screen line and buttons answer the scripted click.
 using System;
 
 namespace UnityEngine

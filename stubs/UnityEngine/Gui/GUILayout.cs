@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine: automatic-layout IMGUI controls placed by a running cursor (rows, columns, areas,
-// scroll views). Each control records one screen line in the Repaint pass.
+// Stand-in for the Unity engine: automatic-layout IMGUI controls placed by a running cursor; each records one screen line in the Repaint pass.
 namespace UnityEngine
 {
     public sealed class GUILayoutOption
@@ -51,8 +50,6 @@ namespace UnityEngine
 
         // ---- labels ----
 
-        public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
-
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
 
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
@@ -63,8 +60,6 @@ namespace UnityEngine
 
         // ---- buttons and toggles ----
 
-        public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
-
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(new GUIContent(text), style, options);
 
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
@@ -74,8 +69,6 @@ namespace UnityEngine
         }
 
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, new GUIContent(text), GUI.skin.toggle, options);
-
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, new GUIContent(text), style, options);
 
         /// <summary>A check box: the scripted click flips it in the pass that reports the click.</summary>
         public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options)
@@ -92,11 +85,7 @@ namespace UnityEngine
 
         // ---- text fields ----
 
-        public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
-
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, -1, style, options);
-
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
 
         /// <summary>A one-line field: it shows the text given, or what the script typed into it.</summary>
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
@@ -132,17 +121,9 @@ namespace UnityEngine
         /// <summary>Flexible room; the running cursor gives it no size.</summary>
         public static void FlexibleSpace() { }
 
-        public static void BeginHorizontal(params GUILayoutOption[] options) => GuiState.BeginLayoutGroup(true, null, options);
+        public static void BeginHorizontal(params GUILayoutOption[] options) => GuiState.BeginRow(options);
 
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GuiState.BeginLayoutGroup(true, style, options);
-
-        public static void EndHorizontal() => GuiState.EndLayoutGroup();
-
-        public static void BeginVertical(params GUILayoutOption[] options) => GuiState.BeginLayoutGroup(false, null, options);
-
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GuiState.BeginLayoutGroup(false, style, options);
-
-        public static void EndVertical() => GuiState.EndLayoutGroup();
+        public static void EndHorizontal() => GuiState.EndRow();
 
         public static void BeginArea(Rect screenRect) => GuiState.BeginArea(screenRect, null);
 

@@ -166,17 +166,13 @@ namespace UnityEngine
     public sealed class GUISkin
     {
         public GUIStyle label { get; set; }
-        public GUIStyle button { get; set; }
         public GUIStyle toggle { get; set; }
         public GUIStyle textField { get; set; }
-        public GUIStyle box { get; set; }
-        public GUIStyle window { get; set; }
         public GUIStyle horizontalSlider { get; set; }
         public GUIStyle horizontalSliderThumb { get; set; }
         public GUIStyle verticalScrollbar { get; set; }
-        public GUIStyle scrollView { get; set; }
 
-        /// <summary>The built-in look: light text, small paddings, buttons and fields centred or left.</summary>
+        /// <summary>The built-in look: light text, small paddings and margins.</summary>
         internal static GUISkin CreateDefault()
         {
             Color text = new Color(0.9f, 0.9f, 0.9f, 1f);
@@ -195,15 +191,11 @@ namespace UnityEngine
             return new GUISkin
             {
                 label = Make(TextAnchor.UpperLeft, 2, 4, true),
-                button = Make(TextAnchor.MiddleCenter, 6, 4, false),
                 toggle = Make(TextAnchor.UpperLeft, 2, 4, false),
                 textField = Make(TextAnchor.UpperLeft, 3, 4, false),
-                box = Make(TextAnchor.UpperCenter, 4, 4, false),
-                window = Make(TextAnchor.UpperCenter, 8, 0, false),
                 horizontalSlider = new GUIStyle { fixedHeight = 12f, margin = new RectOffset(4, 4, 4, 4) },
                 horizontalSliderThumb = new GUIStyle { fixedWidth = 12f, fixedHeight = 12f },
                 verticalScrollbar = new GUIStyle { fixedWidth = 15f },
-                scrollView = new GUIStyle(),
             };
         }
     }

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine: the immediate-mode GUI's state during one OnGUI pass (event, control ids, focus,
-// coordinate groups, the running layout cursor, the scripted click and typing, and the recorded screen lines).
+// Stand-in for the Unity engine: the IMGUI state of one OnGUI pass (event, ids, focus, groups, layout cursor, scripted click and typing, screen lines).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -105,7 +104,6 @@ namespace UnityEngine
         }
 
         internal static bool IsRepaint => Current != null && Current.type == EventType.Repaint;
-        internal static bool IsLayout => Current != null && Current.type == EventType.Layout;
 
         // ---- ids and names ----
 
@@ -245,8 +243,8 @@ namespace UnityEngine
             if (g.Horizontal) g.CursorX += pixels; else g.CursorY += pixels;
         }
 
-        /// <summary>Opens a row or column at the cursor of the current group.</summary>
-        internal static void BeginLayoutGroup(bool horizontal, GUIStyle style, GUILayoutOption[] options)
+        /// <summary>Opens a row at the cursor of the current group.</summary>
+        internal static void BeginRow(GUILayoutOption[] options)
         {
             EnsureRoot();
             LayoutGroup parent = Top;
@@ -261,19 +259,10 @@ namespace UnityEngine
                     if (o.kind == GUILayoutOption.Kind.Width) w = o.value;
                     else if (o.kind == GUILayoutOption.Kind.Height) h = o.value;
                 }
-            RectOffset pad = style != null ? style.padding : null;
-            var group = new LayoutGroup
-            {
-                Horizontal = horizontal,
-                X = x + (pad != null ? pad.left : 0f),
-                Y = y + (pad != null ? pad.top : 0f),
-                Width = w - (pad != null ? pad.horizontal : 0f),
-                Height = h - (pad != null ? pad.vertical : 0f),
-            };
-            s_groups.Add(group);
+            s_groups.Add(new LayoutGroup { Horizontal = true, X = x, Y = y, Width = w, Height = h });
         }
 
-        internal static void EndLayoutGroup()
+        internal static void EndRow()
         {
             if (s_groups.Count <= 1) return;
             LayoutGroup g = Top;

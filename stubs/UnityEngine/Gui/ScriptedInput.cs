@@ -1,6 +1,4 @@
-// Stand-in for the Unity engine: the keyboard, mouse and screen of the example's script. Keys, clicks and typing
-// asked for now happen in the next frame; the GUI driver runs every OnGUI with the frame's events and records the
-// controls drawn in the Repaint pass as the screen's text lines.
+// Stand-in for the Unity engine: keyboard, mouse and screen driven by the example's script, and the driver that runs OnGUI with the frame's events.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
