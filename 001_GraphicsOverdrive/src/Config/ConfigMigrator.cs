@@ -92,6 +92,8 @@ namespace GraphicsOverdrive.Config
       List<SettingInfo> bound = Bound(config);
       List<SettingInfo> ledgerRows = bound;
       ICollection<string> forgotten = null;
+      // Names a backup taken later this start (the preset merge may take one) after the file's version.
+      s_fileVersion = MigrationPlan.FileVersion(s_file.PluginVersion, State.Version, thisVersion, !ledger.IsEmpty);
 
       string newer = MigrationPlan.NewerThanThisBuild(thisVersion, s_file.PluginVersion, State.Version);
       if (newer != null)
@@ -105,7 +107,6 @@ namespace GraphicsOverdrive.Config
 
       if (!freshInstall)
       {
-        s_fileVersion = MigrationPlan.FileVersion(s_file.PluginVersion, State.Version, thisVersion, !ledger.IsEmpty);
         var context = new MigrationContext(config, s_file);
         context.Log = line => Plugin.LogInfo("[Update] " + line);
         context.BeforeFirstChange = BackUpOnce;
