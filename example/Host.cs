@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Runtime.InteropServices;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -17,6 +19,7 @@ namespace GameHost
         /// an existing one gets the loader's folders and the mod's assemblies, and keeps its payload as it is.</summary>
         public static void Prepare(string gameFolder)
         {
+            RestoreEnvironment();
             bool fresh = !Directory.Exists(gameFolder);
             BepInEx.Paths.SetExecutablePath(Path.Combine(gameFolder, ExecutableName));
             foreach (string dir in new[] { BepInEx.Paths.ConfigPath, BepInEx.Paths.PluginPath, BepInEx.Paths.PatcherPluginPath, BepInEx.Paths.CachePath, BepInEx.Paths.ManagedPath })
@@ -35,6 +38,37 @@ namespace GameHost
                 foreach (string file in Directory.GetFiles(Path.Combine(here, "native")))
                     File.Copy(file, Path.Combine(payload, Path.GetFileName(file)), true);
             }
+        }
+
+        [DllImport("libc", EntryPoint = "setenv")]
+        private static extern int c_setenv(string name, string value, int overwrite);
+        [DllImport("libc", EntryPoint = "unsetenv")]
+        private static extern int c_unsetenv(string name);
+
+        private static IDictionary startEnvironment;
+
+        /// <summary>Each launch is a new game process: the environment is put back as this process started
+        /// (in .NET and in libc, where the door writes it), so a launch never sees an earlier one's variables.</summary>
+        private static void RestoreEnvironment()
+        {
+            if (startEnvironment == null)
+            {
+                startEnvironment = Environment.GetEnvironmentVariables();
+                return;
+            }
+            IDictionary now = Environment.GetEnvironmentVariables();
+            foreach (DictionaryEntry entry in now)
+                if (!startEnvironment.Contains(entry.Key))
+                {
+                    Environment.SetEnvironmentVariable((string)entry.Key, null);
+                    c_unsetenv((string)entry.Key);
+                }
+            foreach (DictionaryEntry entry in startEnvironment)
+                if (!Equals(now[entry.Key], entry.Value))
+                {
+                    Environment.SetEnvironmentVariable((string)entry.Key, (string)entry.Value);
+                    c_setenv((string)entry.Key, (string)entry.Value, 1);
+                }
         }
 
         /// <summary>Runs every preloader patcher's Initialize, as the loader does before the game loads.</summary>

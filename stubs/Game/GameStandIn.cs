@@ -233,6 +233,7 @@ public static class GameStandIn
         PostProcessingBehaviour post = go.AddComponent<PostProcessingBehaviour>();
         post.profile = profile;
         go.AddComponent<AmplifyOcclusionEffect>();
+        go.AddComponent<SunShafts>();
         go.AddComponent<CameraEffects>();
         go.AddComponent<UpscaledFrameBuffer>();
         if (world) go.AddComponent<GameCamera>();
@@ -245,6 +246,10 @@ public static class GameStandIn
     {
         var image = new GameObject("FrameBufferImage");
         image.SetActive(false);
+        // The image is drawn on the game's UI canvas.
+        var canvas = new GameObject("FrameBufferCanvas");
+        canvas.AddComponent<Canvas>();
+        image.transform.SetParent(canvas.transform, false);
         image.AddComponent<RawImage>();
         image.AddComponent<FrameBufferScaler>();
         image.SetActive(true);

@@ -587,6 +587,13 @@ public class CameraEffects : MonoBehaviour
     }
 }
 
+/// <summary>The sun shafts (god rays) image effect on the game's camera: their strength and blur radius.</summary>
+public class SunShafts : MonoBehaviour
+{
+    public float sunShaftIntensity = 1f;
+    public float sunShaftBlurRadius = 3f;
+}
+
 /// <summary>The HUD; the player can hide it.</summary>
 public class Hud : MonoBehaviour
 {

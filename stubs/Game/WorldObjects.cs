@@ -488,8 +488,11 @@ public class ParticleIntensityScaler : MonoBehaviour
     private void OnEnable()
     {
         s_instances.Add(this);
+        // An enabled scaler starts from the intensity of the current particle quality.
         GraphicsSettingsManager manager = GraphicsSettingsManager.Instance;
-        SetQuality(manager != null ? manager.ActiveSettings.m_particleQuality : 2);
+        lastItemDropLevel = manager != null ? manager.ActiveSettings.m_particleQuality : 2;
+        intensity = m_baseIntensity * s_qualityFactor[Mathf.Clamp(lastItemDropLevel, 0, s_qualityFactor.Length - 1)];
+        ApplyIntensity();
     }
 
     private void OnDisable()

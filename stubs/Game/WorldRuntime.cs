@@ -1,4 +1,4 @@
-// Stand-in for the game's world runtime: the session (ZNet) with its clock and world saves, the world generator (heights and biomes from a formula), the zone system that loads terrain, water, locations and spawners around the reference point, the prefab registry and the creature spawners.
+// Stand-in for the game's world runtime: the session (ZNet) with its clock and world saves, the world generator (heights and biomes from a formula), the zone system that loads terrain, water, trees, locations and spawners around the reference point, the prefab registry and the creature spawners.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -409,6 +409,8 @@ public class ZoneSystem : MonoBehaviour
 
     private readonly Dictionary<Vector2i, GameObject> m_zones = new Dictionary<Vector2i, GameObject>();
     private GameObject m_prefabHolder;
+    private Mesh m_trunkMesh, m_leafCardMesh;
+    private Material m_barkMaterial, m_leafMaterial;
     private const int ZonesPerFrame = 2;
 
     public bool LocationsGenerated { get; private set; }
@@ -663,7 +665,89 @@ public class ZoneSystem : MonoBehaviour
             nest.AddComponent<ZNetView>();
             nest.AddComponent<SpawnArea>();
         }
+        if (land)
+        {
+            Vector3 treeSpot = spot + new Vector3(-8f, 0f, 8f);
+            treeSpot.y = generator.GetHeight(treeSpot.x, treeSpot.z);
+            MakeTree(root.transform, treeSpot);
+        }
         return root;
+    }
+
+    /// <summary>A beech: a bark trunk and two crossed leaf cards whose texture's alpha cuts the leaves out (the
+    /// vegetation shader with its cutoff, drawn from both sides), on one collider; every tree shares its meshes and
+    /// materials.</summary>
+    private void MakeTree(Transform parent, Vector3 position)
+    {
+        if (m_trunkMesh == null) MakeTreeAssets();
+        var tree = new GameObject("Beech1");
+        tree.transform.SetParent(parent, false);
+        tree.transform.position = position;
+        tree.AddComponent<ZNetView>();
+        var collider = tree.AddComponent<BoxCollider>();
+        collider.center = new Vector3(0f, 3f, 0f);
+        collider.size = new Vector3(0.6f, 6f, 0.6f);
+        var trunk = new GameObject("trunk");
+        trunk.transform.SetParent(tree.transform, false);
+        trunk.AddComponent<MeshFilter>().sharedMesh = m_trunkMesh;
+        trunk.AddComponent<MeshRenderer>().sharedMaterial = m_barkMaterial;
+        var leaves = new GameObject("leaves");
+        leaves.transform.SetParent(tree.transform, false);
+        leaves.AddComponent<MeshFilter>().sharedMesh = m_leafCardMesh;
+        leaves.AddComponent<MeshRenderer>().sharedMaterial = m_leafMaterial;
+    }
+
+    private void MakeTreeAssets()
+    {
+        m_barkMaterial = new Material(Shader.Find("Custom/Vegetation")) { name = "beech_bark" };
+        m_barkMaterial.SetFloat("_Cull", 2f);
+        var trunkMesh = new Mesh { name = "beech_trunk" };
+        var trunkVertices = new Vector3[8];
+        var trunkUvs = new Vector2[8];
+        for (int i = 0; i < 8; i++)
+        {
+            trunkVertices[i] = new Vector3((i & 1) == 0 ? -0.3f : 0.3f, (i & 2) == 0 ? 0f : 4f, (i & 4) == 0 ? -0.3f : 0.3f);
+            trunkUvs[i] = new Vector2(i & 1, (i >> 1) & 1);
+        }
+        trunkMesh.vertices = trunkVertices;
+        trunkMesh.uv = trunkUvs;
+        trunkMesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+        trunkMesh.RecalculateNormals();
+        trunkMesh.RecalculateBounds();
+        m_trunkMesh = trunkMesh;
+
+        // Round leaf clusters on a clear background: the alpha is opaque inside each circle.
+        var leafTexture = new Texture2D(16, 16, TextureFormat.RGBA32, false) { name = "beech_leaf_d" };
+        var pixels = new Color32[16 * 16];
+        for (int y = 0; y < 16; y++)
+        {
+            for (int x = 0; x < 16; x++)
+            {
+                float dx = x % 8 - 3.5f, dy = y % 8 - 3.5f;
+                pixels[y * 16 + x] = new Color32(60, 110, 40, (byte)(dx * dx + dy * dy < 9f ? 255 : 0));
+            }
+        }
+        leafTexture.SetPixels32(pixels);
+        leafTexture.Apply();
+        m_leafMaterial = new Material(Shader.Find("Custom/Vegetation")) { name = "beech_leaf" };
+        m_leafMaterial.SetFloat("_Cull", 0f);
+        m_leafMaterial.SetFloat("_Cutoff", 0.5f);
+        m_leafMaterial.SetTexture("_MainTex", leafTexture);
+        var cardMesh = new Mesh { name = "beech_leaves" };
+        cardMesh.vertices = new[]
+        {
+            new Vector3(-2f, 3f, 0f), new Vector3(2f, 3f, 0f), new Vector3(-2f, 7f, 0f), new Vector3(2f, 7f, 0f),
+            new Vector3(0f, 3f, -2f), new Vector3(0f, 3f, 2f), new Vector3(0f, 7f, -2f), new Vector3(0f, 7f, 2f)
+        };
+        cardMesh.uv = new[]
+        {
+            new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f),
+            new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f)
+        };
+        cardMesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 6, 5, 5, 6, 7 };
+        cardMesh.RecalculateNormals();
+        cardMesh.RecalculateBounds();
+        m_leafCardMesh = cardMesh;
     }
 
     /// <summary>Where a new character appears: the start location.</summary>

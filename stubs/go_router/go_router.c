@@ -17,6 +17,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
+#include <sys/stat.h>
 
 #define GO_EXPORT __attribute__((visibility("default")))
 
@@ -329,6 +330,8 @@ typedef struct {
     char *extensions; /* device_extensions (+ rt_device_extensions) */
     char *features;   /* features (+ rt_features) */
     int rt_requested;
+    char source[4096]; /* the file read, and when it was written */
+    struct timespec written;
 } LayerConfig;
 
 static LayerConfig g_layer;
@@ -344,16 +347,26 @@ static char *join_lists(const char *a, const char *b)
     return r;
 }
 
-/* Reads GO_LAYER_CONFIG (key=value lines written by the native door) once. */
+/* Reads GO_LAYER_CONFIG (key=value lines written by the native door) once per game start: the door
+ * writes the file anew at each start, so a file other than the one read, or written since, is read
+ * again. */
 static void layer_read(void)
 {
     const char *path;
     FILE *f;
     char line[8192];
     char *ext = NULL, *rtExt = NULL, *feat = NULL, *rtFeat = NULL;
-    if (g_layer.read) return;
-    g_layer.read = 1;
+    struct stat st;
     path = getenv("GO_LAYER_CONFIG");
+    if (path == NULL || stat(path, &st) != 0) memset(&st, 0, sizeof st);
+    if (g_layer.read && strcmp(g_layer.source, path ? path : "") == 0
+        && g_layer.written.tv_sec == st.st_mtim.tv_sec && g_layer.written.tv_nsec == st.st_mtim.tv_nsec) return;
+    free(g_layer.extensions);
+    free(g_layer.features);
+    memset(&g_layer, 0, sizeof g_layer);
+    g_layer.read = 1;
+    snprintf(g_layer.source, sizeof g_layer.source, "%s", path ? path : "");
+    g_layer.written = st.st_mtim;
     if (path == NULL || (f = fopen(path, "r")) == NULL) {
         g_layer.extensions = join_lists(NULL, NULL);
         g_layer.features = join_lists(NULL, NULL);
@@ -746,6 +759,32 @@ static void render_event(int eventId, void *data)
     pthread_mutex_unlock(&g_lock);
 }
 
+/* ------------------------------------------------------------------ add-on backends */
+
+/* The DLSS backends ship as an add-on: a libgo_backend_dlss.so in one of the add-on folders the
+ * door hands over (a ':' list in the named variable). They need an NVIDIA GPU, which the
+ * stand-in device is not, so they are reported but not usable. */
+static const char DLSS_WHY[] = "needs an NVIDIA GeForce RTX GPU, and this device is the stand-in renderer without a GPU";
+
+static int dlss_addon(const char *variable)
+{
+    const char *dirs = getenv(variable), *p;
+    char path[4096];
+    if (dirs == NULL) return 0;
+    for (p = dirs; *p; ) {
+        const char *end = strchr(p, ':');
+        size_t n = end ? (size_t)(end - p) : strlen(p);
+        FILE *f;
+        if (n > 0 && n < sizeof path - 32) {
+            snprintf(path, sizeof path, "%.*s/libgo_backend_dlss.so", (int)n, p);
+            if ((f = fopen(path, "rb")) != NULL) { fclose(f); return 1; }
+        }
+        if (end == NULL) break;
+        p = end + 1;
+    }
+    return 0;
+}
+
 /* ------------------------------------------------------------------ exports: router */
 
 GO_EXPORT int go_router_abi_version(void) { return (int)ROUTER_ABI; }
@@ -782,6 +821,12 @@ GO_EXPORT int go_router_status(unsigned char *buf, int cap)
     text_add(&t, "backend.1.version=stand-in\n");
     text_add(&t, "backend.1.usable=1\n");
     text_add(&t, "backend.1.why=\n");
+    if (dlss_addon("GO_ADDON_DIRS")) {
+        text_add(&t, "backend.2.name=DLSS\n");
+        text_add(&t, "backend.2.version=stand-in\n");
+        text_add(&t, "backend.2.usable=0\n");
+        text_add(&t, "backend.2.why=%s\n", DLSS_WHY);
+    }
     text_add(&t, "layer.device=stand-in renderer (no GPU)\n");
     text_add(&t, "layer.stage=%s\n", g_layer.stage);
     text_add(&t, "layer.offered_ext=%s\n", g_layer.extensions);
@@ -827,6 +872,11 @@ GO_EXPORT int go_router_fg_status(unsigned char *buf, int cap)
     text_add(&t, "backend.1.name=FSR 3 frame generation\n");
     text_add(&t, "backend.1.usable=1\n");
     text_add(&t, "backend.1.why=\n");
+    if (dlss_addon("GO_FG_ADDON_DIRS")) {
+        text_add(&t, "backend.2.name=DLSS Frame Generation\n");
+        text_add(&t, "backend.2.usable=0\n");
+        text_add(&t, "backend.2.why=%s\n", DLSS_WHY);
+    }
     pthread_mutex_unlock(&g_lock);
     return text_out(&t, buf, cap);
 }

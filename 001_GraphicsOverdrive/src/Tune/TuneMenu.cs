@@ -92,6 +92,7 @@ namespace GraphicsOverdrive
         public static void RestartNowClicked()
         {
             ITuneHost host = TuneHost.Current;
+            Plugin.LogInfo("DEBUG RestartNowClicked active=" + host.IsActive + " armed=" + GameRestart.IsArmed);
             if (host.IsActive && host.RestartToApply()) return;
             if (host.IsActive || GameRestart.IsArmed) return;
             RelaunchPlan plan;
@@ -105,6 +106,7 @@ namespace GraphicsOverdrive
             GameRestart.Arm(plan, null,
                 delegate (Exception ex) { s_notice = "The game could not be started again: " + ex.Message + " Start Valheim again to apply the changes."; },
                 null, TuneFlow.ArmWindow);
+            Plugin.LogInfo("DEBUG armed " + GameRestart.IsArmed);
             if (!GameRestart.QuitGame())
             {
                 GameRestart.Disarm();
