@@ -27,10 +27,12 @@ namespace GameHost
             string here = AppContext.BaseDirectory;
             string patcherDir = Path.Combine(BepInEx.Paths.PatcherPluginPath, ModFolder);
             Directory.CreateDirectory(patcherDir);
-            File.Copy(Path.Combine(here, "GraphicsOverdrive.Patcher.dll"), Path.Combine(patcherDir, "GraphicsOverdrive.Patcher.dll"), true);
+            // A new file in place of the old one: a game still running on the old file (the one a restart replaces) keeps it.
+            File.Copy(Path.Combine(here, "GraphicsOverdrive.Patcher.dll"), Path.Combine(patcherDir, "GraphicsOverdrive.Patcher.dll.new"), true);
+            File.Move(Path.Combine(patcherDir, "GraphicsOverdrive.Patcher.dll.new"), Path.Combine(patcherDir, "GraphicsOverdrive.Patcher.dll"), true);
             string pluginDir = Path.Combine(BepInEx.Paths.PluginPath, ModFolder);
             Directory.CreateDirectory(pluginDir);
-            File.Copy(Path.Combine(here, "GraphicsOverdrive.dll"), Path.Combine(pluginDir, "GraphicsOverdrive.dll"), true);
+            CopyWithOwnModuleId(Path.Combine(here, "GraphicsOverdrive.dll"), Path.Combine(pluginDir, "GraphicsOverdrive.dll"));
             if (fresh)
             {
                 string payload = Path.Combine(patcherDir, "native", "linux-x64");
@@ -69,6 +71,26 @@ namespace GameHost
                     Environment.SetEnvironmentVariable((string)entry.Key, (string)entry.Value);
                     c_setenv((string)entry.Key, (string)entry.Value, 1);
                 }
+        }
+
+        /// <summary>Copies the plug-in with a module version id of its own. Harmony finds a patch method by its module's
+        /// id among every assembly loaded in the process, and each launch loads the plug-in anew into this process:
+        /// copies sharing one id would let a later launch's patches call an earlier copy's methods.</summary>
+        private static void CopyWithOwnModuleId(string from, string to)
+        {
+            byte[] bytes = File.ReadAllBytes(from);
+            Guid mvid;
+            using (var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(bytes)))
+            {
+                System.Reflection.Metadata.MetadataReader md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+                mvid = md.GetGuid(md.GetModuleDefinition().Mvid);
+            }
+            byte[] old = mvid.ToByteArray(), fresh = Guid.NewGuid().ToByteArray();
+            for (int at = 0, found; (found = bytes.AsSpan(at).IndexOf(old)) >= 0; at += found + old.Length)
+                Buffer.BlockCopy(fresh, 0, bytes, at + found, fresh.Length);
+            // A new file in place of the old one: a copy loaded by an earlier launch keeps its own.
+            File.WriteAllBytes(to + ".new", bytes);
+            File.Move(to + ".new", to, true);
         }
 
         /// <summary>Runs every preloader patcher's Initialize, as the loader does before the game loads.</summary>

@@ -86,7 +86,7 @@ namespace GraphicsOverdrive.Benchmark
 
         public static bool BlockGameInput
         {
-            get { return InTuneSession; }
+            get { return InTuneSession || Tune.TheaterOverlay.BlocksGameInput; }
         }
 
         public static bool FreeCursor

@@ -92,7 +92,6 @@ namespace GraphicsOverdrive
         public static void RestartNowClicked()
         {
             ITuneHost host = TuneHost.Current;
-            Plugin.LogInfo("DEBUG RestartNowClicked active=" + host.IsActive + " armed=" + GameRestart.IsArmed);
             if (host.IsActive && host.RestartToApply()) return;
             if (host.IsActive || GameRestart.IsArmed) return;
             RelaunchPlan plan;
@@ -100,17 +99,16 @@ namespace GraphicsOverdrive
             catch (Exception ex)
             {
                 Plugin.LogWarning("[Tune] The game cannot restart itself here: " + ex.Message);
-                s_notice = "The game could not restart itself. Close Valheim and start it again to apply the changes.";
+                s_notice = "The game could not restart itself. Close the game and start it again to apply the changes.";
                 return;
             }
             GameRestart.Arm(plan, null,
-                delegate (Exception ex) { s_notice = "The game could not be started again: " + ex.Message + " Start Valheim again to apply the changes."; },
+                delegate (Exception ex) { s_notice = "The game could not be started again: " + ex.Message + " Start the game again to apply the changes."; },
                 null, TuneFlow.ArmWindow);
-            Plugin.LogInfo("DEBUG armed " + GameRestart.IsArmed);
             if (!GameRestart.QuitGame())
             {
                 GameRestart.Disarm();
-                s_notice = "The game could not quit to restart. Close Valheim and start it again to apply the changes.";
+                s_notice = "The game could not quit to restart. Close the game and start it again to apply the changes.";
             }
         }
 
