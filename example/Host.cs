@@ -165,7 +165,9 @@ namespace GameHost
         {
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
                 UnityEngine.Object.DestroyImmediate(go);
-            new HarmonyLib.Harmony("host").UnpatchAll();
+            var harmony = new HarmonyLib.Harmony("host");
+            foreach (MethodBase method in new System.Collections.Generic.List<MethodBase>(HarmonyLib.Harmony.GetAllPatchedMethods()))
+                harmony.Unpatch(method, HarmonyLib.HarmonyPatchType.All, "*");
         }
 
         public static int Run(string gameFolder, string scriptPath)

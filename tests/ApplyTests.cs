@@ -45,7 +45,6 @@ namespace GraphicsOverdrive.Tests
             private readonly StringWriter output = new StringWriter();
             public Session(GameFolder game)
             {
-                TakeOffEveryPatch();
                 ClearDoorVariables();
                 Host.Launch(game.Root);
             }
@@ -55,22 +54,7 @@ namespace GraphicsOverdrive.Tests
                 foreach (string line in lines) Host.Step(line, output);
                 return output.ToString().Substring(start);
             }
-            public void Dispose()
-            {
-                Host.Shutdown();
-                TakeOffEveryPatch();
-            }
-
-            /// <summary>
-            /// The host's UnpatchAll can leave patches of an earlier launch in place (seen when a launch reuses the game
-            /// folder of an earlier one in this process); they are taken off by owner here, so a launch sees only its own.
-            /// </summary>
-            private static void TakeOffEveryPatch()
-            {
-                var harmony = new HarmonyLib.Harmony("tests");
-                foreach (MethodBase method in HarmonyLib.Harmony.GetAllPatchedMethods().ToList())
-                    harmony.Unpatch(method, HarmonyLib.HarmonyPatchType.All, "*");
-            }
+            public void Dispose() => Host.Shutdown();
         }
 
         private static void WriteCfg(GameFolder game, string body) =>

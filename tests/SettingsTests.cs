@@ -47,9 +47,15 @@ namespace GraphicsOverdrive.Tests
         public void FirstStartWritesTheCfgAndTheShippedDefaultsLedger()
         {
             using var game = new GameFolder();
-            GameRun.Play(game, "frames 2", "quit");
+            string screen = GameRun.Play(game, "frames 2", "key F11", "frames 1", "screen", "quit");
             string cfg = game.Read(GameRun.Cfg);
             string ledger = game.Read(Ledger);
+            // The plug-in started as the chainloader starts it: its file, its patches and its overlay.
+            Assert.StartsWith("## Settings file was created by plugin GraphicsOverdrive v1.2.3", cfg);
+            foreach (string section in new[] { "[0 - Master]", "[1 - Performance HUD]", "[Display]", "[Native]", "[Native Ray Tracing]" })
+                Assert.Contains(section, cfg);
+            Assert.Contains("Harmony patches applied", GameRun.Log(game));
+            Assert.Contains("GRAPHICS OVERDRIVE", screen);
             Assert.StartsWith("## Settings file was created by plugin GraphicsOverdrive v1.2.3", ledger);
             // The ledger holds every section and key the file holds, with this build's defaults.
             string[] cfgKeys = Keys(cfg);

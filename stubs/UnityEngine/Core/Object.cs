@@ -599,7 +599,8 @@ namespace UnityEngine
             MarkDestroyed();
         }
 
-        // Copies a hierarchy: new objects and components with the public and serialized fields of the originals.
+        // Copies a hierarchy: new objects and components with the public and serialized fields of the originals
+        // (all fields of the engine's own components).
         internal static GameObject CloneTree(GameObject original, Transform parent)
         {
             var copy = new GameObject(parent == null ? original.NameCore() + "(Clone)" : original.NameCore());
@@ -624,6 +625,11 @@ namespace UnityEngine
             return copy;
         }
 
+        // Values, text, objects and arrays of them; the engine's own lists and tables stay per object.
+        private static bool Serialized(Type type)
+            => type.IsValueType || type == typeof(string) || typeof(Object).IsAssignableFrom(type)
+               || (type.IsArray && Serialized(type.GetElementType()));
+
         private static void CopyFields(Component from, Component to)
         {
             for (Type t = from.GetType(); t != null && t != typeof(Component); t = t.BaseType)
@@ -631,7 +637,10 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly) continue;
-                    if (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null || t == typeof(Behaviour)) f.SetValue(to, f.GetValue(from));
+                    // The engine's own components keep their serialized state (meshes, materials) in private fields.
+                    if (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null) f.SetValue(to, f.GetValue(from));
+                    else if (t.Assembly == typeof(Component).Assembly && Serialized(f.FieldType))
+                        f.SetValue(to, f.GetValue(from) is Array array ? array.Clone() : f.GetValue(from));
                 }
             }
         }
