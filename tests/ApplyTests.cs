@@ -13,50 +13,10 @@ using Xunit;
 namespace GraphicsOverdrive.Tests
 {
     /// <summary>Applying the dials to the game, the spawn patches, display, frame pacing, FSR 1 and the diagnostics.</summary>
-    public class ApplyTests : IDisposable
+    public class ApplyTests
     {
         // The variables the native door sets. Each game start is a new process in the real world; here the launches
         // share one, so each launch starts without them (in .NET and in libc, where the router reads them).
-        private static readonly string[] DoorVariables =
-        {
-            "GO_NATIVE_STATUS", "GO_NATIVE_STAGE", "GO_NATIVE_STAGE_NOTE", "GO_NATIVE_DIR", "GO_LAYER_CONFIG",
-            "GO_LAYER_LIB", "GO_ROUTER_LIB", "GO_ROUTER_LOG", "GO_ROUTER_DATA", "GO_ADDON_DIRS", "GO_FG_CONFIG",
-            "GO_FG_LAYER_LIB", "GO_FG_ADDON_DIRS", "GO_NATIVE_SM_HELD", "NVPRESENT_ENABLE_SMOOTH_MOTION",
-            "VK_ADD_LAYER_PATH", "VK_LOADER_LAYERS_ENABLE", "VK_INSTANCE_LAYERS",
-        };
-
-        [DllImport("libc", EntryPoint = "unsetenv")]
-        private static extern int c_unsetenv(string name);
-
-        private static void ClearDoorVariables()
-        {
-            foreach (string name in DoorVariables)
-            {
-                Environment.SetEnvironmentVariable(name, null);
-                c_unsetenv(name);
-            }
-        }
-
-        public void Dispose() => ClearDoorVariables();
-
-        /// <summary>One launch of the game through the host; the engine's and the game's objects can be read between the steps.</summary>
-        private sealed class Session : IDisposable
-        {
-            private readonly StringWriter output = new StringWriter();
-            public Session(GameFolder game)
-            {
-                ClearDoorVariables();
-                Host.Launch(game.Root);
-            }
-            public string Run(params string[] lines)
-            {
-                int start = output.ToString().Length;
-                foreach (string line in lines) Host.Step(line, output);
-                return output.ToString().Substring(start);
-            }
-            public void Dispose() => Host.Shutdown();
-        }
-
         private static void WriteCfg(GameFolder game, string body) =>
             game.Write(GameRun.Cfg, "## Settings file was created by plugin GraphicsOverdrive v1.2.3\n## Plugin GUID: com.weldevex.graphicsoverdrive\n\n"
                 + "[0 - Master]\nCurrentPreset = Custom\n\n" + body);
@@ -86,8 +46,8 @@ namespace GraphicsOverdrive.Tests
                 + "[7 - Post-FX & Camera]\nOverrideBloom = true\nBloomIntensity = 1.7\nSunShaftsIntensity = 1.4\nCameraFieldOfView = 80\n\n"
                 + "[8 - Water, Smoke & Spirits]\nSmokePuffSize = 6\nSpiritVfxIntensity = 2\n\n"
                 + "[8 - Water, Terrain & Atmosphere]\nWaterTessellation = 12\nTerrainTessellation = 10\nFogDensityScale = 0.5\n");
-            using var s = new Session(game);
-            s.Run("frames 3", "play", "frames 20");
+            using var s = new GameRun.Running(game);
+            s.Do("frames 3", "play", "frames 20");
             GameCamera cam = GameCamera.instance;
             PostProcessingBehaviour post = CameraEffects.instance.GetComponent<PostProcessingBehaviour>();
             AmplifyOcclusionEffect ao = CameraEffects.instance.GetComponent<AmplifyOcclusionEffect>();
@@ -95,7 +55,7 @@ namespace GraphicsOverdrive.Tests
             float gameBloom = BloomModel.Settings.defaultSettings.bloom.intensity;
 
             // A dial changed in the overlay (the first field of the Shadows tab is the sun shadow distance), then Force Apply.
-            s.Run("key F11", "click Expert", "click Shadows", "type 400", "click Force Apply");
+            s.Do("key F11", "click Expert", "click Shadows", "type 400", "click Force Apply");
             Assert.Equal(400f, QualitySettings.shadowDistance);
             Assert.Equal(4f, QualitySettings.lodBias);
             Assert.NotEmpty(LightLod.m_lights);
@@ -119,12 +79,12 @@ namespace GraphicsOverdrive.Tests
             Assert.Equal(80f, cam.m_fov);
 
             // A second apply works from the game's values again: nothing compounds.
-            s.Run("click Force Apply");
+            s.Do("click Force Apply");
             Assert.All(LightLod.m_lights, l => Assert.Equal(80f, l.m_lightDistance));
             Assert.Equal(2f, ao.Intensity);
 
             // Master switch off (Engine tab): the graphics go back to the game's own values.
-            s.Run("click Engine", "click Graphics Overdrive on", "frames 2");
+            s.Do("click Engine", "click Graphics Overdrive on", "frames 2");
             Assert.All(LightLod.m_lights, l => { Assert.Equal(40f, l.m_lightDistance); Assert.Equal(20f, l.m_shadowDistance); });
             GraphicsSettingsState own = GraphicsSettingsManager.Instance.ActiveSettings;
             Assert.Equal(120f, QualitySettings.shadowDistance);
@@ -142,9 +102,9 @@ namespace GraphicsOverdrive.Tests
             using var game = new GameFolder();
             WriteCfg(game, "[3 - Shadows & Lighting]\nPointLightDistance = 80\nPointLightShadowDistance = 30\n\n"
                 + "[8 - Water, Terrain & Atmosphere]\nTerrainTessellation = 10\n");
-            using var s = new Session(game);
+            using var s = new GameRun.Running(game);
             // In the world the water tessellation (the first field of the Water/VFX tab) is set to 20 and applied.
-            s.Run("frames 3", "play", "frames 10", "key F11", "click Expert", "click Water/VFX", "type 20", "click Force Apply");
+            s.Do("frames 3", "play", "frames 10", "key F11", "click Expert", "click Water/VFX", "type 20", "click Force Apply");
 
             // A light whose own distances are 10 m / 5 m: vanilla times the dial's factor (80/40, 30/20).
             var torch = new GameObject("late torch");
@@ -178,7 +138,7 @@ namespace GraphicsOverdrive.Tests
             // Another mod writes the tessellation afterwards: the next frame puts the dials back (exclusive control).
             WaterMaterial(volume).SetFloat("_Tess", 3f);
             heightmap.m_materialInstance.SetFloat("_Tess", 3f);
-            s.Run("frames 1");
+            s.Do("frames 1");
             Assert.Equal(20f, WaterMaterial(volume).GetFloat("_Tess"));
             Assert.Equal(10f, heightmap.m_materialInstance.GetFloat("_Tess"));
             string log = GameRun.Log(game);
@@ -191,20 +151,20 @@ namespace GraphicsOverdrive.Tests
         {
             using var game = new GameFolder();
             WriteCfg(game, "[7 - Post-FX & Camera]\nCameraFieldOfView = 80\nCameraShakeScale = 0.5\n");
-            using var s = new Session(game);
-            s.Run("frames 3", "play", "frames 10", "key F11", "click Expert", "click Force Apply");
+            using var s = new GameRun.Running(game);
+            s.Do("frames 3", "play", "frames 10", "key F11", "click Expert", "click Force Apply");
             GameCamera cam = GameCamera.instance;
             Assert.Equal(80f, cam.m_fov);
             Assert.Equal(0.5f, cam.m_shakeMovement);
 
             // Another mod sets the field of view: Auto leaves it to that mod, and says so once.
             cam.m_fov = 95f;
-            s.Run("click Force Apply");
+            s.Do("click Force Apply");
             Assert.Equal(95f, cam.m_fov);
             Assert.Contains("[Camera] Field of view: another mod set it to 95 degrees (the game's own value is 65", GameRun.Log(game));
 
             // Master off: the shake the mod still holds goes back to the game's; the other mod's field of view stays.
-            s.Run("click Engine", "click Graphics Overdrive on", "frames 1");
+            s.Do("click Engine", "click Graphics Overdrive on", "frames 1");
             Assert.Equal(1f, cam.m_shakeMovement);
             Assert.Equal(95f, cam.m_fov);
         }
@@ -213,29 +173,29 @@ namespace GraphicsOverdrive.Tests
         public void DisplayApplyAsksAndKeepSavesWhileRevertEscAndTheTimeOutPutTheOldModeBack()
         {
             using var game = new GameFolder();
-            using var s = new Session(game);
-            string question = s.Run("frames 3", "key F11", "click 1600x900", "click Fullscreen", "click Apply", "screen");
+            using var s = new GameRun.Running(game);
+            string question = s.Do("frames 3", "key F11", "click 1600x900", "click Fullscreen", "click Apply", "screen");
             Assert.Contains("Keep this display setting?", question);
             Assert.Contains("1600 x 900 fullscreen is on screen now.", question);
             Assert.Equal((1600, 900, FullScreenMode.FullScreenWindow), (Screen.width, Screen.height, Screen.fullScreenMode));
 
-            s.Run("click Keep");
+            s.Do("click Keep");
             Assert.Equal(1600, Pref(game, "Screenmanager Resolution Width"));
             Assert.Equal(900, Pref(game, "Screenmanager Resolution Height"));
             Assert.Equal(1, Pref(game, "Screenmanager Fullscreen mode"));
             Assert.Equal(0, Pref(game, "Screenmanager Resolution Use Native"));
 
-            s.Run("click 1366x768", "click Windowed", "click Apply");
+            s.Do("click 1366x768", "click Windowed", "click Apply");
             Assert.Equal((1366, 768, FullScreenMode.Windowed), (Screen.width, Screen.height, Screen.fullScreenMode));
-            s.Run("click Revert");
+            s.Do("click Revert");
             Assert.Equal((1600, 900, FullScreenMode.FullScreenWindow), (Screen.width, Screen.height, Screen.fullScreenMode));
 
-            s.Run("click 1280x720", "click Apply", "key Escape");
+            s.Do("click 1280x720", "click Apply", "key Escape");
             Assert.Equal((1600, 900), (Screen.width, Screen.height));
 
-            s.Run("click 1920x1080", "click Apply", "frames 300");
+            s.Do("click 1920x1080", "click Apply", "frames 300");
             Assert.Equal((1920, 1080), (Screen.width, Screen.height));
-            string late = s.Run("frames 320", "screen");
+            string late = s.Do("frames 320", "screen");
             Assert.Equal((1600, 900, FullScreenMode.FullScreenWindow), (Screen.width, Screen.height, Screen.fullScreenMode));
             Assert.Contains("Reverted to 1600 x 900 (no answer in 10 s).", late);
             // Only Keep saved: the prefs file still holds the kept mode.
@@ -249,18 +209,18 @@ namespace GraphicsOverdrive.Tests
         public void VsyncAndTheFrameLimitReachTheGameSettings()
         {
             using var game = new GameFolder();
-            using var s = new Session(game);
+            using var s = new GameRun.Running(game);
             // The first Off on the Basic page is VSync's; the first number field is the FPS limit.
-            s.Run("frames 3", "key F11", "click Off", "type 90", "key Return", "frames 1");
+            s.Do("frames 3", "key F11", "click Off", "type 90", "key Return", "frames 1");
             GraphicsSettingsState set = GraphicsSettingsManager.Instance.ActiveSettings;
             Assert.False(set.m_presentSettings.m_vsync);
             Assert.Equal(90, set.m_presentSettings.m_fpsLimit);
             Assert.Equal(0, QualitySettings.vSyncCount);
-            s.Run("play", "frames 5");
+            s.Do("play", "frames 5");
             Assert.Equal(90, Application.targetFrameRate);
 
             // A limit under 30 is saved as 30.
-            s.Run("type 20", "key Return", "frames 1");
+            s.Do("type 20", "key Return", "frames 1");
             Assert.Equal(30, GraphicsSettingsManager.Instance.ActiveSettings.m_presentSettings.m_fpsLimit);
             Assert.Equal(30, Application.targetFrameRate);
         }
@@ -270,14 +230,13 @@ namespace GraphicsOverdrive.Tests
         {
             using var game = new GameFolder();
             // The first start lays out the native payload and turns the game's Vsync off.
-            ClearDoorVariables();
             GameRun.Play(game, "frames 3", "key F11", "click Off", "frames 1", "quit");
             string cfg = game.Read(GameRun.Cfg);
             Assert.Contains("FrameGeneration = Off", cfg);
             game.Write(GameRun.Cfg, cfg.Replace("FrameGeneration = Off", "FrameGeneration = FSR3"));
 
-            using var s = new Session(game);
-            s.Run("frames 10");
+            using var s = new GameRun.Running(game);
+            s.Do("frames 10");
             // 60 Hz, even pacing: the game renders at most half of the shown 60 fps.
             Assert.Equal(30, Application.targetFrameRate);
             Assert.Contains("frame generation on, one frame halfway, up to 60 fps shown, half refresh off, Vsync off: the game renders at most 30 fps", GameRun.Log(game));
@@ -293,7 +252,7 @@ namespace GraphicsOverdrive.Tests
             using (var game = new GameFolder())
             {
                 Saved(game, 1);
-                using (var s = new Session(game)) s.Run("frames 20");
+                using (var s = new GameRun.Running(game)) s.Do("frames 20");
                 Assert.Equal((2560, 1440), (Screen.width, Screen.height));
                 Assert.Contains("-> not a mode of this display: 2560x1440 set", GameRun.Log(game));
             }
@@ -302,7 +261,7 @@ namespace GraphicsOverdrive.Tests
             using (var game = new GameFolder())
             {
                 Saved(game, 3);
-                using (var s = new Session(game)) s.Run("frames 2");
+                using (var s = new GameRun.Running(game)) s.Do("frames 2");
                 Assert.Equal((1700, 950), (Screen.width, Screen.height));
                 Assert.Contains("-> windowed: any size is fine", GameRun.Log(game));
             }
@@ -310,7 +269,7 @@ namespace GraphicsOverdrive.Tests
             {
                 Saved(game, 1);
                 WriteCfg(game, "[Display]\nFixUnsupportedResolution = false\n");
-                using (var s = new Session(game)) s.Run("frames 2");
+                using (var s = new GameRun.Running(game)) s.Do("frames 2");
                 Assert.Equal((1700, 950), (Screen.width, Screen.height));
                 Assert.Contains("-> off ([Display] FixUnsupportedResolution = false)", GameRun.Log(game));
             }
@@ -321,22 +280,22 @@ namespace GraphicsOverdrive.Tests
         {
             using var game = new GameFolder();
             WriteCfg(game, "[6 - Resolution & AA]\nCustomRenderScalePercent = 67\n");
-            using var s = new Session(game);
-            s.Run("frames 3", "play", "frames 10");
+            using var s = new GameRun.Running(game);
+            s.Do("frames 3", "play", "frames 10");
             RawImage image = UnityEngine.Object.FindObjectsOfType<FrameBufferScaler>().Single().GetComponent<RawImage>();
             Assert.DoesNotContain("GO FSR 1", image.material.name);
 
-            string on = s.Run("key F11", "click Expert", "click Scaling", "click FSR 1", "frames 2", "screen");
+            string on = s.Do("key F11", "click Expert", "click Scaling", "click FSR 1", "frames 2", "screen");
             Assert.Contains("Running: FSR 1 scales 1287x724 to 1920x1080", on);
             Assert.Equal("GO FSR 1 sharpening", image.material.name);
             Assert.Equal("GO FSR 1 upscaled", image.texture.name);
 
             // A new window size makes the game create a new frame texture: FSR 1 follows it.
-            string resized = s.Run("click 1600x900", "click Apply", "click Keep", "frames 2", "screen");
+            string resized = s.Do("click 1600x900", "click Apply", "click Keep", "frames 2", "screen");
             Assert.Contains("Running: FSR 1 scales 1072x603 to 1600x900", resized);
             Assert.Equal("GO FSR 1 sharpening", image.material.name);
 
-            s.Run("click Vanilla", "frames 2");
+            s.Do("click Vanilla", "frames 2");
             Assert.DoesNotContain("GO FSR 1", image.material.name);
             Assert.NotEqual("GO FSR 1 upscaled", image.texture.name);
             string log = GameRun.Log(game);
@@ -349,8 +308,8 @@ namespace GraphicsOverdrive.Tests
         {
             using var game = new GameFolder();
             WriteCfg(game, "[6 - Resolution & AA]\nUpscaleFilter = FSR1\n");
-            using var s = new Session(game);
-            string screen = s.Run("frames 3", "play", "frames 70", "key F11", "click Expert", "click Scaling", "frames 1", "screen");
+            using var s = new GameRun.Running(game);
+            string screen = s.Do("frames 3", "play", "frames 70", "key F11", "click Expert", "click Scaling", "frames 1", "screen");
             Assert.Contains("Not running: FSR 1 waits for a 3D render scale below 100 (it only scales up)", screen);
             Assert.DoesNotContain("GO FSR 1", UnityEngine.Object.FindObjectsOfType<FrameBufferScaler>().Single().GetComponent<RawImage>().material.name);
         }
@@ -359,18 +318,18 @@ namespace GraphicsOverdrive.Tests
         public void TheGpuRowsShowAndTheShaderDumpWritesItsLogLines()
         {
             using var game = new GameFolder();
-            using var s = new Session(game);
-            string engine = s.Run("frames 3", "key F11", "click Expert", "click Engine", "frames 1", "screen");
+            using var s = new GameRun.Running(game);
+            string engine = s.Do("frames 3", "key F11", "click Expert", "click Engine", "frames 1", "screen");
             Assert.Contains("Label \"Graphics API: Vulkan", engine);
             Assert.Contains("Label \"GPU: Stand-in GPU", engine);
             Assert.Contains("Label \"Display: 1920x1080 at 60 Hz, Windowed\"", engine);
             Assert.Contains("Label \"Frame pacing: limit 60, vsync 1, queued frames 2\"", engine);
 
             // In the menu there is nothing to dump yet.
-            s.Run("click Dump water", "frames 1");
+            s.Do("click Dump water", "frames 1");
             Assert.Contains("[Diagnostics] No live Water material found. Load into a world first.", GameRun.Log(game));
 
-            s.Run("key F11", "play", "frames 10", "key F11", "click Dump water", "frames 1");
+            s.Do("key F11", "play", "frames 10", "key F11", "click Dump water", "frames 1");
             string log = GameRun.Log(game);
             Assert.Contains("[Diagnostics] Water material 'Water (Instance)' uses shader 'Custom/Water'", log);
             Assert.Contains("    _Tess (Float) = 6", log);

@@ -14,26 +14,6 @@ namespace GraphicsOverdrive.Tests
     /// </summary>
     public class BenchmarkTests
     {
-        /// <summary>A launched game kept running between script lines, so a test can look at the scene in between.</summary>
-        private sealed class Running : IDisposable
-        {
-            public Running(GameFolder game)
-            {
-                try { Host.Launch(game.Root); }
-                catch { Host.Shutdown(); throw; }
-            }
-
-            /// <summary>Runs the script lines and returns what they printed.</summary>
-            public string Do(params string[] lines)
-            {
-                var output = new StringWriter();
-                foreach (string line in lines) Host.Step(line, output);
-                return output.ToString();
-            }
-
-            public void Dispose() => Host.Shutdown();
-        }
-
         private static readonly string[] OpenEngineTab = { "key F11", "click Expert", "click Engine", "frames 1" };
 
         private static string CfgValue(GameFolder game, string key)
@@ -59,7 +39,7 @@ namespace GraphicsOverdrive.Tests
         public void StressTestConfirmsFliesTheMenuMarkersAndWritesItsScorecardAndResults()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             run.Do("frames 3");
 
             string confirm = run.Do(OpenEngineTab.Concat(new[] { "click Run the menu scene stress test", "screen" }).ToArray());
@@ -100,7 +80,7 @@ namespace GraphicsOverdrive.Tests
         public void StressTestEscClosesTheQuestionAndAbortsTheTourDiscardingItsResultsAndPuttingTheSettingsBack()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             run.Do("frames 3");
 
             // Esc on the question closes it and starts nothing.
@@ -157,7 +137,7 @@ namespace GraphicsOverdrive.Tests
         public void WorldBenchmarkFliesTheTourAndEscLogsOutPuttingMenuAndSettingsBackWithTheSummaryShown()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             run.Do("frames 3");
             string profileBefore = Game.m_profileFilename;
 
@@ -230,7 +210,7 @@ namespace GraphicsOverdrive.Tests
         public void DeleteRemovesTheBenchmarkWorldAndCharacterAfterItsQuestion()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             run.Do(new[] { "frames 3" }.Concat(OpenEngineTab).Concat(new[] { "click Start the world benchmark", "frames 30", "key Escape", "frames 150" }).ToArray());
             Assert.True(File.Exists(WorldFile(game)));
             Assert.True(File.Exists(CharacterFile(game)));

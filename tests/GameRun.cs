@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using GameHost;
 
@@ -20,6 +21,26 @@ namespace GraphicsOverdrive.Tests
                 Host.Shutdown();
             }
             return output.ToString();
+        }
+
+        /// <summary>A launched game kept running between script lines, so a test can look at the scene or act as the game in between.</summary>
+        public sealed class Running : IDisposable
+        {
+            public Running(GameFolder game)
+            {
+                try { Host.Launch(game.Root); }
+                catch { Host.Shutdown(); throw; }
+            }
+
+            /// <summary>Runs the script lines and returns what they printed.</summary>
+            public string Do(params string[] lines)
+            {
+                var output = new StringWriter();
+                foreach (string line in lines) Host.Step(line, output);
+                return output.ToString();
+            }
+
+            public void Dispose() => Host.Shutdown();
         }
 
         public static string Log(GameFolder game) => game.Read("BepInEx/LogOutput.log");

@@ -12,50 +12,16 @@ namespace GraphicsOverdrive.Tests
     /// DLSS upscaler, frame generation with its frame capture, the ray tracing probe and the
     /// smooth-motion guard.
     /// </summary>
-    public class NativeTests : IDisposable
+    public class NativeTests
     {
-        // Every variable the door sets. Each game start is a new process in the real world; here the
-        // launches share one, so every test starts and ends without them (in .NET and in libc, where
-        // the router reads them).
-        private static readonly string[] DoorVariables =
-        {
-            "GO_NATIVE_STATUS", "GO_NATIVE_STAGE", "GO_NATIVE_STAGE_NOTE", "GO_NATIVE_DIR", "GO_LAYER_CONFIG",
-            "GO_LAYER_LIB", "GO_ROUTER_LIB", "GO_ROUTER_LOG", "GO_ROUTER_DATA", "GO_ADDON_DIRS", "GO_FG_CONFIG",
-            "GO_FG_LAYER_LIB", "GO_FG_ADDON_DIRS", "GO_NATIVE_SM_HELD", "NVPRESENT_ENABLE_SMOOTH_MOTION",
-            "VK_ADD_LAYER_PATH", "VK_LOADER_LAYERS_ENABLE", "VK_INSTANCE_LAYERS",
-        };
-
-        [DllImport("libc", EntryPoint = "unsetenv")]
-        private static extern int c_unsetenv(string name);
-
         private const string Router = "Game_Data/Plugins/x86_64/libgo_router.so";
         private const string Guard = "BepInEx/config/GraphicsOverdrive/smooth-motion.txt";
         private const string Vulkan = "BepInEx/cache/GraphicsOverdrive/vulkan/";
 
-        public NativeTests() => ClearDoorVariables();
-
-        public void Dispose() => ClearDoorVariables();
-
-        private static void ClearDoorVariables()
-        {
-            foreach (string name in DoorVariables)
-            {
-                Environment.SetEnvironmentVariable(name, null);
-                c_unsetenv(name);
-            }
-        }
-
-        // One game start, as a new process would have it.
-        private static string Play(GameFolder game, params string[] script)
-        {
-            ClearDoorVariables();
-            return GameRun.Play(game, script);
-        }
-
         // A first start writes the whole .cfg; then the given keys get the given values.
         private static void Configure(GameFolder game, params (string Key, string Value)[] values)
         {
-            Play(game, "quit");
+            GameRun.Play(game, "quit");
             string cfg = game.Read(GameRun.Cfg);
             foreach (var (key, value) in values)
                 cfg = Regex.Replace(cfg, "^" + Regex.Escape(key) + " = .*$", key + " = " + value, RegexOptions.Multiline);
@@ -78,7 +44,7 @@ namespace GraphicsOverdrive.Tests
             using (var bare = new GameFolder())
             {
                 Directory.CreateDirectory(bare.Root);
-                string screen = Play(bare, ExpertTab("Ray Tracing", "screen"));
+                string screen = GameRun.Play(bare, ExpertTab("Ray Tracing", "screen"));
                 Assert.Contains("Ray tracing needs the Native Door: the native door patcher is not installed", screen);
                 Assert.Contains("[Native] FSR 3 not available: the native door patcher is not installed", GameRun.Log(bare));
                 Assert.DoesNotContain("[Native Scaler]", bare.Read(GameRun.Cfg));
@@ -90,7 +56,7 @@ namespace GraphicsOverdrive.Tests
             using var game = new GameFolder();
             Configure(game, ("Enabled", "false"));
             Assert.True(File.Exists(game.File(Router)));
-            string off = Play(game, ExpertTab("Scaling", "screen", "click Native Door for FSR 3", "frames 1"));
+            string off = GameRun.Play(game, ExpertTab("Scaling", "screen", "click Native Door for FSR 3", "frames 1"));
             Assert.Contains("Native Door for FSR 3 (read when the game starts)\" = False", off);
             Assert.Contains("FSR 3: native door off: switched off in the config ([Native] Enabled = false)", off);
             Assert.DoesNotContain("Toggle \"FSR 3\"", off);
@@ -98,7 +64,7 @@ namespace GraphicsOverdrive.Tests
             Assert.Contains("\nEnabled = true", game.Read(GameRun.Cfg));
 
             int seen = GameRun.Log(game).Length;
-            Play(game, "frames 2", "quit");
+            GameRun.Play(game, "frames 2", "quit");
             Assert.True(File.Exists(game.File(Router)));
             Assert.Contains("[Native] Router loaded (state idle, GPU 'stand-in renderer (no GPU)') | FSR 3: usable", GameRun.Log(game).Substring(seen));
         }
@@ -107,7 +73,7 @@ namespace GraphicsOverdrive.Tests
         public void Fsr3TurnsOnFromTheOverlayAndVanillaHandsTheScaleBack()
         {
             using var game = new GameFolder();
-            string screen = Play(game, ExpertTab("Scaling", "click FSR 3", "frames 40", "screen", "click Vanilla", "frames 40", "screen"));
+            string screen = GameRun.Play(game, ExpertTab("Scaling", "click FSR 3", "frames 40", "screen", "click Vanilla", "frames 40", "screen"));
             string log = GameRun.Log(game);
             Assert.Contains("[Native] Router loaded", log);
             Assert.Contains("[Upscaler] FSR 3 Quality on: output 1920x1080, output scale 100%", log);
@@ -131,7 +97,7 @@ namespace GraphicsOverdrive.Tests
             Configure(game, ("Scaler", "DLSS"), ("FrameGeneration", "DLSS"));
 
             // Without the add-on the router has no DLSS backend.
-            string screen = Play(game, "frames 3", "key F11", "frames 2", "screen", "quit");
+            string screen = GameRun.Play(game, "frames 3", "key F11", "frames 2", "screen", "quit");
             Assert.Contains("Not running: DLSS is not installed (the optional DLSS add-on)", screen);
             Assert.DoesNotContain("Button \"DLSS\"", screen);
             Assert.Contains("Native Door for FSR 3 upscaling", game.Read(GameRun.Cfg));
@@ -139,7 +105,7 @@ namespace GraphicsOverdrive.Tests
             // With it, both names are used and the router reports the backend, which this device
             // cannot run: still neither choice is offered.
             game.Write("BepInEx/patchers/GraphicsOverdrive.Dlss/native/linux-x64/libgo_backend_dlss.so", "");
-            screen = Play(game, "frames 3", "key F11", "frames 2", "screen", "quit");
+            screen = GameRun.Play(game, "frames 3", "key F11", "frames 2", "screen", "quit");
             string log = GameRun.Log(game);
             Assert.Contains("Router add-on folders: " + game.File("BepInEx/patchers/GraphicsOverdrive.Dlss/native/linux-x64"), log);
             Assert.Contains("| FSR 3: usable | DLSS: not usable (needs an NVIDIA GeForce RTX GPU", log);
@@ -157,7 +123,6 @@ namespace GraphicsOverdrive.Tests
             // FSR 3 at 20% keeps the recorded images small.
             Configure(game, ("FrameGeneration", "FSR3"), ("Scaler", "FSR3"), ("CustomRenderScalePercent", "20"));
             var output = new StringWriter();
-            ClearDoorVariables();
             Host.Launch(game.Root);
             try
             {
@@ -199,7 +164,7 @@ namespace GraphicsOverdrive.Tests
         public void RayTracingProbeRunsAgainToItsResult()
         {
             using var game = new GameFolder();
-            string screen = Play(game, ExpertTab("Ray Tracing", "screen", "click Run the ray tracing probe again", "frames 100", "screen"));
+            string screen = GameRun.Play(game, ExpertTab("Ray Tracing", "screen", "click Run the ray tracing probe again", "frames 100", "screen"));
             int first = screen.IndexOf("The ray tracing probe has not run this session", StringComparison.Ordinal);
             int result = screen.IndexOf("Native ray tracing probe: WORKS, 4096 rays correct", StringComparison.Ordinal);
             Assert.True(first >= 0 && result > first, screen);
@@ -215,7 +180,7 @@ namespace GraphicsOverdrive.Tests
             // With the layer adding nothing, the device lacks ray tracing and the probe says so.
             using var game = new GameFolder();
             Configure(game, ("Inject", "false"));
-            string screen = Play(game, ExpertTab("Ray Tracing", "click Run the ray tracing probe again", "frames 100", "screen"));
+            string screen = GameRun.Play(game, ExpertTab("Ray Tracing", "click Run the ray tracing probe again", "frames 100", "screen"));
             Assert.Contains("Switched on, but this start did not enable ray tracing on the game's device", screen);
             Assert.Contains("Game's device: acceleration structures no, ray queries no, RT pipelines no", screen);
             Assert.Contains("Native ray tracing probe: unavailable (the layer adds no extensions this start (inject is off))", screen);
@@ -226,12 +191,12 @@ namespace GraphicsOverdrive.Tests
         {
             using var game = new GameFolder();
             Configure(game, ("FrameGeneration", "NvidiaSmoothMotion"));
-            Play(game, "frames 2", "quit");
+            GameRun.Play(game, "frames 2", "quit");
             Assert.Equal("1", Environment.GetEnvironmentVariable("NVPRESENT_ENABLE_SMOOTH_MOTION"));
             Assert.StartsWith("state=pending", game.Read(Guard));
 
             // The start with it stopped before the menu: this one leaves it off and asks.
-            string screen = Play(game, "frames 3", "key F11", "frames 2", "screen", "click Try it again at the next start", "frames 2", "screen", "quit");
+            string screen = GameRun.Play(game, "frames 3", "key F11", "frames 2", "screen", "click Try it again at the next start", "frames 2", "screen", "quit");
             Assert.Contains("NVIDIA Smooth Motion left off this start", GameRun.Log(game));
             Assert.Contains("Smooth Motion is off for this start: the last start with it stopped before the main menu.", screen);
             Assert.Contains("Button \"Turn it off\"", screen);
@@ -239,10 +204,10 @@ namespace GraphicsOverdrive.Tests
             Assert.StartsWith("state=retry", game.Read(Guard));
 
             // The next start asks the driver again; past five seconds of menu it counts as a good start.
-            Play(game, "frames 320", "quit");
+            GameRun.Play(game, "frames 320", "quit");
             Assert.Equal("1", Environment.GetEnvironmentVariable("NVPRESENT_ENABLE_SMOOTH_MOTION"));
             Assert.StartsWith("state=menu", game.Read(Guard));
-            screen = Play(game, "frames 3", "key F11", "frames 2", "screen", "quit");
+            screen = GameRun.Play(game, "frames 3", "key F11", "frames 2", "screen", "quit");
             Assert.DoesNotContain("Smooth Motion is off", screen);
             Assert.StartsWith("state=pending", game.Read(Guard));
         }
@@ -252,17 +217,17 @@ namespace GraphicsOverdrive.Tests
         {
             using var game = new GameFolder();
             Configure(game, ("FrameGeneration", "NvidiaSmoothMotion"));
-            Play(game, "frames 2", "quit");
-            Play(game, "frames 2", "quit");
+            GameRun.Play(game, "frames 2", "quit");
+            GameRun.Play(game, "frames 2", "quit");
             Assert.Equal("crashed", Environment.GetEnvironmentVariable("GO_NATIVE_SM_HELD"));
 
             // Held again (the answer was never given): the still-off wording; Turn it off ends it.
-            string screen = Play(game, "frames 3", "key F11", "frames 2", "screen", "click Turn it off", "frames 2", "screen", "quit");
+            string screen = GameRun.Play(game, "frames 3", "key F11", "frames 2", "screen", "click Turn it off", "frames 2", "screen", "quit");
             Assert.Contains("Smooth Motion is still off: an earlier start with it stopped before the main menu.", screen);
             Assert.DoesNotContain("Try it again", screen.Substring(screen.LastIndexOf("| Window", StringComparison.Ordinal)));
             Assert.Contains("FrameGeneration = Off", game.Read(GameRun.Cfg));
 
-            Play(game, "frames 2", "quit");
+            GameRun.Play(game, "frames 2", "quit");
             Assert.False(File.Exists(game.File(Guard)));
             Assert.Null(Environment.GetEnvironmentVariable("NVPRESENT_ENABLE_SMOOTH_MOTION"));
         }

@@ -16,26 +16,6 @@ namespace GraphicsOverdrive.Tests
     /// </summary>
     public class OverlayTests
     {
-        /// <summary>A launched game kept running between script lines, so a test can act as the game or another mod in between.</summary>
-        private sealed class Running : IDisposable
-        {
-            public Running(GameFolder game)
-            {
-                try { Host.Launch(game.Root); }
-                catch { Host.Shutdown(); throw; }
-            }
-
-            /// <summary>Runs the script lines and returns what they printed.</summary>
-            public string Do(params string[] lines)
-            {
-                var output = new StringWriter();
-                foreach (string line in lines) Host.Step(line, output);
-                return output.ToString();
-            }
-
-            public void Dispose() => Host.Shutdown();
-        }
-
         private static string Cfg(GameFolder game) => game.Read(GameRun.Cfg);
 
         private static string CfgValue(GameFolder game, string key)
@@ -57,7 +37,7 @@ namespace GraphicsOverdrive.Tests
         public void F11OpensTheBasicPageAndExpertShowsTheVramBarAndNineTabs()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             string basic = run.Do("frames 3", "key F11", "screen");
             Assert.Contains("| Window \"⚡ GRAPHICS OVERDRIVE — Live Dial Suite\"", basic);
             Assert.Contains("| Label \"Basic: the main choices on one page. Expert: every dial, in tabs.\"", basic);
@@ -106,7 +86,7 @@ namespace GraphicsOverdrive.Tests
         public void ToggleAndTypedNumbersReachTheCfg()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             run.Do("frames 3", "key F11", "click Expert", "click Shadows");
 
             // A float slider's field: typed, then Enter applies it.
@@ -138,7 +118,7 @@ namespace GraphicsOverdrive.Tests
         public void RebindingTheOverlayKeyMakesTheNewKeyOpenIt()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             run.Do("frames 3", "key F11");
             // The key that opened the window took no screenshot.
             Assert.Equal(0, global::Menu.ScreenshotsTaken);
@@ -170,7 +150,7 @@ namespace GraphicsOverdrive.Tests
         public void ForceApplyPutsTheDialsBackAndCloseClosesTheWindow()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             // The game's UI takes no clicks while the pointer is over the window.
             var ui = new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             run.Do("frames 3", "key F11", "click Expert", "click Engine");
@@ -200,7 +180,7 @@ namespace GraphicsOverdrive.Tests
         public void EscDuringADisplayTestRevertsItWithoutThePauseMenu()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             run.Do("frames 3", "play", "frames 3", "key F11", "click 1600x900");
             string question = run.Do("click Apply", "frames 1", "screen");
             Assert.Contains("| Label \"Keep this display setting?\"", question);
@@ -224,7 +204,7 @@ namespace GraphicsOverdrive.Tests
         public void F10TogglesTheHudWithFpsFrameTimeLowsMemoryAndVram()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             string hud = run.Do("frames 20", "screen");
             Assert.Contains("| Label \"60 FPS  (16.7 ms)\"", hud);
             Assert.Contains("| Label \"1% Low: 60  |  0.1%: 60\"", hud);
@@ -260,7 +240,7 @@ namespace GraphicsOverdrive.Tests
         public void TheVramBarAndHealthFollowTheSettings()
         {
             using var game = new GameFolder();
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             string balanced = run.Do("frames 3", "key F11", "click Expert", "frames 40", "screen");
             Assert.Contains("Shadows: 55M", balanced);
             float peakBalanced = Number(balanced, "Estimated peak: ([0-9.]+) GB");
@@ -348,7 +328,7 @@ namespace GraphicsOverdrive.Tests
             using var game = new GameFolder();
             WritePackDirectory(game, ("rock_d", 2048), ("wood_d", 2048));
             Texture2D rock, wood;
-            using (var run = new Running(game))
+            using (var run = new GameRun.Running(game))
             {
                 // The pack's loader is installed (the chainloader lists it) and loads its textures after this mod.
                 Chainloader.PluginInfos["Badgers.HDValheimTextures"] = new BepInEx.PluginInfo();
@@ -371,7 +351,7 @@ namespace GraphicsOverdrive.Tests
             using var off = new GameFolder();
             WritePackDirectory(off, ("rock_d", 2048), ("wood_d", 2048));
             WriteCfg(off, "6 - Resolution & AA", "TexturePackFit = Off");
-            using (var run = new Running(off))
+            using (var run = new GameRun.Running(off))
             {
                 Chainloader.PluginInfos["Badgers.HDValheimTextures"] = new BepInEx.PluginInfo();
                 run.Do("frames 3");
@@ -397,7 +377,7 @@ namespace GraphicsOverdrive.Tests
         {
             using var game = new GameFolder();
             File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(game.File(TerrainTiles)).FullName, "terraintile0.png"), Png(1024));
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             run.Do("frames 3", "key F11", "click Expert", "click Scaling", "click Always", "key F11");
             Assert.Equal("Always", CfgValue(game, "TextureSaver"));
 
@@ -420,7 +400,7 @@ namespace GraphicsOverdrive.Tests
         {
             using var game = new GameFolder();
             File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(game.File(TerrainTiles)).FullName, "terraintile0.png"), Png(1024));
-            using var run = new Running(game);
+            using var run = new GameRun.Running(game);
             run.Do("frames 3");
             Texture2D tex = LoadPng(game, TerrainTiles + "terraintile0.png", false, out Material material);
             run.Do("frames 200");
