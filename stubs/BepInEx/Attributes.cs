@@ -1,4 +1,4 @@
-// Stand-in for the BepInEx mod loader's plug-in attributes: [BepInPlugin], [BepInDependency], [BepInProcess].
+// Stand-in for the BepInEx mod loader's plug-in attribute: [BepInPlugin].
 using System;
 
 namespace BepInEx
@@ -16,36 +16,5 @@ namespace BepInEx
         public string GUID { get; protected set; }
         public string Name { get; protected set; }
         public Version Version { get; protected set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
-    {
-        [Flags]
-        public enum DependencyFlags
-        {
-            HardDependency = 1,
-            SoftDependency = 2,
-        }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; protected set; }
-        public DependencyFlags Flags { get; protected set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute
-    {
-        public BepInProcess(string ProcessName)
-        {
-            this.ProcessName = ProcessName;
-        }
-
-        public string ProcessName { get; protected set; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the BepInEx mod loader's BaseUnityPlugin: the MonoBehaviour a plug-in derives from, with its Info, Logger and Config.
+// Stand-in for the BepInEx mod loader's BaseUnityPlugin: the MonoBehaviour a plug-in derives from, with its Logger and Config.
 using System;
 using System.IO;
 using System.Linq;
@@ -22,13 +22,10 @@ namespace BepInEx
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) || info.Instance != null)
                 info = Chainloader.InfoFor(type, metadata);
             info.Instance = this;
-            Info = info;
 
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
-
-        public PluginInfo Info { get; }
 
         protected ManualLogSource Logger { get; }
 

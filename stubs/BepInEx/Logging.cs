@@ -6,14 +6,10 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
         Message = 8,
         Info = 16,
-        Debug = 32,
-        All = 63,
     }
 
     public class ManualLogSource
@@ -47,7 +43,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger

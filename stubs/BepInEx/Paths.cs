@@ -11,7 +11,6 @@ namespace BepInEx
         public static string ManagedPath { get; private set; }
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
-        public static string BepInExConfigPath { get; private set; }
         public static string CachePath { get; private set; }
         public static string PatcherPluginPath { get; private set; }
         public static string PluginPath { get; private set; }
@@ -25,7 +24,6 @@ namespace BepInEx
             ManagedPath = Path.Combine(GameRootPath, ProcessName + "_Data", "Managed");
             BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
-            BepInExConfigPath = Path.Combine(ConfigPath, "BepInEx.cfg");
             CachePath = Path.Combine(BepInExRootPath, "cache");
             PatcherPluginPath = Path.Combine(BepInExRootPath, "patchers");
             PluginPath = Path.Combine(BepInExRootPath, "plugins");

@@ -10,26 +10,16 @@ namespace AmplifyOcclusion
         High = 2,
         VeryHigh = 3
     }
-
-    public enum ApplicationMethod
-    {
-        PostEffect = 0,
-        Deferred = 1,
-        Debug = 2
-    }
 }
 
 public class AmplifyOcclusionBase : MonoBehaviour
 {
-    public AmplifyOcclusion.ApplicationMethod ApplyMethod = AmplifyOcclusion.ApplicationMethod.PostEffect;
     public AmplifyOcclusion.SampleCountLevel SampleCount = AmplifyOcclusion.SampleCountLevel.Medium;
     public float Intensity = 1f;
-    public Color Tint = Color.black;
     public float Radius = 2f;
     public float PowerExponent = 1.8f;
     public float Bias = 0.05f;
     public bool Downsample = true;
-    public bool FilterEnabled = true;
 
     /// <summary>The frames the effect was drawn in, with the sample count and resolution it drew at last.</summary>
     public int RenderedFrames { get; private set; }

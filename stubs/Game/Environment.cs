@@ -197,8 +197,6 @@ public class EnvMan : MonoBehaviour
         m_instantSwitch = true;
     }
 
-    public bool IsNight() => m_dayFraction < 0.25f || m_dayFraction > 0.75f;
-
     private void Update()
     {
         float dt = Time.deltaTime;

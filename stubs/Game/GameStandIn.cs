@@ -12,9 +12,6 @@ public static class GameStandIn
     public const string DefaultCharacter = "player";
     public const string DefaultWorld = "World";
 
-    /// <summary>A world is running and the local character is in it.</summary>
-    public static bool InWorld => Game.instance != null && Player.m_localPlayer != null;
-
     /// <summary>Loads the main menu scene: the menu with its camera markers and panels, the menu camera with its effects,
     /// a menu fire, and (once per run) the game's graphics settings manager.</summary>
     public static void OpenMainMenu()
@@ -115,14 +112,6 @@ public static class GameStandIn
         ZNet.SetServer(true, false, false, world.m_name, "", world);
         ZNet.ResetServerHost();
         menu.TransitionToMainScene();
-    }
-
-    /// <summary>Opens the game's Settings window (from the main menu, or in a world).</summary>
-    public static Settings OpenSettings()
-    {
-        if (FejdStartup.instance != null) return FejdStartup.instance.OnOpenSettings();
-        if (Settings.instance != null) return Settings.instance;
-        return new GameObject("Settings").AddComponent<Settings>();
     }
 
     /// <summary>The world scene, loaded when the menu's transition ends: the session objects, the world camera and its

@@ -19,8 +19,6 @@ public static class ZCursor
         set { Cursor.lockState = value; }
     }
 
-    public static bool Visible => Cursor.visible;
-
     public static void Show()
     {
         Cursor.visible = true;
@@ -39,8 +37,6 @@ public static class TextInput
 
     public static bool IsVisible() => s_visible;
 
-    public static void Show() { s_visible = true; }
-
     public static void Hide() { s_visible = false; }
 }
 
@@ -50,8 +46,6 @@ public static class UnifiedPopup
     private static bool s_visible;
 
     public static bool IsVisible() => s_visible;
-
-    public static void Show() { s_visible = true; }
 
     public static void Hide() { s_visible = false; }
 }
@@ -64,13 +58,7 @@ public static class Raven
 
 public enum PlayerStatType
 {
-    Deaths,
-    Jumps,
-    DistanceWalk,
-    DistanceRun,
-    BiomesFound,
-    PlacedPieces,
-    CreatureTamed
+    BiomesFound = 4
 }
 
 /// <summary>The platform's achievements and stats.</summary>
@@ -79,8 +67,6 @@ public static class Achievements
     private static readonly Dictionary<string, uint> s_stats = new Dictionary<string, uint>();
     private static readonly HashSet<string> s_unlocked = new HashSet<string>();
 
-    public static IReadOnlyDictionary<string, uint> Stats => s_stats;
-    public static IReadOnlyCollection<string> Unlocked => s_unlocked;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void AchievementStatIncrementEvent(PlayerStatType stat, uint amount)
@@ -190,18 +176,6 @@ public class FejdStartup : MonoBehaviour
 
     public void OnWorldStart() => ShowPanel(m_startGamePanel);
 
-    public void OnCredits() => ShowPanel(m_creditsPanel);
-
-    public void OnMainMenu() => ShowPanel(m_mainMenu);
-
-    /// <summary>Opens the game's Settings window.</summary>
-    public Settings OnOpenSettings()
-    {
-        if (Settings.instance != null) return Settings.instance;
-        var window = new GameObject("Settings");
-        return window.AddComponent<Settings>();
-    }
-
     /// <summary>Shows the loading screen and loads the world scene on the next frame.</summary>
     public void TransitionToMainScene()
     {
@@ -262,12 +236,6 @@ public class Menu : MonoBehaviour
         m_visible = false;
     }
 
-    public void OnLogoutYes()
-    {
-        m_visible = false;
-        if (Game.instance != null) Game.instance.Logout();
-    }
-
     /// <summary>Quits the game; in a world the character and the world are saved first.</summary>
     public void OnQuitYes()
     {
@@ -289,8 +257,6 @@ public class Game : MonoBehaviour
     private bool m_shuttingDown;
     private bool m_toStartScene;
     private int m_logoutFrame = -1;
-
-    public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource)
     {
@@ -358,8 +324,6 @@ public class Game : MonoBehaviour
         m_toStartScene = changeToStartScene;
         m_logoutFrame = Time.frameCount;
     }
-
-    public bool IsShuttingDown() => m_shuttingDown;
 }
 
 /// <summary>Anything the player controls: the local character.</summary>
@@ -503,12 +467,6 @@ public class GameCamera : MonoBehaviour
     private void OnDestroy()
     {
         if (ReferenceEquals(instance, this)) instance = null;
-    }
-
-    /// <summary>A hit or an explosion shakes the camera, scaled by the shake setting.</summary>
-    public void AddShake(float intensity)
-    {
-        m_shakeIntensity = Mathf.Max(m_shakeIntensity, intensity);
     }
 
     /// <summary>Follows the local player from behind, at the zoom distance, with the field of view and shake.</summary>

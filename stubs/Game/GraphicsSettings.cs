@@ -93,7 +93,6 @@ public class PresentManager
     private int m_fpsLimit = -1;
 
     public int FpsLimit => m_fpsLimit;
-    public bool VSyncEnabled => m_setVSyncEnabled;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetVSyncEnabled(bool value)
@@ -368,11 +367,6 @@ public class UpscaledFrameBuffer : MonoBehaviour
     private bool m_isUsingScaledRendering;
     private GameObject m_clearCamera;
 
-    public static uint TargetResolutionVertical => m_targetResolutionVertical;
-    public static UpscalingAlgorithm Algorithm => m_upscalingAlgorithm;
-    public bool IsUsingScaledRendering => m_isUsingScaledRendering;
-    public RenderTexture RenderTexture => m_renderTexture;
-
     internal static void SetTarget(uint vertical, UpscalingAlgorithm algorithm)
     {
         m_targetResolutionVertical = vertical;
@@ -558,8 +552,6 @@ public class Settings : MonoBehaviour
         get { return PlatformPrefs.GetInt("ReduceBackgroundUsage", 0) == 1; }
         set { PlatformPrefs.SetInt("ReduceBackgroundUsage", value ? 1 : 0); }
     }
-
-    public bool NavigationBlocked => m_navigationBlocked;
 
     private void Awake()
     {

@@ -133,7 +133,7 @@ namespace UnityEngine.PostProcessing
     [Serializable]
     public class AmbientOcclusionModel : PostProcessingModel
     {
-        public enum SampleCount { Lowest = 3, Low = 6, Medium = 10, High = 16 }
+        public enum SampleCount { Medium = 10 }
 
         [Serializable]
         public struct Settings
@@ -156,7 +156,7 @@ namespace UnityEngine.PostProcessing
     {
         public enum SSRResolution { High = 0, Low = 2 }
 
-        public enum SSRReflectionBlendType { PhysicallyBased, Additive }
+        public enum SSRReflectionBlendType { PhysicallyBased }
 
         [Serializable]
         public struct IntensitySettings

@@ -76,8 +76,6 @@ public class SaveFile
             foreach (string path in PathsAssociated) yield return path;
         }
     }
-
-    public string FileName => Path.GetFileNameWithoutExtension(PathPrimary);
 }
 
 /// <summary>A save with its automatic backups.</summary>
@@ -110,8 +108,6 @@ public static class SaveSystem
     private static readonly Dictionary<SaveDataType, List<SaveWithBackups>> s_cache = new Dictionary<SaveDataType, List<SaveWithBackups>>();
     private static List<World> s_worldList;
     private static int s_saveNumber;
-
-    public static int SaveNumber => s_saveNumber;
 
     public static string GetWorldsSaveRootPath(FileHelpers.FileSource source)
     {
@@ -269,8 +265,7 @@ public class World
         BadVersion,
         LoadError,
         Corrupt,
-        MissingMeta,
-        MissingDB
+        MissingDB = 5
     }
 
     public const int WorldVersion = 35;
@@ -397,8 +392,6 @@ public class PlayerProfile
     {
         m_playerName = name ?? "";
     }
-
-    public long GetPlayerID() => m_playerID;
 
     public static bool HaveProfile(string name)
     {

@@ -346,7 +346,7 @@ public class LightFlicker : MonoBehaviour
     }
 }
 
-/// <summary>A rock made of parts that break off; its mesh is rebuilt from the parts left.</summary>
+/// <summary>A rock made of parts; its mesh is built from its parts.</summary>
 public class MineRock5 : MonoBehaviour
 {
     public int m_parts = 5;
@@ -374,21 +374,6 @@ public class MineRock5 : MonoBehaviour
     private void OnDestroy()
     {
         if (m_mesh != null) Destroy(m_mesh);
-    }
-
-    public int PartsLeft => m_remaining.Count;
-
-    /// <summary>Breaks one part off; the rock is gone with its last part.</summary>
-    public void Damage(int part)
-    {
-        if (part < 0 || part >= m_remaining.Count) return;
-        m_remaining.RemoveAt(part);
-        if (m_remaining.Count == 0)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        UpdateMesh();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -432,8 +417,6 @@ public class SmokeRenderer : MonoBehaviour
         public Vector3 Origin;
         public float Age;
     }
-
-    public int PuffCount => m_puffs.Count;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -570,8 +553,6 @@ public class ClutterSystem : MonoBehaviour
     private GameObject m_prefabHolder;
     private const int MaxPatchesPerFrame = 8;
 
-    public int PatchCount => m_patches.Count;
-
     private void Awake()
     {
         instance = this;
@@ -664,7 +645,6 @@ public class ClutterSystem : MonoBehaviour
 public class Fireplace : MonoBehaviour
 {
     public float m_startFuel = 3f;
-    public float m_maxFuel = 10f;
     public float m_secPerFuel = 3000f;
     public bool m_infiniteFuel;
     public GameObject m_enabledObject;

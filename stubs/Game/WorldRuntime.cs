@@ -9,9 +9,7 @@ using UnityEngine;
 public enum OnlineBackendType
 {
     None,
-    Steamworks,
-    PlayFab,
-    CustomSocket
+    Steamworks
 }
 
 /// <summary>The platform's server browser; there is none in this build.</summary>
@@ -54,8 +52,6 @@ public class ZNet : MonoBehaviour
     private double m_netTime = 1620.0;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private bool m_serverOpened;
-
-    public bool ServerOpened => m_serverOpened;
 
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
@@ -129,11 +125,6 @@ public class ZNet : MonoBehaviour
     {
         long dayLength = EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1200L;
         return m_netTime % dayLength;
-    }
-
-    public void SetNetTime(double seconds)
-    {
-        m_netTime = seconds;
     }
 
     /// <summary>Saves the world (and, as the host, the local character).</summary>
@@ -282,8 +273,6 @@ public class WorldGenerator
         return h;
     }
 
-    public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
-
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
         float r = Mathf.Sqrt(wx * wx + wy * wy);
@@ -414,7 +403,6 @@ public class ZoneSystem : MonoBehaviour
     private const int ZonesPerFrame = 2;
 
     public bool LocationsGenerated { get; private set; }
-    public int LoadedZones => m_zones.Count;
 
     private void Awake()
     {
@@ -876,9 +864,6 @@ public class ZNetScene : MonoBehaviour
 /// <summary>Marks an object that is saved with the world and shared over the network.</summary>
 public class ZNetView : MonoBehaviour
 {
-    public bool m_persistent = true;
-
-    public bool IsValid() => this != null && gameObject.activeInHierarchy;
 }
 
 /// <summary>Spawns roaming creatures around the player now and then.</summary>

@@ -68,10 +68,7 @@ namespace BepInEx.Bootstrap
             return new PluginInfo
             {
                 Metadata = metadata,
-                Processes = type.GetCustomAttributes(typeof(BepInProcess), false).Cast<BepInProcess>().ToArray(),
-                Dependencies = type.GetCustomAttributes(typeof(BepInDependency), false).Cast<BepInDependency>().ToArray(),
                 Location = type.Assembly.Location,
-                TypeName = type.FullName,
             };
         }
 

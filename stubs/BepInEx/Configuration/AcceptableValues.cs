@@ -6,17 +6,8 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         /// <summary>The nearest value that is acceptable.</summary>
         public abstract object Clamp(object value);
-
-        public abstract bool IsValid(object value);
 
         /// <summary>The "# Acceptable ..." comment line written above the setting.</summary>
         public abstract string ToDescriptionString();
@@ -24,7 +15,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
                 throw new ArgumentException("minValue has to be lower than maxValue");
@@ -42,8 +33,6 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString()
         {
             return "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T))
@@ -53,7 +42,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             if (acceptableValues == null) throw new ArgumentNullException(nameof(acceptableValues));
             if (acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
@@ -68,7 +57,7 @@ namespace BepInEx.Configuration
             return IsValid(value) ? value : AcceptableValues[0];
         }
 
-        public override bool IsValid(object value)
+        private bool IsValid(object value)
         {
             return value is T v && AcceptableValues.Any(x => x.Equals(v));
         }

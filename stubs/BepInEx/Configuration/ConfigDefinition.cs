@@ -28,9 +28,6 @@ namespace BepInEx.Configuration
             unchecked { return StringComparer.Ordinal.GetHashCode(Section) * 397 ^ StringComparer.Ordinal.GetHashCode(Key); }
         }
 
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
-
         public override string ToString() => Section + "." + Key;
     }
 }

@@ -51,7 +51,7 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        /// <summary>Raises the entry's event, then the file's (which saves when SaveOnConfigSet is on).</summary>
+        /// <summary>Raises the file's event (which saves when SaveOnConfigSet is on).</summary>
         protected void OnSettingChanged(object sender)
         {
             ConfigFile.OnSettingChanged(sender, this);
@@ -96,9 +96,6 @@ namespace BepInEx.Configuration
             m_value = ClampValue(defaultValue);
         }
 
-        /// <summary>Raised after Value changed to a different value.</summary>
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => m_value;
@@ -107,7 +104,6 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (Equals(m_value, value)) return;
                 m_value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 OnSettingChanged(this);
             }
         }

@@ -60,8 +60,6 @@ namespace BepInEx.Configuration
             get { lock (m_ioLock) return m_entries[key]; }
         }
 
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
         public int Count { get { lock (m_ioLock) return m_entries.Count; } }
 
         /// <summary>The definitions of the bound settings (a copy).</summary>
@@ -90,23 +88,6 @@ namespace BepInEx.Configuration
                 m_order.Clear();
             }
         }
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (m_ioLock)
-            {
-                if (m_entries.TryGetValue(configDefinition, out ConfigEntryBase found))
-                {
-                    entry = (ConfigEntry<T>)found;
-                    return true;
-                }
-                entry = null;
-                return false;
-            }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
-            TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {

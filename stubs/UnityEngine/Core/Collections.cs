@@ -9,37 +9,11 @@ namespace Unity.Collections
 {
     public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4, AudioKernel = 5 }
 
-    public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
-
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
-    public sealed class ReadOnlyAttribute : Attribute { }
-
     public unsafe struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
     {
         internal void* m_Buffer;
         internal int m_Length;
         internal Allocator m_AllocatorLabel;
-
-        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
-        {
-            if (length < 0) throw new ArgumentOutOfRangeException(nameof(length));
-            if (allocator <= Allocator.None) throw new ArgumentException("Allocator must be Temp, TempJob or Persistent", nameof(allocator));
-            long bytes = (long)length * Unsafe.SizeOf<T>();
-            m_Buffer = NativeMemory.AlignedAlloc((nuint)Math.Max(1, bytes), 16);
-            if (options == NativeArrayOptions.ClearMemory) NativeMemory.Clear(m_Buffer, (nuint)bytes);
-            m_Length = length;
-            m_AllocatorLabel = allocator;
-        }
-
-        public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator, NativeArrayOptions.UninitializedMemory)
-        {
-            CopyFrom(array);
-        }
-
-        public NativeArray(NativeArray<T> array, Allocator allocator) : this(array.Length, allocator, NativeArrayOptions.UninitializedMemory)
-        {
-            Buffer.MemoryCopy(array.m_Buffer, m_Buffer, (long)m_Length * Unsafe.SizeOf<T>(), (long)m_Length * Unsafe.SizeOf<T>());
-        }
 
         // A view onto memory owned elsewhere.
         internal NativeArray(void* buffer, int length, Allocator allocator)
@@ -50,7 +24,6 @@ namespace Unity.Collections
         }
 
         public int Length => m_Length;
-        public bool IsCreated => m_Buffer != null;
 
         public T this[int index]
         {
@@ -86,37 +59,6 @@ namespace Unity.Collections
             for (int i = 0; i < m_Length && i < array.Length; i++) array[i] = this[i];
         }
 
-        public void CopyFrom(T[] array)
-        {
-            if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
-            for (int i = 0; i < m_Length; i++) this[i] = array[i];
-        }
-
-        public void CopyFrom(NativeArray<T> array)
-        {
-            if (array.Length != m_Length) throw new ArgumentException("source and destination length must be the same");
-            Buffer.MemoryCopy(array.m_Buffer, m_Buffer, (long)m_Length * Unsafe.SizeOf<T>(), (long)m_Length * Unsafe.SizeOf<T>());
-        }
-
-        public NativeArray<T> GetSubArray(int start, int length) =>
-            new NativeArray<T>((byte*)m_Buffer + (long)start * Unsafe.SizeOf<T>(), length, Allocator.None);
-
-        public NativeArray<U> Reinterpret<U>() where U : struct =>
-            new NativeArray<U>(m_Buffer, (int)((long)m_Length * Unsafe.SizeOf<T>() / Unsafe.SizeOf<U>()), Allocator.None);
-
-        public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct => Reinterpret<U>();
-
-        public ReadOnly AsReadOnly() => new ReadOnly(this);
-
-        public readonly struct ReadOnly
-        {
-            private readonly NativeArray<T> m_array;
-            internal ReadOnly(NativeArray<T> array) { m_array = array; }
-            public int Length => m_array.Length;
-            public T this[int index] => m_array[index];
-            public T[] ToArray() => m_array.ToArray();
-        }
-
         public IEnumerator<T> GetEnumerator()
         {
             for (int i = 0; i < m_Length; i++) yield return this[i];
@@ -131,7 +73,6 @@ namespace Unity.Collections
         public static bool operator !=(NativeArray<T> a, NativeArray<T> b) => !a.Equals(b);
 
         // Used by the engine stand-in for pointers.
-        internal void* GetUnsafePtr() => m_Buffer;
         internal void* GetUnsafeReadOnlyPtr() => m_Buffer;
     }
 }
@@ -151,41 +92,11 @@ namespace Unity.Collections.LowLevel.Unsafe
         }
 
         public static void MemCpy(void* destination, void* source, long size) => Buffer.MemoryCopy(source, destination, size, size);
-
-        public static void MemSet(void* destination, byte value, long size) => NativeMemory.Fill(destination, (nuint)size, value);
-
-        public static void MemClear(void* destination, long size) => NativeMemory.Clear(destination, (nuint)size);
-
-        public static int SizeOf<T>() where T : struct => SysUnsafe.SizeOf<T>();
-
-        public static int AlignOf<T>() where T : struct => Math.Min(16, SysUnsafe.SizeOf<T>());
-
-        public static void* AddressOf<T>(ref T output) where T : struct => SysUnsafe.AsPointer(ref output);
-
-        public static T ReadArrayElement<T>(void* source, int index) => SysUnsafe.Read<T>((byte*)source + (long)index * SysUnsafe.SizeOf<T>());
-
-        public static void WriteArrayElement<T>(void* destination, int index, T value) => SysUnsafe.Write((byte*)destination + (long)index * SysUnsafe.SizeOf<T>(), value);
-
-        public static void* PinGCArrayAndGetDataAddress(Array target, out ulong gcHandle)
-        {
-            GCHandle h = GCHandle.Alloc(target, GCHandleType.Pinned);
-            gcHandle = (ulong)(long)GCHandle.ToIntPtr(h);
-            return (void*)h.AddrOfPinnedObject();
-        }
-
-        public static void ReleaseGCObject(ulong gcHandle) => GCHandle.FromIntPtr((IntPtr)(long)gcHandle).Free();
     }
 
     public static unsafe class NativeArrayUnsafeUtility
     {
-        public static void* GetUnsafePtr<T>(this NativeArray<T> nativeArray) where T : struct => nativeArray.m_Buffer;
-
         public static void* GetUnsafeReadOnlyPtr<T>(this NativeArray<T> nativeArray) where T : struct => nativeArray.m_Buffer;
-
-        public static void* GetUnsafeBufferPointerWithoutChecks<T>(NativeArray<T> nativeArray) where T : struct => nativeArray.m_Buffer;
-
-        public static NativeArray<T> ConvertExistingDataToNativeArray<T>(void* dataPointer, int length, Allocator allocator) where T : struct =>
-            new NativeArray<T>(dataPointer, length, allocator);
     }
 }
 
@@ -210,14 +121,6 @@ namespace UnityEngine.Experimental.Rendering
         RGBA_BC7_SRGB = 108, RGBA_BC7_UNorm = 109,
         A8_UNorm = 151
     }
-
-    [Flags]
-    public enum TextureCreationFlags { None = 0, MipChain = 1, DontInitializePixels = 4, Crunch = 64, DontUploadUponCreate = 1024, IgnoreMipmapLimit = 2048 }
-
-    [Flags]
-    public enum FormatUsage { Sample = 0, Linear = 1, Sparse = 2, Render = 4, Blend = 8, GetPixels = 16, SetPixels = 32, SetPixels32 = 64, ReadPixels = 128, LoadStore = 256, MSAA2x = 512, MSAA4x = 1024, MSAA8x = 2048, StencilSampling = 65536 }
-
-    public enum DefaultFormat { LDR, HDR, DepthStencil, Shadow, Video }
 
     public static class GraphicsFormatUtility
     {
@@ -257,10 +160,6 @@ namespace UnityEngine.Experimental.Rendering
             return (uint)((width + bw - 1) / bw) * (uint)((height + bh - 1) / bh) * GetBlockSize(format);
         }
 
-        public static GraphicsFormat GetGraphicsFormat(TextureFormat format, bool isSRGB) => UnityEngine.TextureFormatInfo.ToGraphicsFormat(format, !isSRGB);
-
-        public static GraphicsFormat GetGraphicsFormat(RenderTextureFormat format, bool isSRGB) => GetGraphicsFormat(format, isSRGB ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear);
-
         public static GraphicsFormat GetGraphicsFormat(RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             bool srgb = readWrite == RenderTextureReadWrite.sRGB || (readWrite == RenderTextureReadWrite.Default && QualitySettings.activeColorSpace == ColorSpace.Linear);
@@ -284,7 +183,5 @@ namespace UnityEngine.Experimental.Rendering
                 default: return srgb ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm;
             }
         }
-
-        public static TextureFormat GetTextureFormat(GraphicsFormat format) => UnityEngine.TextureFormatInfo.FromGraphicsFormat(format);
     }
 }

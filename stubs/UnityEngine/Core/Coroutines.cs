@@ -15,8 +15,6 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -25,55 +23,10 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private float m_WaitUntilTime = -1f;
-        public float waitTime { get; set; }
-
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_WaitUntilTime < 0f) m_WaitUntilTime = Time.realtimeSinceStartup + waitTime;
-                bool wait = Time.realtimeSinceStartup < m_WaitUntilTime - 1e-6f;
-                if (!wait) m_WaitUntilTime = -1f;
-                return wait;
-            }
-        }
-
-        public override void Reset() { m_WaitUntilTime = -1f; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         internal bool m_done;
         public bool isDone => m_done;
-        public float progress => m_done ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed;
-
-        internal void Finish()
-        {
-            m_done = true;
-            completed?.Invoke(this);
-        }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -184,11 +137,6 @@ namespace UnityEngine
         }
 
         internal static void Register(Coroutine c) => s_running.Add(c);
-
-        internal static void RegisterInvoker(MonoBehaviour b)
-        {
-            if (!s_invokers.Contains(b)) s_invokers.Add(b);
-        }
 
         private static bool OwnerRuns(Coroutine c) =>
             c.m_owner != null && c.m_owner.gameObject != null && c.m_owner.gameObject.activeInHierarchy;

@@ -58,12 +58,6 @@ namespace UnityEngine
             s_fixedAccumulator = 0f;
         }
 
-        /// <summary>Names a layer of the game's project settings (LayerMask.NameToLayer / LayerToName answer with it).</summary>
-        public static void DefineLayer(int layer, string name) => LayerNames.Set(layer, name);
-
-        /// <summary>The window gains or loses focus.</summary>
-        public static void SetFocus(bool focused) => Application.SetFocus(focused);
-
         private static List<MonoBehaviour> LiveBehaviours()
         {
             var list = new List<MonoBehaviour>();
@@ -135,11 +129,6 @@ namespace UnityEngine
             Array.Clear(Names, 0, Names.Length);
             Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[4] = "Water"; Names[5] = "UI";
         }
-
-        internal static void Set(int layer, string name)
-        {
-            if (layer >= 0 && layer < 32) Names[layer] = name;
-        }
     }
 
     /// <summary>Player preferences, kept as JSON in the game folder.</summary>
@@ -177,16 +166,12 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) => s_values[key] = value;
         public static void SetString(string key, string value) => s_values[key] = value ?? "";
 
-        public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) => s_values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key) => GetFloat(key, 0f);
         public static float GetFloat(string key, float defaultValue) => s_values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
-        public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) => s_values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
 
         public static bool HasKey(string key) => s_values.ContainsKey(key);
         public static void DeleteKey(string key) => s_values.Remove(key);
-        public static void DeleteAll() => s_values.Clear();
 
         public static void Save()
         {
@@ -238,15 +223,6 @@ namespace UnityEngine
             object target = Activator.CreateInstance(type, true);
             using JsonDocument doc = Parse(json);
             return ReadObject(doc.RootElement, target, type);
-        }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (objectToOverwrite.GetType().IsValueType) throw new ArgumentException("Cannot overwrite a value type.");
-            using JsonDocument doc = Parse(json);
-            ReadObject(doc.RootElement, objectToOverwrite, objectToOverwrite.GetType());
         }
 
         private static JsonDocument Parse(string json)
@@ -520,28 +496,6 @@ namespace UnityEngine
             return b;
         }
 
-        public static AssetBundle LoadFromMemory(byte[] binary, uint crc) => LoadFromMemory(binary);
-
-        public static AssetBundle LoadFromFile(string path)
-        {
-            if (!File.Exists(path)) return null;
-            var b = LoadFromMemory(File.ReadAllBytes(path));
-            b.name = Path.GetFileName(path);
-            return b;
-        }
-
-        public static AssetBundle LoadFromStream(Stream stream)
-        {
-            if (stream == null) return null;
-            using var ms = new MemoryStream();
-            stream.CopyTo(ms);
-            return LoadFromMemory(ms.ToArray());
-        }
-
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.Where(b => b != null && !b.m_unloaded).ToArray();
-
-        public bool isStreamedSceneAssetBundle => false;
-
         private Object Make(string name, Type type)
         {
             foreach (Object o in m_assets)
@@ -559,21 +513,11 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
-
         public Object LoadAsset(string name, Type type)
         {
             if (m_unloaded || string.IsNullOrEmpty(name)) return null;
             return Make(name, type);
         }
-
-        public T[] LoadAllAssets<T>() where T : Object => m_assets.OfType<T>().ToArray();
-
-        public Object[] LoadAllAssets() => m_assets.ToArray();
-
-        public string[] GetAllAssetNames() => m_assets.Select(a => a.NameCore()).ToArray();
-
-        public bool Contains(string name) => !m_unloaded;
 
         public void Unload(bool unloadAllLoadedObjects)
         {
@@ -590,13 +534,8 @@ namespace UnityEngine
     {
         private static readonly Display s_main = new Display();
         public static Display main => s_main;
-        public static Display[] displays => new[] { s_main };
         public int systemWidth => 1920;
         public int systemHeight => 1080;
-        public int renderingWidth => Screen.width;
-        public int renderingHeight => Screen.height;
-        public bool active => true;
-        public void Activate() { }
     }
 
 }
@@ -609,12 +548,6 @@ namespace UnityEngine.SceneManagement
     {
         private readonly string m_name;
         internal Scene(string name) { m_name = name; }
-        public string name => m_name ?? "";
-        public bool IsValid() => m_name != null;
-        public bool isLoaded => m_name != null;
-        public int buildIndex => SceneManager.s_buildScenes.IndexOf(m_name);
-        public string path => m_name != null ? "Assets/" + m_name + ".unity" : "";
-        public int rootCount => GetRootGameObjects().Length;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -648,27 +581,9 @@ namespace UnityEngine.SceneManagement
             activeSceneChanged = null;
         }
 
-        public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => s_buildScenes.Count;
-
         public static Scene GetActiveScene() => new Scene(s_activeScene);
 
-        public static Scene GetSceneAt(int index) => new Scene(s_activeScene);
-
-        public static Scene GetSceneByName(string name) => name == s_activeScene ? new Scene(name) : default;
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid()) return false;
-            Scene old = GetActiveScene();
-            s_activeScene = scene.name;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(s_buildScenes[sceneBuildIndex], LoadSceneMode.Single);
 
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
@@ -683,16 +598,6 @@ namespace UnityEngine.SceneManagement
             }
             sceneLoaded?.Invoke(new Scene(sceneName), mode);
         }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-        {
-            LoadScene(sceneName, mode);
-            var op = new AsyncOperation();
-            op.Finish();
-            return op;
-        }
     }
 }
 
@@ -700,24 +605,9 @@ namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static bool enabled { get; set; }
-
         // The engine's graphics memory: textures and render targets.
         public static long GetAllocatedMemoryForGraphicsDriver() => (long)Texture.currentTextureMemory;
 
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false) + GetAllocatedMemoryForGraphicsDriver();
-
-        public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().HeapSizeBytes + GetAllocatedMemoryForGraphicsDriver();
-
-        public static long GetTotalUnusedReservedMemoryLong() => Math.Max(0, GetTotalReservedMemoryLong() - GetTotalAllocatedMemoryLong());
-
-        public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
-
-        public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
-
-        public static long GetRuntimeMemorySizeLong(Object o) => o is Texture t ? t.GpuBytes() : 0;
-
-        public static void BeginSample(string name) { }
-        public static void EndSample() { }
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public static readonly float Epsilon = float.Epsilon;
@@ -32,34 +30,11 @@ namespace UnityEngine
             return m;
         }
         public static int Min(int a, int b) => a < b ? a : b;
-        public static int Min(params int[] values)
-        {
-            if (values.Length == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Max(params float[] values)
-        {
-            if (values.Length == 0) return 0f;
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
         public static int Max(int a, int b) => a > b ? a : b;
-        public static int Max(params int[] values)
-        {
-            if (values.Length == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Exp(float power) => (float)Math.Exp(power);
         public static float Log(float f, float p) => (float)Math.Log(f, p);
-        public static float Log(float f) => (float)Math.Log(f);
-        public static float Log10(float f) => (float)Math.Log10(f);
         public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Floor(float f) => (float)Math.Floor(f);
         public static float Round(float f) => (float)Math.Round(f);
@@ -71,23 +46,10 @@ namespace UnityEngine
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float LerpAngle(float a, float b, float t)
-        {
-            float delta = Repeat(b - a, 360f);
-            if (delta > 180f) delta -= 360f;
-            return a + delta * Clamp01(t);
-        }
         public static float MoveTowards(float current, float target, float maxDelta)
         {
             if (Abs(target - current) <= maxDelta) return target;
             return current + Sign(target - current) * maxDelta;
-        }
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float delta = DeltaAngle(current, target);
-            if (-maxDelta < delta && delta < maxDelta) return target;
-            return MoveTowards(current, current + delta, maxDelta);
         }
         public static float SmoothStep(float from, float to, float t)
         {
@@ -95,10 +57,6 @@ namespace UnityEngine
             t = -2f * t * t * t + 3f * t * t;
             return to * t + from * (1f - t);
         }
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
         {
             smoothTime = Max(0.0001f, smoothTime);
@@ -121,12 +79,6 @@ namespace UnityEngine
             return output;
         }
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - Abs(t - length);
-        }
-        public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
         public static float DeltaAngle(float current, float target)
         {
             float delta = Repeat(target - current, 360f);
@@ -135,44 +87,11 @@ namespace UnityEngine
         }
         public static bool Approximately(float a, float b) =>
             Abs(b - a) < Max(1e-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
-        public static int NextPowerOfTwo(int value)
-        {
-            if (value <= 0) return 0;
-            int p = 1;
-            while (p < value) p <<= 1;
-            return p;
-        }
-        public static int ClosestPowerOfTwo(int value)
-        {
-            int next = NextPowerOfTwo(value);
-            int prev = next >> 1;
-            return value - prev < next - value ? prev : next;
-        }
         public static float GammaToLinearSpace(float value) =>
             value <= 0.04045f ? value / 12.92f : Pow((value + 0.055f) / 1.055f, 2.4f);
         public static float LinearToGammaSpace(float value) =>
             value <= 0.0031308f ? value * 12.92f : 1.055f * Pow(value, 1f / 2.4f) - 0.055f;
         public static float HalfToFloat(ushort val) => (float)BitConverter.UInt16BitsToHalf(val);
-        public static ushort FloatToHalf(float val) => BitConverter.HalfToUInt16Bits((Half)val);
-        public static float PerlinNoise(float x, float y)
-        {
-            // Smooth value noise on a lattice, in [0, 1].
-            int xi = FloorToInt(x), yi = FloorToInt(y);
-            float xf = x - xi, yf = y - yi;
-            float u = xf * xf * (3f - 2f * xf), v = yf * yf * (3f - 2f * yf);
-            float a = Hash(xi, yi), b = Hash(xi + 1, yi), c = Hash(xi, yi + 1), d = Hash(xi + 1, yi + 1);
-            return LerpUnclamped(LerpUnclamped(a, b, u), LerpUnclamped(c, d, u), v);
-        }
-        private static float Hash(int x, int y)
-        {
-            unchecked
-            {
-                uint h = (uint)x * 374761393u + (uint)y * 668265263u;
-                h = (h ^ (h >> 13)) * 1274126177u;
-                return (h ^ (h >> 16)) / (float)uint.MaxValue;
-            }
-        }
         // Colour of a black body at the given temperature in kelvin (1000..40000), in linear RGB normalised to the largest channel.
         public static Color CorrelatedColorTemperatureToRGB(float kelvin)
         {
@@ -199,36 +118,15 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public float this[int index]
-        {
-            get => index == 0 ? x : index == 1 ? y : throw new IndexOutOfRangeException();
-            set { if (index == 0) x = value; else if (index == 1) y = value; else throw new IndexOutOfRangeException(); }
-        }
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
-        public static Vector2 up => new Vector2(0f, 1f);
-        public static Vector2 down => new Vector2(0f, -1f);
-        public static Vector2 left => new Vector2(-1f, 0f);
-        public static Vector2 right => new Vector2(1f, 0f);
         public float magnitude => Mathf.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
         public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
         public void Normalize() => this = normalized;
-        public void Set(float newX, float newY) { x = newX; y = newY; }
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
-        public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-        public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y));
-        public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
-        public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-        public static Vector2 ClampMagnitude(Vector2 v, float maxLength) => v.sqrMagnitude > maxLength * maxLength ? v.normalized * maxLength : v;
-        public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta)
-        {
-            Vector2 d = target - current;
-            float dist = d.magnitude;
-            return dist <= maxDistanceDelta || dist == 0f ? target : current + d / dist * maxDistanceDelta;
-        }
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
@@ -245,7 +143,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Vector2 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             format ??= "F2";
@@ -259,33 +156,20 @@ namespace UnityEngine
         public const float kEpsilon = 1e-05f;
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
-        public float this[int index]
-        {
-            get => index == 0 ? x : index == 1 ? y : index == 2 ? z : throw new IndexOutOfRangeException();
-            set { if (index == 0) x = value; else if (index == 1) y = value; else if (index == 2) z = value; else throw new IndexOutOfRangeException(); }
-        }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
-        public static Vector3 down => new Vector3(0f, -1f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
-        public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
         public float magnitude => Mathf.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
         public Vector3 normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
-        public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
         public static Vector3 Normalize(Vector3 value)
         {
             float m = value.magnitude;
             return m > kEpsilon ? value / m : zero;
         }
-        public static float Magnitude(Vector3 v) => v.magnitude;
         public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -296,57 +180,11 @@ namespace UnityEngine
             if (denom < 1e-15f) return 0f;
             return Mathf.Acos(Mathf.Clamp(Dot(from, to) / denom, -1f, 1f)) * Mathf.Rad2Deg;
         }
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-        {
-            float angle = Angle(from, to);
-            return Dot(axis, Cross(from, to)) < 0f ? -angle : angle;
-        }
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float ma = a.magnitude, mb = b.magnitude;
-            if (ma < kEpsilon || mb < kEpsilon) return Lerp(a, b, t);
-            Vector3 na = a / ma, nb = b / mb;
-            float dot = Mathf.Clamp(Dot(na, nb), -1f, 1f);
-            float theta = Mathf.Acos(dot) * t;
-            Vector3 rel = Normalize(nb - na * dot);
-            if (rel.sqrMagnitude < kEpsilon) return Lerp(a, b, t);
-            return (na * Mathf.Cos(theta) + rel * Mathf.Sin(theta)) * Mathf.Lerp(ma, mb, t);
-        }
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 d = target - current;
-            float dist = d.magnitude;
-            return dist <= maxDistanceDelta || dist == 0f ? target : current + d / dist * maxDistanceDelta;
-        }
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, Mathf.Infinity, Time.deltaTime);
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            float vx = currentVelocity.x, vy = currentVelocity.y, vz = currentVelocity.z;
-            var r = new Vector3(
-                Mathf.SmoothDamp(current.x, target.x, ref vx, smoothTime, maxSpeed, deltaTime),
-                Mathf.SmoothDamp(current.y, target.y, ref vy, smoothTime, maxSpeed, deltaTime),
-                Mathf.SmoothDamp(current.z, target.z, ref vz, smoothTime, maxSpeed, deltaTime));
-            currentVelocity = new Vector3(vx, vy, vz);
-            return r;
-        }
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public void Scale(Vector3 scale) { x *= scale.x; y *= scale.y; z *= scale.z; }
-        public static Vector3 Project(Vector3 v, Vector3 onNormal)
-        {
-            float sq = Dot(onNormal, onNormal);
-            return sq < Mathf.Epsilon ? zero : onNormal * (Dot(v, onNormal) / sq);
-        }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal) => v - Project(v, planeNormal);
-        public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) => -2f * Dot(inNormal, inDirection) * inNormal + inDirection;
-        public static Vector3 ClampMagnitude(Vector3 v, float maxLength) => v.sqrMagnitude > maxLength * maxLength ? v.normalized * maxLength : v;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -359,7 +197,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Vector3 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             format ??= "F2";
@@ -372,8 +209,6 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; w = 0f; }
-        public Vector4(float x, float y) { this.x = x; this.y = y; z = 0f; w = 0f; }
         public float this[int index]
         {
             get => index switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException() };
@@ -390,14 +225,7 @@ namespace UnityEngine
             }
         }
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-        public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
-        public float magnitude => Mathf.Sqrt(x * x + y * y + z * z + w * w);
         public float sqrMagnitude => x * x + y * y + z * z + w * w;
-        public Vector4 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-        public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
-        public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-        public static Vector4 Lerp(Vector4 a, Vector4 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-        public static Vector4 Scale(Vector4 a, Vector4 b) => new Vector4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
         public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
         public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
         public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
@@ -414,7 +242,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Vector4 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             format ??= "F2";
@@ -471,8 +298,6 @@ namespace UnityEngine
             return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
 
-        public Quaternion normalized => Normalize(this);
-
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             axis = axis.normalized;
@@ -486,31 +311,6 @@ namespace UnityEngine
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                Quaternion q = Normalize(this);
-                // Inverse of Euler(): R = Ry * Rx * Rz.
-                float sinX = 2f * (q.w * q.x - q.y * q.z);
-                float x, y, z;
-                if (Mathf.Abs(sinX) >= 0.99999f)
-                {
-                    x = Mathf.Sign(sinX) * 90f;
-                    y = Mathf.Atan2(2f * (q.w * q.y - q.x * q.z), 1f - 2f * (q.y * q.y + q.z * q.z)) * Mathf.Rad2Deg;
-                    z = 0f;
-                }
-                else
-                {
-                    x = Mathf.Asin(sinX) * Mathf.Rad2Deg;
-                    y = Mathf.Atan2(2f * (q.x * q.z + q.w * q.y), 1f - 2f * (q.x * q.x + q.y * q.y)) * Mathf.Rad2Deg;
-                    z = Mathf.Atan2(2f * (q.x * q.y + q.w * q.z), 1f - 2f * (q.x * q.x + q.z * q.z)) * Mathf.Rad2Deg;
-                }
-                return new Vector3(Mathf.Repeat(x, 360f), Mathf.Repeat(y, 360f), Mathf.Repeat(z, 360f));
-            }
-            set => this = Euler(value);
-        }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
@@ -584,21 +384,6 @@ namespace UnityEngine
             return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
         }
 
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float angle = Angle(from, to);
-            if (angle == 0f) return to;
-            return SlerpUnclamped(from, to, Mathf.Min(1f, maxDegreesDelta / angle));
-        }
-
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = Normalize(this);
-            angle = 2f * Mathf.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-            float s = Mathf.Sqrt(1f - q.w * q.w);
-            axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
-        }
-
         public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
@@ -654,11 +439,6 @@ namespace UnityEngine
         public static Matrix4x4 identity => new Matrix4x4(new Vector4(1, 0, 0, 0), new Vector4(0, 1, 0, 0), new Vector4(0, 0, 1, 0), new Vector4(0, 0, 0, 1));
         public static Matrix4x4 zero => new Matrix4x4();
 
-        public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public void SetColumn(int index, Vector4 column) { this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w; }
-        public void SetRow(int index, Vector4 row) { this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w; }
-
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new Matrix4x4();
@@ -681,22 +461,10 @@ namespace UnityEngine
         public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
         public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector4 r = this * new Vector4(p.x, p.y, p.z, 1f);
-            float w = r.w == 0f ? 1f : 1f / r.w;
-            return new Vector3(r.x * w, r.y * w, r.z * w);
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
 
         public static Matrix4x4 Translate(Vector3 v)
         {
@@ -720,8 +488,6 @@ namespace UnityEngine
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
 
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
-
         public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
         {
             float f = 1f / Mathf.Tan(fov * Mathf.Deg2Rad * 0.5f);
@@ -744,19 +510,6 @@ namespace UnityEngine
             m.m13 = -(top + bottom) / (top - bottom);
             m.m23 = -(zFar + zNear) / (zFar - zNear);
             return m;
-        }
-
-        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) => TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var r = new Matrix4x4();
-                for (int i = 0; i < 4; i++)
-                    for (int j = 0; j < 4; j++) r[i, j] = this[j, i];
-                return r;
-            }
         }
 
         public Matrix4x4 inverse => Inverse(this);
@@ -792,12 +545,6 @@ namespace UnityEngine
             return inv;
         }
 
-        public bool isIdentity => this == identity;
-
-        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-
-        public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
-
         public bool Equals(Matrix4x4 other)
         {
             for (int i = 0; i < 16; i++) if (this[i] != other[i]) return false;
@@ -827,66 +574,12 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; a = 1f; }
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
         public Color linear => new Color(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
-        public Color gamma => new Color(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
-        public float this[int index]
-        {
-            get => index switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException() };
-            set
-            {
-                switch (index)
-                {
-                    case 0: r = value; break;
-                    case 1: g = value; break;
-                    case 2: b = value; break;
-                    case 3: a = value; break;
-                    default: throw new IndexOutOfRangeException();
-                }
-            }
-        }
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(a, b, t); }
         public static Color LerpUnclamped(Color a, Color b, float t) => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-        public static void RGBToHSV(Color rgb, out float H, out float S, out float V)
-        {
-            float max = Mathf.Max(rgb.r, Mathf.Max(rgb.g, rgb.b)), min = Mathf.Min(rgb.r, Mathf.Min(rgb.g, rgb.b));
-            V = max;
-            float d = max - min;
-            S = max > 0f ? d / max : 0f;
-            if (d <= 0f) { H = 0f; return; }
-            if (max == rgb.r) H = (rgb.g - rgb.b) / d / 6f;
-            else if (max == rgb.g) H = (2f + (rgb.b - rgb.r) / d) / 6f;
-            else H = (4f + (rgb.r - rgb.g) / d) / 6f;
-            if (H < 0f) H += 1f;
-        }
-        public static Color HSVToRGB(float H, float S, float V)
-        {
-            if (S <= 0f) return new Color(V, V, V, 1f);
-            float h = Mathf.Repeat(H, 1f) * 6f;
-            int i = (int)Math.Floor(h);
-            float f = h - i, p = V * (1f - S), q = V * (1f - S * f), t = V * (1f - S * (1f - f));
-            return (i % 6) switch
-            {
-                0 => new Color(V, t, p),
-                1 => new Color(q, V, p),
-                2 => new Color(p, V, t),
-                3 => new Color(p, q, V),
-                4 => new Color(t, p, V),
-                _ => new Color(V, p, q)
-            };
-        }
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
         public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
         public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
@@ -911,11 +604,6 @@ namespace UnityEngine
             (byte)Math.Round(Mathf.Clamp01(c.r) * 255f), (byte)Math.Round(Mathf.Clamp01(c.g) * 255f),
             (byte)Math.Round(Mathf.Clamp01(c.b) * 255f), (byte)Math.Round(Mathf.Clamp01(c.a) * 255f));
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        public static Color32 Lerp(Color32 a, Color32 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
-        }
         public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
         public override bool Equals(object other) => other is Color32 c && Equals(c);
         public override int GetHashCode() => r | g << 8 | b << 16 | a << 24;
@@ -926,9 +614,6 @@ namespace UnityEngine
     {
         private float m_XMin, m_YMin, m_Width, m_Height;
         public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
-        public Rect(Vector2 position, Vector2 size) { m_XMin = position.x; m_YMin = position.y; m_Width = size.x; m_Height = size.y; }
-        public Rect(Rect source) { this = source; }
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         public float x { get => m_XMin; set => m_XMin = value; }
         public float y { get => m_YMin; set => m_YMin = value; }
@@ -941,16 +626,11 @@ namespace UnityEngine
             get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
             set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
         }
-        public Vector2 min { get => new Vector2(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
-        public Vector2 max { get => new Vector2(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
         public float xMin { get => m_XMin; set { float old = xMax; m_XMin = value; m_Width = old - m_XMin; } }
         public float yMin { get => m_YMin; set { float old = yMax; m_YMin = value; m_Height = old - m_YMin; } }
         public float xMax { get => m_Width + m_XMin; set => m_Width = value - m_XMin; }
         public float yMax { get => m_Height + m_YMin; set => m_Height = value - m_YMin; }
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
-        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-        public void Set(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
         public static bool operator !=(Rect a, Rect b) => !(a == b);
         public bool Equals(Rect other) => this == other;
@@ -971,13 +651,6 @@ namespace UnityEngine
         public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds bounds) { Encapsulate(bounds.center - bounds.extents); Encapsulate(bounds.center + bounds.extents); }
-        public void Expand(float amount) { amount *= 0.5f; m_Extents += new Vector3(amount, amount, amount); }
-        public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
-        public bool Contains(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
-        }
         public bool Intersects(Bounds b)
         {
             Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
@@ -997,68 +670,10 @@ namespace UnityEngine
         public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
     }
 
-    public struct Ray
-    {
-        private Vector3 m_Origin, m_Direction;
-        public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-        public Vector3 origin { get => m_Origin; set => m_Origin = value; }
-        public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
-    }
-
-    public struct Plane
-    {
-        private Vector3 m_Normal;
-        private float m_Distance;
-        public Plane(Vector3 inNormal, Vector3 inPoint) { m_Normal = inNormal.normalized; m_Distance = -Vector3.Dot(m_Normal, inPoint); }
-        public Plane(Vector3 inNormal, float d) { m_Normal = inNormal.normalized; m_Distance = d; }
-        public Vector3 normal { get => m_Normal; set => m_Normal = value; }
-        public float distance { get => m_Distance; set => m_Distance = value; }
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
-        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
-        public bool Raycast(Ray ray, out float enter)
-        {
-            float vdot = Vector3.Dot(ray.direction, m_Normal);
-            float ndot = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;
-            if (Mathf.Approximately(vdot, 0f)) { enter = 0f; return false; }
-            enter = ndot / vdot;
-            return enter > 0f;
-        }
-    }
-
     public static class Random
     {
         private static System.Random s_rng = new System.Random(0);
 
         internal static void Reset() => s_rng = new System.Random(0);
-
-        public static void InitState(int seed) => s_rng = new System.Random(seed);
-        public static float value => (float)s_rng.NextDouble();
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_rng.NextDouble() * (maxInclusive - minInclusive);
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_rng.Next(minInclusive, maxExclusive);
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

@@ -7,12 +7,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public struct BoneWeight
-    {
-        public float weight0, weight1, weight2, weight3;
-        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
-    }
-
     public sealed class Mesh : Object
     {
         private Vector3[] m_vertices = Array.Empty<Vector3>();
@@ -25,7 +19,6 @@ namespace UnityEngine
         private readonly List<SubMeshDescriptor> m_subMeshes = new List<SubMeshDescriptor> { new SubMeshDescriptor(0, 0) };
         private Bounds m_bounds;
         private bool m_readable = true;
-        internal MeshFilter m_ownerFilter;
 
         public Mesh() { }
 
@@ -45,11 +38,6 @@ namespace UnityEngine
         public Bounds bounds { get => m_bounds; set => m_bounds = value; }
         public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
         public GraphicsBuffer.Target indexBufferTarget { get; set; } = GraphicsBuffer.Target.Index;
-        public int vertexBufferCount => 1;
-        public int vertexAttributeCount => Layout().Count;
-        public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
-        public BoneWeight[] boneWeights { get; set; } = Array.Empty<BoneWeight>();
-        public int blendShapeCount => 0;
 
         private bool CanRead(string what)
         {
@@ -75,24 +63,6 @@ namespace UnityEngine
             set { CheckWritable(); m_normals = value != null ? (Vector3[])value.Clone() : Array.Empty<Vector3>(); }
         }
 
-        public Vector4[] tangents
-        {
-            get => CanRead("tangents") ? (Vector4[])m_tangents.Clone() : Array.Empty<Vector4>();
-            set { CheckWritable(); m_tangents = value != null ? (Vector4[])value.Clone() : Array.Empty<Vector4>(); }
-        }
-
-        public Color[] colors
-        {
-            get => CanRead("colors") ? (Color[])m_colors.Clone() : Array.Empty<Color>();
-            set { CheckWritable(); m_colors = value != null ? (Color[])value.Clone() : Array.Empty<Color>(); }
-        }
-
-        public Color32[] colors32
-        {
-            get => colors.Select(c => (Color32)c).ToArray();
-            set => colors = value?.Select(c => (Color)c).ToArray();
-        }
-
         private Vector2[] GetUV2(int channel) =>
             !CanRead("uv") || m_uvs[channel] == null ? Array.Empty<Vector2>() : m_uvs[channel].Select(v => new Vector2(v.x, v.y)).ToArray();
 
@@ -104,9 +74,6 @@ namespace UnityEngine
         }
 
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
-        public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
-        public Vector2[] uv3 { get => GetUV2(2); set => SetUV2(2, value); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
 
         public int[] triangles
         {
@@ -186,8 +153,6 @@ namespace UnityEngine
             LayoutIndices();
         }
 
-        public void RecalculateBounds(MeshUpdateFlags flags) => RecalculateBounds();
-
         public void RecalculateNormals()
         {
             var n = new Vector3[m_vertices.Length];
@@ -208,60 +173,7 @@ namespace UnityEngine
             m_normals = n;
         }
 
-        public void RecalculateTangents()
-        {
-            var t = new Vector4[m_vertices.Length];
-            for (int i = 0; i < t.Length; i++) t[i] = new Vector4(1f, 0f, 0f, 1f);
-            m_tangents = t;
-        }
-
-        public void Optimize() { }
-        public void OptimizeIndexBuffers() { }
-        public void OptimizeReorderVertexBuffer() { }
-        public void MarkDynamic() { }
-        public void MarkModified() { }
-
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable) m_readable = false;
-        }
-
         // ---- list and array accessors ----
-
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); if (CanRead("vertices")) vertices.AddRange(m_vertices); }
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); if (CanRead("normals")) normals.AddRange(m_normals); }
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetTangents(List<Vector4> tangents) { tangents.Clear(); if (CanRead("tangents")) tangents.AddRange(m_tangents); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
-        public void GetColors(List<Color> colors) { colors.Clear(); if (CanRead("colors")) colors.AddRange(m_colors); }
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(GetUV2(channel)); }
-        public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); if (CanRead("uv") && m_uvs[channel] != null) uvs.AddRange(m_uvs[channel].Select(v => (Vector3)v)); }
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (CanRead("uv") && m_uvs[channel] != null) uvs.AddRange(m_uvs[channel]); }
-        public void SetUVs(int channel, List<Vector2> uvs) => SetUV2(channel, uvs?.ToArray());
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV2(channel, uvs);
-        public void SetUVs(int channel, List<Vector3> uvs)
-        {
-            CheckWritable();
-            m_uvs[channel] = uvs == null || uvs.Count == 0 ? null : uvs.Select(v => (Vector4)v).ToArray();
-            m_uvDims[channel] = 3;
-        }
-        public void SetUVs(int channel, List<Vector4> uvs)
-        {
-            CheckWritable();
-            m_uvs[channel] = uvs == null || uvs.Count == 0 ? null : uvs.ToArray();
-            m_uvDims[channel] = 4;
-        }
-
-        public int[] GetTriangles(int submesh) => GetIndices(submesh);
-        public void GetTriangles(List<int> triangles, int submesh) => GetIndices(triangles, submesh);
-        public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
-        public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh);
 
         public int[] GetIndices(int submesh) => GetIndices(submesh, true);
 
@@ -273,49 +185,14 @@ namespace UnityEngine
             return m_indices[submesh].Select(x => x + bv).ToArray();
         }
 
-        public void GetIndices(List<int> indices, int submesh) => GetIndices(indices, submesh, true);
-
-        public void GetIndices(List<int> indices, int submesh, bool applyBaseVertex)
-        {
-            indices.Clear();
-            indices.AddRange(GetIndices(submesh, applyBaseVertex));
-        }
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetIndices(indices, topology, submesh, calculateBounds, 0);
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex)
-        {
-            CheckWritable();
-            if (submesh >= m_subMeshes.Count) subMeshCount = submesh + 1;
-            m_indices[submesh] = indices != null ? (int[])indices.Clone() : Array.Empty<int>();
-            SubMeshDescriptor d = m_subMeshes[submesh];
-            d.topology = topology;
-            d.baseVertex = baseVertex;
-            m_subMeshes[submesh] = d;
-            if (m_vertices.Length > 65535) indexFormat = IndexFormat.UInt32;
-            LayoutIndices();
-        }
-
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
-            SetIndices(indices.ToArray(), topology, submesh, calculateBounds, baseVertex);
-
         private void CheckSub(int submesh)
         {
             if (submesh < 0 || submesh >= m_subMeshes.Count) throw new IndexOutOfRangeException("Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount.");
         }
 
         public uint GetIndexCount(int submesh) { CheckSub(submesh); return (uint)m_indices[submesh].Length; }
-        public uint GetIndexStart(int submesh) { CheckSub(submesh); return (uint)m_subMeshes[submesh].indexStart; }
-        public uint GetBaseVertex(int submesh) { CheckSub(submesh); return (uint)m_subMeshes[submesh].baseVertex; }
         public MeshTopology GetTopology(int submesh) { CheckSub(submesh); return m_subMeshes[submesh].topology; }
         public SubMeshDescriptor GetSubMesh(int index) { CheckSub(index); return m_subMeshes[index]; }
-
-        public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-        {
-            CheckSub(index);
-            m_subMeshes[index] = desc;
-        }
 
         // ---- vertex layout: one interleaved stream in attribute order ----
 
@@ -359,9 +236,6 @@ namespace UnityEngine
         }
 
         public int GetVertexBufferStride(int stream) => stream == 0 ? Layout().Sum(a => a.dim * 4) : 0;
-
-        public VertexAttributeDescriptor[] GetVertexAttributes() =>
-            Layout().Select(a => new VertexAttributeDescriptor(a.attr, a.format, a.dim, 0)).ToArray();
 
         public GraphicsBuffer GetVertexBuffer(int index)
         {
@@ -433,30 +307,5 @@ namespace UnityEngine
             copy.m_readable = m_readable;
             return copy;
         }
-
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
-        {
-            var verts = new List<Vector3>();
-            var tris = new List<int>();
-            foreach (CombineInstance ci in combine)
-            {
-                if (ci.mesh == null) continue;
-                int baseV = verts.Count;
-                verts.AddRange(ci.mesh.m_vertices.Select(v => useMatrices ? ci.transform.MultiplyPoint3x4(v) : v));
-                tris.AddRange(ci.mesh.GetIndices(ci.subMeshIndex).Select(i => i + baseV));
-            }
-            Clear();
-            vertices = verts.ToArray();
-            triangles = tris.ToArray();
-        }
-    }
-
-    public struct CombineInstance
-    {
-        public Mesh mesh { get; set; }
-        public int subMeshIndex { get; set; }
-        public Matrix4x4 transform { get; set; }
     }
 }

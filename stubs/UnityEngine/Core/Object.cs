@@ -66,8 +66,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => m_id;
 
-        internal bool IsAlive => !m_destroyed;
-
         private static bool IsNull(Object o) => o is null || o.m_destroyed;
 
         public static bool operator ==(Object x, Object y)
@@ -218,19 +216,10 @@ namespace UnityEngine
 
         internal static List<Object> Snapshot() => new List<Object>(s_live);
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object
         {
             foreach (Object o in s_live)
                 if (o is T t && (includeInactive || IsActiveObject(o))) return t;
-            return null;
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            foreach (Object o in s_live)
-                if (type.IsInstanceOfType(o) && IsActiveObject(o)) return o;
             return null;
         }
 
@@ -239,27 +228,12 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             s_live.Where(o => o is T && (includeInactive || IsActiveObject(o))).Cast<T>().ToArray();
 
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) =>
-            s_live.Where(o => type.IsInstanceOfType(o) && (includeInactive || IsActiveObject(o))).ToArray();
-
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
-            FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
-            FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsOfType(type, false);
     }
 
     public class MissingReferenceException : Exception
@@ -324,7 +298,6 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
 
         public GameObject() : this("New Game Object") { }
 
@@ -335,16 +308,7 @@ namespace UnityEngine
             m_transform = (Transform)AttachNew(typeof(Transform), false);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-
         public Transform transform => m_transform;
-
-        public GameObject gameObject => this;
-
-        public SceneManagement.Scene scene => new SceneManagement.Scene(m_dontDestroyOnLoad ? "DontDestroyOnLoad" : m_scene);
 
         public bool activeSelf => m_activeSelf;
 
@@ -392,8 +356,6 @@ namespace UnityEngine
                 if (child.gameObject.m_activeSelf) child.gameObject.HierarchyActiveChanged(nowActive);
         }
 
-        public bool CompareTag(string tag) => this.tag == tag;
-
         internal Component AttachNew(Type type, bool runMessages)
         {
             GameObject previous = s_constructing;
@@ -439,28 +401,7 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_components)
-                if (!c.m_destroyed && c.GetType().Name == type) return c;
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && o == null);
-        }
-
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed && c is T).Cast<T>().ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-
-        public Component[] GetComponents(Type type) => m_components.Where(c => !c.m_destroyed && type.IsInstanceOfType(c)).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
@@ -469,8 +410,6 @@ namespace UnityEngine
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
         }
-
-        public Component GetComponentInChildren(Type type) => GetComponentsInChildren(type, false).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
@@ -485,15 +424,6 @@ namespace UnityEngine
         {
             results.Clear();
             results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectInChildren(this, includeInactive, c => { if (type.IsInstanceOfType(c)) list.Add(c); });
-            return list.ToArray();
         }
 
         private static void CollectInChildren(GameObject go, bool includeInactive, Action<Component> add)
@@ -516,8 +446,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (Transform t = m_transform; t != null; t = t.parent)
@@ -527,64 +455,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return null;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
-        }
-
-        public void SendMessage(string methodName) => SendMessage(methodName, SendMessageOptions.RequireReceiver);
-
-        public void SendMessage(string methodName, SendMessageOptions options)
-        {
-            foreach (Component c in m_components.ToArray())
-                if (c is MonoBehaviour && !c.m_destroyed) Messages.Send(c, methodName);
-        }
-
-        public static GameObject Find(string name)
-        {
-            // A path "a/b" names a child b of a root a.
-            string[] parts = name.Split('/');
-            foreach (Object o in s_live)
-            {
-                if (o is GameObject go && go.activeInHierarchy && go.NameCore() == parts[parts.Length - 1])
-                {
-                    if (parts.Length == 1) return go;
-                    Transform t = go.transform;
-                    bool match = true;
-                    for (int i = parts.Length - 2; i >= 0 && match; i--)
-                    {
-                        t = t.parent;
-                        match = t != null && (parts[i] == "" ? t.parent == null : t.gameObject.NameCore() == parts[i]);
-                    }
-                    if (match) return go;
-                }
-            }
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (Object o in s_live)
-                if (o is GameObject go && go.activeInHierarchy && go.tag == tag) return go;
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            s_live.OfType<GameObject>().Where(go => go.activeInHierarchy && go.tag == tag).ToArray();
-
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            go.AddComponent<MeshRenderer>();
-            return go;
         }
 
         internal override void DestroyNow()
@@ -646,10 +516,6 @@ namespace UnityEngine
         }
     }
 
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-
     public class Component : Object
     {
         internal GameObject m_gameObject;
@@ -663,12 +529,6 @@ namespace UnityEngine
 
         public Transform transform => m_gameObject?.transform;
 
-        public string tag
-        {
-            get => m_gameObject.tag;
-            set => m_gameObject.tag = value;
-        }
-
         internal override string NameCore() => m_gameObject != null ? m_gameObject.NameCore() : base.NameCore();
         internal override void SetNameCore(string value)
         {
@@ -680,26 +540,13 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public Component GetComponent(string type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => m_gameObject.GetComponentInChildren(type);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => m_gameObject.GetComponentsInChildren(results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => m_gameObject.GetComponentInParent(type);
         public Component GetComponentInParent(Type type, bool includeInactive) => m_gameObject.GetComponentInParent(type, includeInactive);
-        public void SendMessage(string methodName) => m_gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, SendMessageOptions options) => m_gameObject.SendMessage(methodName, options);
 
         internal override void DestroyNow()
         {
@@ -790,10 +637,6 @@ namespace UnityEngine
             internal float Repeat;
         }
 
-        public bool useGUILayout { get; set; } = true;
-
-        public static void print(object message) => Debug.Log(message);
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -809,50 +652,11 @@ namespace UnityEngine
             return co;
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            MethodInfo m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.Stop();
-            m_coroutines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in m_coroutines.ToArray())
-                if (c.m_root == routine) StopCoroutine(c);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in m_coroutines.ToArray()) c.Stop();
             m_coroutines.Clear();
         }
-
-        public void Invoke(string methodName, float time)
-        {
-            m_invokes.Add(new InvokeEntry { Method = methodName, At = Time.time + time, Repeat = -1f });
-            Coroutines.RegisterInvoker(this);
-        }
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            m_invokes.Add(new InvokeEntry { Method = methodName, At = Time.time + time, Repeat = repeatRate });
-            Coroutines.RegisterInvoker(this);
-        }
-
-        public void CancelInvoke() => m_invokes.Clear();
-
-        public void CancelInvoke(string methodName) => m_invokes.RemoveAll(e => e.Method == methodName);
-
-        public bool IsInvoking() => m_invokes.Count > 0;
-
-        public bool IsInvoking(string methodName) => m_invokes.Exists(e => e.Method == methodName);
 
         internal void RunInvokes()
         {

@@ -42,7 +42,6 @@ namespace UnityEngine.Rendering
         public RenderTargetIdentifier(int nameID) { m_Type = BuiltinRenderTextureType.PropertyName; m_NameID = nameID; m_Texture = null; m_BufferPointer = IntPtr.Zero; }
         public RenderTargetIdentifier(string name) : this(Shader.PropertyToID(name)) { }
         public RenderTargetIdentifier(Texture tex) { m_Type = tex is RenderTexture ? BuiltinRenderTextureType.RenderTexture : BuiltinRenderTextureType.BindableTexture; m_NameID = -1; m_Texture = tex; m_BufferPointer = IntPtr.Zero; }
-        public RenderTargetIdentifier(IntPtr ptr) { m_Type = BuiltinRenderTextureType.BufferPtr; m_NameID = -1; m_Texture = null; m_BufferPointer = ptr; }
 
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
         public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
@@ -57,9 +56,6 @@ namespace UnityEngine.Rendering
         public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
         public override string ToString() => m_Texture != null ? "RT(" + m_Texture.name + ")" : m_Type == BuiltinRenderTextureType.PropertyName ? "ID(" + m_NameID + ")" : m_Type.ToString();
     }
-
-    public enum RenderBufferLoadAction { Load = 0, Clear = 1, DontCare = 2 }
-    public enum RenderBufferStoreAction { Store = 0, Resolve = 1, StoreAndResolve = 2, DontCare = 3 }
 
     /// <summary>A list of rendering commands; the stand-in records them and runs them in order when executed.</summary>
     public class CommandBuffer : IDisposable
@@ -76,8 +72,6 @@ namespace UnityEngine.Rendering
         private readonly List<Command> m_commands = new List<Command>();
 
         public string name { get; set; } = "";
-        public int sizeInBytes => m_commands.Count * 16;
-        public IReadOnlyList<Command> Commands => m_commands;
 
         public CommandBuffer() { }
 
@@ -94,15 +88,6 @@ namespace UnityEngine.Rendering
                 c.Run?.Invoke();
         }
 
-        public unsafe void IssuePluginEvent(IntPtr callback, int eventID)
-        {
-            Record("IssuePluginEvent(" + eventID + ")", () =>
-            {
-                if (callback == IntPtr.Zero) return;
-                ((delegate* unmanaged[Cdecl]<int, void>)callback)(eventID);
-            });
-        }
-
         public unsafe void IssuePluginEventAndData(IntPtr callback, int eventID, IntPtr data)
         {
             Record("IssuePluginEventAndData(" + eventID + ")", () =>
@@ -114,73 +99,16 @@ namespace UnityEngine.Rendering
 
         public void Blit(Texture source, RenderTargetIdentifier dest) => Record("Blit", () => Graphics.CopyPixels(source, dest.m_Texture));
         public void Blit(Texture source, RenderTargetIdentifier dest, Material mat) => Record("Blit", () => Graphics.CopyPixels(source, dest.m_Texture));
-        public void Blit(Texture source, RenderTargetIdentifier dest, Material mat, int pass) => Record("Blit", () => Graphics.CopyPixels(source, dest.m_Texture));
         public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) => Record("Blit", () => Graphics.CopyPixels(source.m_Texture, dest.m_Texture));
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) => Record("Blit", () => Graphics.CopyPixels(source.m_Texture, dest.m_Texture));
         public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat, int pass) => Record("Blit", () => Graphics.CopyPixels(source.m_Texture, dest.m_Texture));
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Vector2 scale, Vector2 offset) => Record("Blit", () => Graphics.CopyPixels(source.m_Texture, dest.m_Texture));
-        public void CopyTexture(RenderTargetIdentifier src, RenderTargetIdentifier dst) => Record("CopyTexture", () => Graphics.CopyPixels(src.m_Texture, dst.m_Texture));
         public void SetRenderTarget(RenderTargetIdentifier rt) => Record("SetRenderTarget");
-        public void SetRenderTarget(RenderTargetIdentifier rt, RenderBufferLoadAction loadAction, RenderBufferStoreAction storeAction) => Record("SetRenderTarget");
-        public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth) => Record("SetRenderTarget");
-        public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth) => Record("SetRenderTarget");
-        public void SetRenderTarget(RenderTargetIdentifier rt, int mipLevel) => Record("SetRenderTarget");
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) => Record("ClearRenderTarget");
-        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth) => Record("ClearRenderTarget");
-        public void GetTemporaryRT(int nameID, int width, int height) => Record("GetTemporaryRT");
-        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer) => Record("GetTemporaryRT");
-        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter) => Record("GetTemporaryRT");
-        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format) => Record("GetTemporaryRT");
-        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format, RenderTextureReadWrite readWrite) => Record("GetTemporaryRT");
-        public void GetTemporaryRT(int nameID, RenderTextureDescriptor desc) => Record("GetTemporaryRT");
-        public void GetTemporaryRT(int nameID, RenderTextureDescriptor desc, FilterMode filter) => Record("GetTemporaryRT");
-        public void ReleaseTemporaryRT(int nameID) => Record("ReleaseTemporaryRT");
-        public void SetGlobalTexture(string name, RenderTargetIdentifier value) => Record("SetGlobalTexture " + name, () => Shader.s_globalTextures[Shader.PropertyToID(name)] = value.m_Texture);
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => Record("SetGlobalTexture", () => Shader.s_globalTextures[nameID] = value.m_Texture);
-        public void SetGlobalTexture(string name, RenderTargetIdentifier value, RenderTextureSubElement element) => SetGlobalTexture(name, value);
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value, RenderTextureSubElement element) => SetGlobalTexture(nameID, value);
-        public void SetGlobalFloat(string name, float value) => Record("SetGlobalFloat " + name, () => Shader.SetGlobalFloat(name, value));
-        public void SetGlobalFloat(int nameID, float value) => Record("SetGlobalFloat", () => Shader.SetGlobalFloat(nameID, value));
-        public void SetGlobalInt(string name, int value) => Record("SetGlobalInt " + name, () => Shader.SetGlobalInt(name, value));
-        public void SetGlobalInt(int nameID, int value) => Record("SetGlobalInt", () => Shader.SetGlobalInt(nameID, value));
-        public void SetGlobalVector(string name, Vector4 value) => Record("SetGlobalVector " + name, () => Shader.SetGlobalVector(name, value));
-        public void SetGlobalVector(int nameID, Vector4 value) => Record("SetGlobalVector", () => Shader.SetGlobalVector(nameID, value));
-        public void SetGlobalColor(string name, Color value) => Record("SetGlobalColor " + name, () => Shader.SetGlobalVector(name, value));
-        public void SetGlobalMatrix(string name, Matrix4x4 value) => Record("SetGlobalMatrix " + name, () => Shader.SetGlobalMatrix(name, value));
-        public void SetGlobalMatrix(int nameID, Matrix4x4 value) => Record("SetGlobalMatrix", () => Shader.SetGlobalMatrix(nameID, value));
-        public void EnableShaderKeyword(string keyword) => Record("EnableShaderKeyword " + keyword, () => Shader.EnableKeyword(keyword));
-        public void DisableShaderKeyword(string keyword) => Record("DisableShaderKeyword " + keyword, () => Shader.DisableKeyword(keyword));
-        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => Record("SetViewProjectionMatrices");
-        public void SetViewport(Rect pixelRect) => Record("SetViewport");
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) => Record("DrawMesh");
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) => Record("DrawMesh");
-        public void DrawRenderer(Renderer renderer, Material material) => Record("DrawRenderer");
-        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) => Record("DrawRenderer");
-        public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount) => Record("DrawProcedural");
-        public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount) => Record("DrawProcedural");
-        public void BeginSample(string name) => Record("BeginSample " + name);
-        public void EndSample(string name) => Record("EndSample " + name);
         public void BuildRayTracingAccelerationStructure(RayTracingAccelerationStructure accelerationStructure) =>
             Record("BuildRayTracingAccelerationStructure", () => accelerationStructure.Build());
-        public void SetRayTracingAccelerationStructure(ComputeShader computeShader, int kernelIndex, string name, RayTracingAccelerationStructure rayTracingAccelerationStructure) => Record("SetRayTracingAccelerationStructure");
-        public void RequestAsyncReadback(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) =>
-            Record("RequestAsyncReadback", () => AsyncGPUReadback.Request(src, callback));
         public void RequestAsyncReadback(Texture src, Action<AsyncGPUReadbackRequest> callback) =>
             Record("RequestAsyncReadback", () => AsyncGPUReadback.Request(src, callback));
-        public void RequestAsyncReadback(Texture src, int mipIndex, Action<AsyncGPUReadbackRequest> callback) =>
-            Record("RequestAsyncReadback", () => AsyncGPUReadback.Request(src, mipIndex, callback));
-        public void RequestAsyncReadback(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback) =>
-            Record("RequestAsyncReadback", () => AsyncGPUReadback.Request(src, mipIndex, dstFormat, callback));
-        public void CopyBuffer(GraphicsBuffer source, GraphicsBuffer dest) => Record("CopyBuffer", () => GraphicsBuffer.Copy(source, dest));
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, string name, GraphicsBuffer buffer) => Record("SetComputeBufferParam");
-        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) => Record("DispatchCompute");
-        public GraphicsFence CreateGraphicsFence(GraphicsFenceType fenceType, SynchronisationStageFlags stage) { Record("CreateGraphicsFence"); return new GraphicsFence(); }
-        public GraphicsFence CreateAsyncGraphicsFence() { Record("CreateGraphicsFence"); return new GraphicsFence(); }
-        public void WaitOnAsyncGraphicsFence(GraphicsFence fence) => Record("WaitOnAsyncGraphicsFence");
-        public void SetInvertCulling(bool invertCulling) => Record("SetInvertCulling");
-        public void SetShadowSamplingMode(RenderTargetIdentifier shadowmap, ShadowSamplingMode mode) => Record("SetShadowSamplingMode");
-        public void SetProjectionMatrix(Matrix4x4 proj) => Record("SetProjectionMatrix");
-        public void SetViewMatrix(Matrix4x4 view) => Record("SetViewMatrix");
     }
 
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
@@ -193,36 +121,16 @@ namespace UnityEngine.Rendering
         private readonly string[] m_names;
         internal LocalKeywordSpace(string[] names) { m_names = names; }
         public string[] keywordNames => (string[])(m_names ?? Array.Empty<string>()).Clone();
-        public uint keywordCount => (uint)(m_names?.Length ?? 0);
     }
 
     [Flags]
     public enum RayTracingSubMeshFlags { Disabled = 0, Enabled = 1, ClosestHitOnly = 2, UniqueAnyHitCalls = 4 }
 
-    public enum ShadowSamplingMode { CompareDepths, RawDepth, None }
-    public enum GraphicsFenceType { AsyncQueueSynchronisation, CPUSynchronisation }
-    [Flags] public enum SynchronisationStageFlags { VertexProcessing = 1, PixelProcessing = 2, ComputeProcessing = 4, AllGPUOperations = 7 }
-
-    public struct GraphicsFence
-    {
-        public bool passed => true;
-    }
-
     public struct AsyncGPUReadbackRequest
     {
         internal ReadbackJob m_job;
 
-        public bool done => m_job != null && m_job.Done;
         public bool hasError => m_job == null || m_job.Error;
-        public int width => m_job?.Width ?? 0;
-        public int height => m_job?.Height ?? 0;
-        public int depth => 1;
-        public int layerCount => 1;
-        public int layerDataSize => m_job?.Bytes.Length ?? 0;
-        public bool forcePlayerLoopUpdate { get; set; }
-
-        public void Update() { }
-        public void WaitForCompletion() => m_job?.Complete();
 
         public unsafe NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
@@ -328,32 +236,12 @@ namespace UnityEngine.Rendering
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, Action<AsyncGPUReadbackRequest> callback) =>
             Request(src, mipIndex, src != null ? DefaultFormat(src) : TextureFormat.RGBA32, callback);
 
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0) => Request(src, mipIndex, (Action<AsyncGPUReadbackRequest>)null);
-
         public static AsyncGPUReadbackRequest Request(Texture src, Action<AsyncGPUReadbackRequest> callback) => Request(src, 0, callback);
 
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback)
         {
             byte[] data = src != null ? (byte[])src.m_data.Clone() : Array.Empty<byte>();
             return Start(data, data.Length, 1, callback);
-        }
-
-        public static AsyncGPUReadbackRequest Request(GraphicsBuffer src) => Request(src, (Action<AsyncGPUReadbackRequest>)null);
-
-        public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback)
-        {
-            byte[] data = src != null ? (byte[])src.m_data.Clone() : Array.Empty<byte>();
-            return Start(data, data.Length, 1, callback);
-        }
-
-        public static void WaitAllRequests()
-        {
-            foreach (ReadbackJob j in s_pending.ToArray())
-            {
-                s_pending.Remove(j);
-                j.Complete();
-                s_finished.Add(j);
-            }
         }
     }
 
@@ -392,31 +280,13 @@ namespace UnityEngine.Rendering
         public static BuiltinShaderMode GetShaderMode(BuiltinShaderType type) =>
             s_shaders.TryGetValue(type, out var e) ? e.mode : BuiltinShaderMode.UseBuiltin;
 
-        public static void SetShaderMode(BuiltinShaderType type, BuiltinShaderMode mode)
-        {
-            s_shaders.TryGetValue(type, out var e);
-            s_shaders[type] = (mode, e.shader);
-        }
-
         public static Shader GetCustomShader(BuiltinShaderType type) => s_shaders.TryGetValue(type, out var e) ? e.shader : null;
-
-        public static void SetCustomShader(BuiltinShaderType type, Shader shader)
-        {
-            s_shaders.TryGetValue(type, out var e);
-            s_shaders[type] = (e.mode == 0 && e.shader == null ? BuiltinShaderMode.UseCustom : e.mode, shader);
-        }
     }
 
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
-    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CullMode { Off, Front, Back }
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum IndexFormat { UInt16, UInt32 }
 
     public enum VertexAttribute
@@ -425,22 +295,6 @@ namespace UnityEngine.Rendering
     }
 
     public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
-
-    public struct VertexAttributeDescriptor
-    {
-        public VertexAttribute attribute { get; set; }
-        public VertexAttributeFormat format { get; set; }
-        public int dimension { get; set; }
-        public int stream { get; set; }
-
-        public VertexAttributeDescriptor(VertexAttribute attribute = VertexAttribute.Position, VertexAttributeFormat format = VertexAttributeFormat.Float32, int dimension = 3, int stream = 0)
-        {
-            this.attribute = attribute; this.format = format; this.dimension = dimension; this.stream = stream;
-        }
-    }
-
-    [Flags]
-    public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
 
     public struct SubMeshDescriptor
     {
@@ -469,32 +323,6 @@ namespace UnityEngine.Rendering
         {
             get => m_coefficients == null ? 0f : m_coefficients[rgb * 9 + coefficient];
             set => C[rgb * 9 + coefficient] = value;
-        }
-
-        public void Clear() => m_coefficients = new float[27];
-
-        public void AddAmbientLight(Color color)
-        {
-            this[0, 0] += color.r;
-            this[1, 0] += color.g;
-            this[2, 0] += color.b;
-        }
-
-        public void Evaluate(Vector3[] directions, Color[] results)
-        {
-            for (int i = 0; i < directions.Length && i < results.Length; i++)
-            {
-                Vector3 d = directions[i];
-                float[] basis =
-                {
-                    0.282095f, -0.488603f * d.y, 0.488603f * d.z, -0.488603f * d.x,
-                    1.092548f * d.x * d.y, -1.092548f * d.y * d.z, 0.315392f * (3f * d.z * d.z - 1f),
-                    -1.092548f * d.x * d.z, 0.546274f * (d.x * d.x - d.y * d.y)
-                };
-                float r = 0f, g = 0f, b = 0f;
-                for (int k = 0; k < 9; k++) { r += this[0, k] * basis[k]; g += this[1, k] * basis[k]; b += this[2, k] * basis[k]; }
-                results[i] = new Color(r, g, b, 1f);
-            }
         }
 
         public bool Equals(SphericalHarmonicsL2 other)
@@ -545,19 +373,11 @@ namespace UnityEngine.Rendering
             this.settings = settings;
         }
 
-        public int AddInstance(Renderer targetRenderer, bool[] subMeshMask = null, bool[] subMeshTransparencyFlags = null, bool enableTriangleCulling = true, bool frontTriangleCounterClockwise = false, uint mask = 0xFF, uint id = 0xFFFFFFFF)
-        {
-            m_instances.Add(targetRenderer);
-            return m_instances.Count - 1;
-        }
-
         public int AddInstance(Renderer targetRenderer, RayTracingSubMeshFlags[] subMeshFlags, bool enableTriangleCulling = true, bool frontTriangleCounterClockwise = false, uint mask = 0xFF, uint id = 0xFFFFFFFF)
         {
             m_instances.Add(targetRenderer);
             return m_instances.Count - 1;
         }
-
-        public void RemoveInstance(Renderer targetRenderer) => m_instances.Remove(targetRenderer);
 
         public uint GetInstanceCount() => (uint)m_instances.Count;
 
@@ -565,14 +385,8 @@ namespace UnityEngine.Rendering
 
         public void Build() => builds++;
 
-        public void Build(Vector3 relativeOrigin) => builds++;
-
         public void Dispose() => m_disposed = true;
-
-        public void Release() => Dispose();
     }
-
-    public enum CameraHDRMode { FP16 = 1, R11G11B10 = 2 }
 
     public struct ScriptableRenderContext { }
 
@@ -603,17 +417,12 @@ namespace UnityEngine
             Counter = 128, IndirectArguments = 256, Constant = 512
         }
 
-        [Flags]
-        public enum UsageFlags { None = 0, LockBufferForWrite = 1 }
-
         internal byte[] m_data;
         private bool m_valid = true;
 
         public Target target { get; }
         public int count { get; }
         public int stride { get; }
-        public string name { get; set; }
-        public UsageFlags usageFlags { get; }
 
         public GraphicsBuffer(Target target, int count, int stride)
         {
@@ -624,17 +433,10 @@ namespace UnityEngine
             m_data = new byte[(long)count * stride];
         }
 
-        public GraphicsBuffer(Target target, UsageFlags usageFlags, int count, int stride) : this(target, count, stride)
-        {
-            this.usageFlags = usageFlags;
-        }
-
         internal GraphicsBuffer(Target target, int count, int stride, byte[] data) : this(target, count, stride)
         {
             Buffer.BlockCopy(data, 0, m_data, 0, Math.Min(data.Length, m_data.Length));
         }
-
-        public bool IsValid() => m_valid;
 
         public void Dispose() { m_valid = false; }
 
@@ -642,61 +444,10 @@ namespace UnityEngine
 
         public IntPtr GetNativeBufferPtr() => IntPtr.Zero;
 
-        public void SetData(Array data) => SetData(data, 0, 0, data.Length);
-
-        public void SetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count)
-        {
-            int elem = Marshal.SizeOf(data.GetType().GetElementType());
-            var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try
-            {
-                Marshal.Copy(handle.AddrOfPinnedObject() + managedBufferStartIndex * elem, m_data, graphicsBufferStartIndex * elem, count * elem);
-            }
-            finally { handle.Free(); }
-        }
-
-        public void SetData<T>(List<T> data) where T : struct => SetData(data.ToArray());
-
-        public unsafe void SetData<T>(NativeArray<T> data) where T : struct
-        {
-            int bytes = data.Length * Marshal.SizeOf<T>();
-            Marshal.Copy((IntPtr)data.GetUnsafePtr(), m_data, 0, Math.Min(bytes, m_data.Length));
-        }
-
-        public void GetData(Array data) => GetData(data, 0, 0, data.Length);
-
-        public void GetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
-        {
-            int elem = Marshal.SizeOf(data.GetType().GetElementType());
-            var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try
-            {
-                Marshal.Copy(m_data, computeBufferStartIndex * elem, handle.AddrOfPinnedObject() + managedBufferStartIndex * elem, count * elem);
-            }
-            finally { handle.Free(); }
-        }
-
         internal static void Copy(GraphicsBuffer source, GraphicsBuffer dest)
         {
             if (source == null || dest == null) return;
             Buffer.BlockCopy(source.m_data, 0, dest.m_data, 0, Math.Min(source.m_data.Length, dest.m_data.Length));
         }
-    }
-
-    public class ComputeShader : Object
-    {
-        public int FindKernel(string name) => 0;
-        public bool HasKernel(string name) => true;
-    }
-
-    public sealed class ComputeBuffer : IDisposable
-    {
-        internal byte[] m_data;
-        public int count { get; }
-        public int stride { get; }
-        public ComputeBuffer(int count, int stride) { this.count = count; this.stride = stride; m_data = new byte[(long)count * stride]; }
-        public bool IsValid() => m_data != null;
-        public void Dispose() => m_data = null;
-        public void Release() => Dispose();
     }
 }

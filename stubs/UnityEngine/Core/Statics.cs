@@ -41,23 +41,15 @@ namespace UnityEngine
         }
 
         public static float time => (float)s_time;
-        public static double timeAsDouble => s_time;
         public static float deltaTime => s_deltaTime;
-        public static float smoothDeltaTime => s_deltaTime;
         public static float unscaledTime => (float)s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float realtimeSinceStartup => (float)s_realtime;
-        public static double realtimeSinceStartupAsDouble => s_realtime;
-        public static float timeSinceLevelLoad => (float)s_time;
-        public static float fixedTime => (float)s_time;
-        public static float fixedUnscaledTime => (float)s_unscaledTime;
         public static int frameCount => s_frameCount;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int captureFramerate { get; set; }
-        public static bool inFixedTimeStep => false;
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -80,17 +72,8 @@ namespace UnityEngine
         public int height { get; set; }
         public RefreshRate refreshRateRatio { get; set; }
 
-        [Obsolete("Resolution.refreshRate is obsolete. Use refreshRateRatio instead.")]
-        public int refreshRate
-        {
-            get => (int)Math.Round(refreshRateRatio.value);
-            set => refreshRateRatio = new RefreshRate { numerator = (uint)value, denominator = 1 };
-        }
-
         public override string ToString() => width + " x " + height + " @ " + refreshRateRatio + "Hz";
     }
-
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation, Landscape = 3 }
 
     public static class Screen
     {
@@ -123,8 +106,6 @@ namespace UnityEngine
         public static int height => s_height;
         public static float dpi { get; private set; } = 96f;
         public static int sleepTimeout { get; set; }
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static Rect safeArea => new Rect(0f, 0f, s_width, s_height);
 
         // The display's mode: the window size when windowed, the chosen mode in exclusive full screen.
         public static Resolution currentResolution => s_current;
@@ -137,23 +118,8 @@ namespace UnityEngine
             set => SetResolution(s_width, s_height, value);
         }
 
-        public static bool fullScreen
-        {
-            get => s_mode != FullScreenMode.Windowed;
-            set => SetResolution(s_width, s_height, value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-        }
-
-        public static void SetResolution(int width, int height, bool fullscreen) =>
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-
-        public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate) =>
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed, preferredRefreshRate);
-
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) =>
             SetResolution(width, height, fullscreenMode, new RefreshRate { numerator = 0, denominator = 1 });
-
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, int preferredRefreshRate) =>
-            SetResolution(width, height, fullscreenMode, new RefreshRate { numerator = (uint)Math.Max(0, preferredRefreshRate), denominator = 1 });
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, RefreshRate preferredRefreshRate)
         {
@@ -222,8 +188,6 @@ namespace UnityEngine
 
     public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
 
-    public enum SystemLanguage { English = 10, Unknown = 42 }
-
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Application
@@ -238,22 +202,12 @@ namespace UnityEngine
 
         public static string dataPath { get; internal set; } = "";
         public static string persistentDataPath { get; internal set; } = "";
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), "UnityStandIn");
-        public static string consoleLogPath => "";
         public static string productName { get; internal set; } = "";
-        public static string companyName => "";
-        public static string identifier => "";
-        public static string version => "1.0";
-        public static string unityVersion => "2022.3.62f1";
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool isBatchMode { get; internal set; }
         public static bool isFocused { get; internal set; } = true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static RuntimePlatform platform =>
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
             : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer
@@ -298,14 +252,6 @@ namespace UnityEngine
         }
 
         // Focus lost or regained, as when the window is switched.
-        internal static void SetFocus(bool focused)
-        {
-            if (isFocused == focused) return;
-            isFocused = focused;
-            focusChanged?.Invoke(focused);
-        }
-
-        public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
@@ -329,7 +275,6 @@ namespace UnityEngine
         }
 
         public static ILogger unityLogger { get; } = new ConsoleLogger();
-        public static bool isDebugBuild => false;
 
         private static readonly object s_lock = new object();
 
@@ -345,25 +290,9 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception.ToString());
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message?.ToString()); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-        public static void Break() { }
     }
 
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
@@ -373,7 +302,6 @@ namespace UnityEngine
     public enum ShadowmaskMode { Shadowmask, DistanceShadowmask }
     public enum AnisotropicFiltering { Disable, Enable, ForceEnable }
     public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
-    public enum BlendWeights { OneBone = 1, TwoBones = 2, FourBones = 4 }
 
     public static class QualitySettings
     {
@@ -414,15 +342,8 @@ namespace UnityEngine
         }
 
         private static int s_level;
-        private static readonly string[] s_names = { "Default" };
-
-        public static string[] names => (string[])s_names.Clone();
-        public static int GetQualityLevel() => s_level;
-        public static void SetQualityLevel(int index) => s_level = Math.Clamp(index, 0, s_names.Length - 1);
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) => SetQualityLevel(index);
 
         public static ColorSpace activeColorSpace { get; internal set; } = ColorSpace.Linear;
-        public static ColorSpace desiredColorSpace => activeColorSpace;
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         public static int antiAliasing { get; set; }
         public static int asyncUploadBufferSize { get; set; } = 16;
@@ -430,7 +351,6 @@ namespace UnityEngine
         public static int asyncUploadTimeSlice { get; set; } = 2;
         public static bool enableLODCrossFade { get; set; } = true;
         public static int globalTextureMipmapLimit { get; set; }
-        public static int masterTextureLimit { get => globalTextureMipmapLimit; set => globalTextureMipmapLimit = value; }
         public static float lodBias { get; set; } = 2f;
         public static int maxQueuedFrames { get; set; } = 2;
         public static int maximumLODLevel { get; set; }
@@ -447,7 +367,6 @@ namespace UnityEngine
         public static float shadowCascade2Split { get; set; } = 1f / 3f;
         public static Vector3 shadowCascade4Split { get; set; } = new Vector3(0.067f, 0.2f, 0.467f);
         public static SkinWeights skinWeights { get; set; } = SkinWeights.FourBones;
-        public static BlendWeights blendWeights { get => (BlendWeights)skinWeights; set => skinWeights = (SkinWeights)value; }
         public static bool softParticles { get; set; } = true;
         public static bool softVegetation { get; set; } = true;
         public static bool streamingMipmapsActive { get; set; }
@@ -509,31 +428,20 @@ namespace UnityEngine
         public static Color subtractiveShadowColor { get; set; }
     }
 
-    public enum DeviceType { Unknown, Handheld, Console, Desktop }
-    public enum OperatingSystemFamily { Other, MacOSX, Windows, Linux }
-    public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
-
     public static class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
-
         // No graphics device exists here: a stand-in device with fixed facts.
         public static string graphicsDeviceName => "Stand-in GPU";
         public static string graphicsDeviceVendor => "Stand-in";
         public static int graphicsDeviceVendorID => 0;
-        public static int graphicsDeviceID => 0;
         public static string graphicsDeviceVersion => "Vulkan 1.3.0 [Stand-in]";
         public static GraphicsDeviceType graphicsDeviceType =>
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? GraphicsDeviceType.Direct3D11 : GraphicsDeviceType.Vulkan;
         public static int graphicsMemorySize => 8192;
-        public static int graphicsShaderLevel => 50;
-        public static bool graphicsMultiThreaded => true;
         public static bool graphicsUVStartsAtTop => true;
         public static RenderingThreadingMode renderingThreadingMode => RenderingThreadingMode.MultiThreaded;
         public static bool usesReversedZBuffer => true;
         public static int maxTextureSize => 16384;
-        public static int maxRenderTextureSize => 16384;
-        public static int supportedRenderTargetCount => 8;
         public static bool supportsAsyncCompute => false;
         public static bool supportsAsyncGPUReadback => true;
         public static bool supportsComputeShaders => true;
@@ -542,72 +450,21 @@ namespace UnityEngine
         public static bool supportsMotionVectors => true;
         public static bool supportsRayTracing => false;
         public static bool supportsRayTracingShaders => false;
-        public static bool supportsInstancing => true;
-        public static bool supportsShadows => true;
-        public static bool supports2DArrayTextures => true;
-        public static bool supports3DTextures => true;
-        public static bool supportsMultisampledTextures => true;
-        public static int supportedRandomWriteTargetCount => 8;
-        public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
-        public static bool SupportsTextureFormat(TextureFormat format) => true;
-        public static bool IsFormatSupported(Experimental.Rendering.GraphicsFormat format, Experimental.Rendering.FormatUsage usage) => true;
 
         // Facts of this machine.
-        public static int processorCount => Environment.ProcessorCount;
-        public static int processorFrequency => 0;
-        public static string processorType => RuntimeInformation.ProcessArchitecture.ToString();
-        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
-        public static string operatingSystem => RuntimeInformation.OSDescription;
-        public static OperatingSystemFamily operatingSystemFamily =>
-            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? OperatingSystemFamily.Windows
-            : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? OperatingSystemFamily.MacOSX
-            : RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? OperatingSystemFamily.Linux : OperatingSystemFamily.Other;
-        public static string deviceName => Environment.MachineName;
-        public static string deviceModel => Environment.MachineName;
-        public static string deviceUniqueIdentifier => Environment.MachineName;
-        public static DeviceType deviceType => DeviceType.Desktop;
     }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_live.OfType<T>().ToArray();
-
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.s_live.Where(type.IsInstanceOfType).ToArray();
-
-        public static T Load<T>(string path) where T : Object => null;
-
-        public static Object Load(string path) => null;
-
-        public static T GetBuiltinResource<T>(string path) where T : Object
-        {
-            // Built-in assets are made on first use and kept.
-            foreach (Object o in Object.s_live)
-                if (o is T t && o.NameCore() == path) return t;
-            T made = (T)Activator.CreateInstance(typeof(T), true);
-            made.SetNameCore(path);
-            made.hideFlags = HideFlags.HideAndDontSave;
-            return made;
-        }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.Finish();
-            return op;
-        }
-
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 
     public struct LayerMask
     {
         private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? LayerNames.Names[layer] ?? "" : "";
 
         public static int NameToLayer(string layerName)
         {

@@ -31,9 +31,6 @@ namespace UnityEngine
     public enum RenderTextureSubElement { Color, Depth, Stencil, Default }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum RenderTextureMemoryless { None = 0, Color = 1, Depth = 2, MSAA = 4 }
-    public enum VRTextureUsage { None, OneEye, TwoEyes, DeviceSpecific }
-    public enum RenderTextureCreationFlags { MipMap = 1, AutoGenerateMips = 2, SRGB = 4, EyeTexture = 8, EnableRandomWrite = 16, CreatedFromScript = 32, AllowVerticalFlip = 128, NoResolvedColorSurface = 256, DynamicallyScalable = 1024, BindMS = 2048 }
     // Sizes and pixel coding of the texture formats.
     internal static class TextureFormatInfo
     {
@@ -137,33 +134,6 @@ namespace UnityEngine
                 case TextureFormat.RGBAFloat: return GraphicsFormat.R32G32B32A32_SFloat;
                 case TextureFormat.RGB565: return GraphicsFormat.B5G6R5_UNormPack16;
                 default: return linear ? GraphicsFormat.R8G8B8A8_UNorm : GraphicsFormat.R8G8B8A8_SRGB;
-            }
-        }
-
-        internal static TextureFormat FromGraphicsFormat(GraphicsFormat g)
-        {
-            switch (g)
-            {
-                case GraphicsFormat.B8G8R8A8_SRGB: case GraphicsFormat.B8G8R8A8_UNorm: return TextureFormat.BGRA32;
-                case GraphicsFormat.R8G8B8_SRGB: case GraphicsFormat.R8G8B8_UNorm: return TextureFormat.RGB24;
-                case GraphicsFormat.RGBA_DXT1_SRGB: case GraphicsFormat.RGBA_DXT1_UNorm: return TextureFormat.DXT1;
-                case GraphicsFormat.RGBA_DXT5_SRGB: case GraphicsFormat.RGBA_DXT5_UNorm: return TextureFormat.DXT5;
-                case GraphicsFormat.RGBA_BC7_SRGB: case GraphicsFormat.RGBA_BC7_UNorm: return TextureFormat.BC7;
-                case GraphicsFormat.R_BC4_UNorm: return TextureFormat.BC4;
-                case GraphicsFormat.RG_BC5_UNorm: return TextureFormat.BC5;
-                case GraphicsFormat.RGB_BC6H_UFloat: return TextureFormat.BC6H;
-                case GraphicsFormat.A8_UNorm: return TextureFormat.Alpha8;
-                case GraphicsFormat.R8_UNorm: return TextureFormat.R8;
-                case GraphicsFormat.R8G8_UNorm: return TextureFormat.RG16;
-                case GraphicsFormat.R16_UNorm: return TextureFormat.R16;
-                case GraphicsFormat.R16_SFloat: return TextureFormat.RHalf;
-                case GraphicsFormat.R16G16_SFloat: return TextureFormat.RGHalf;
-                case GraphicsFormat.R16G16B16A16_SFloat: return TextureFormat.RGBAHalf;
-                case GraphicsFormat.R32_SFloat: return TextureFormat.RFloat;
-                case GraphicsFormat.R32G32_SFloat: return TextureFormat.RGFloat;
-                case GraphicsFormat.R32G32B32A32_SFloat: return TextureFormat.RGBAFloat;
-                case GraphicsFormat.B5G6R5_UNormPack16: return TextureFormat.RGB565;
-                default: return TextureFormat.RGBA32;
             }
         }
 
@@ -413,16 +383,12 @@ namespace UnityEngine
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
-        public int anisoLevel { get; set; } = 1;
         public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => false;
         public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_SRGB;
         public virtual TextureDimension dimension => TextureDimension.Tex2D;
-        public Vector2 texelSize => new Vector2(1f / Math.Max(1, width), 1f / Math.Max(1, height));
         public uint updateCount => (uint)m_updateCount;
-
-        public void IncrementUpdateCount() => m_updateCount++;
 
         internal void Touch() => m_updateCount++;
 
@@ -451,16 +417,9 @@ namespace UnityEngine
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         public static int masterTextureLimit { get; set; }
         public static ulong currentTextureMemory { get { ulong s = 0; foreach (Texture t in s_textures) if (!t.m_destroyed) s += (ulong)t.GpuBytes(); return s; } }
-        public static ulong totalTextureMemory => currentTextureMemory;
-        public static ulong desiredTextureMemory => currentTextureMemory;
-        public static ulong targetTextureMemory => currentTextureMemory;
-        public static ulong nonStreamingTextureMemory => currentTextureMemory;
         public static ulong nonStreamingTextureCount { get { ulong n = 0; foreach (Texture t in s_textures) if (!t.m_destroyed) n++; return n; } }
-        public static ulong streamingTextureCount => 0;
-        public static ulong streamingMipmapUploadCount => 0;
         public static bool streamingTextureForceLoadAll { get; set; }
         public static bool streamingTextureDiscardUnusedMips { get; set; }
-        public static void SetGlobalAnisotropicFilteringLimits(int forcedMin, int globalMax) { }
     }
 
     public class Texture2D : Texture
@@ -486,24 +445,6 @@ namespace UnityEngine
             Init(width, height, textureFormat, mipChain ? -1 : 1, linear);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
-        {
-            Init(width, height, textureFormat, mipCount, linear);
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags)
-        {
-            Init(width, height, TextureFormatInfo.FromGraphicsFormat(format), (flags & TextureCreationFlags.MipChain) != 0 ? -1 : 1, !GraphicsFormatUtility.IsSRGBFormat(format));
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public Texture2D(int width, int height, GraphicsFormat format, int mipCount, TextureCreationFlags flags)
-        {
-            Init(width, height, TextureFormatInfo.FromGraphicsFormat(format), mipCount, !GraphicsFormatUtility.IsSRGBFormat(format));
-        }
-
         private void Init(int width, int height, TextureFormat format, int mipCount, bool linear)
         {
             if (width <= 0 || height <= 0) throw new UnityException("Failed to create texture because of invalid parameters.");
@@ -522,13 +463,6 @@ namespace UnityEngine
         public override int mipmapCount => m_mipCount;
         public override bool isReadable => m_readable;
         public override GraphicsFormat graphicsFormat => TextureFormatInfo.ToGraphicsFormat(m_format, m_linear);
-        public bool alphaIsTransparency { get; set; }
-        public int requestedMipmapLevel { get; set; } = -1;
-        public int desiredMipmapLevel => -1;
-        public int loadedMipmapLevel => 0;
-        public bool streamingMipmaps => false;
-        public int streamingMipmapsPriority => 0;
-        public bool isPartOfStreamingMipmapLevelRange => false;
 
         internal override long GpuBytes() => TextureFormatInfo.ChainBytes(m_format, m_width, m_height, m_mipCount);
 
@@ -549,10 +483,6 @@ namespace UnityEngine
         }
 
         public static Texture2D whiteTexture => Solid(ref s_white, "UnityWhite", new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => Solid(ref s_black, "UnityBlack", new Color32(0, 0, 0, 255));
-        public static Texture2D grayTexture => Solid(ref s_gray, "UnityGrey", new Color32(128, 128, 128, 255));
-        public static Texture2D normalTexture => Solid(ref s_normal, "UnityNormalMap", new Color32(128, 128, 255, 255));
-        public static Texture2D redTexture => Solid(ref s_red, "UnityRed", new Color32(255, 0, 0, 255));
 
         private void CheckReadable()
         {
@@ -571,47 +501,6 @@ namespace UnityEngine
             int w = Math.Max(1, m_width >> mip), h = Math.Max(1, m_height >> mip);
             return TextureFormatInfo.Decode(m_data, (int)off, m_format, w, h);
         }
-
-        public Color[] GetPixels() => GetPixels(0);
-
-        public Color[] GetPixels(int miplevel)
-        {
-            CheckReadable();
-            Color32[] px = miplevel == 0 ? CurrentPixels() : ReadPixels32(miplevel);
-            var r = new Color[px.Length];
-            for (int i = 0; i < px.Length; i++) r[i] = px[i];
-            return r;
-        }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            Color32[] px = CurrentPixels();
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    r[j * blockWidth + i] = px[(y + j) * m_width + x + i];
-            return r;
-        }
-
-        public Color32[] GetPixels32() => GetPixels32(0);
-
-        public Color32[] GetPixels32(int miplevel)
-        {
-            CheckReadable();
-            return miplevel == 0 ? (Color32[])CurrentPixels().Clone() : ReadPixels32(miplevel);
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            Color32[] px = CurrentPixels();
-            x = Math.Clamp(x, 0, m_width - 1);
-            y = Math.Clamp(y, 0, m_height - 1);
-            return px[y * m_width + x];
-        }
-
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_width), (int)(v * m_height));
 
         private Color32[] Editable()
         {
@@ -636,14 +525,6 @@ namespace UnityEngine
             for (int i = 0; i < px.Length; i++) px[i] = colors[i];
         }
 
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            Color32[] px = Editable();
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    if (x + i < m_width && y + j < m_height) px[(y + j) * m_width + x + i] = colors[j * blockWidth + i];
-        }
-
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
 
         public void SetPixels32(Color32[] colors, int miplevel)
@@ -654,8 +535,6 @@ namespace UnityEngine
         }
 
         public void Apply() => Apply(true, false);
-
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
@@ -711,22 +590,6 @@ namespace UnityEngine
             LoadRawTextureData((IntPtr)data.GetUnsafeReadOnlyPtr(), data.Length * Marshal.SizeOf<T>());
         }
 
-        public byte[] GetRawTextureData()
-        {
-            CheckReadable();
-            return (byte[])m_data.Clone();
-        }
-
-        public unsafe NativeArray<T> GetRawTextureData<T>() where T : struct
-        {
-            CheckReadable();
-            var arr = new NativeArray<T>(m_data.Length / Marshal.SizeOf<T>(), Allocator.Persistent);
-            Marshal.Copy(m_data, 0, (IntPtr)arr.GetUnsafePtr(), arr.Length * Marshal.SizeOf<T>());
-            return arr;
-        }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, m_format, m_mipCount > 1);
-
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
             if (!m_readable) throw new UnityException("Texture '" + NameCore() + "' is not readable; it can't be reinitialized.");
@@ -735,13 +598,6 @@ namespace UnityEngine
             SetNameCore(keep);
             return true;
         }
-
-        public bool Reinitialize(int width, int height, GraphicsFormat format, bool hasMipMap) =>
-            Reinitialize(width, height, TextureFormatInfo.FromGraphicsFormat(format), hasMipMap);
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         // DXT1 for opaque formats, DXT5 for formats with alpha; the pixels stay as they were.
         public void Compress(bool highQuality)
@@ -756,34 +612,7 @@ namespace UnityEngine
             Touch();
         }
 
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
-
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
-        {
-            Color32[] px = Editable();
-            RenderTexture src = RenderTexture.active;
-            Color32[] from = src != null ? src.ReadPixels32(0) : null;
-            int sw = src != null ? src.width : Screen.width;
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                {
-                    int dx = destX + x, dy = destY + y;
-                    if (dx >= m_width || dy >= m_height) continue;
-                    int sx = (int)source.x + x, sy = (int)source.y + y;
-                    px[dy * m_width + dx] = from != null && sy * sw + sx < from.Length ? from[sy * sw + sx] : new Color32(0, 0, 0, 255);
-                }
-        }
-
-        public void UpdateExternalTexture(IntPtr nativeTex) { }
-
-        public static Texture2D CreateExternalTexture(int width, int height, TextureFormat format, bool mipChain, bool linear, IntPtr nativeTex) =>
-            new Texture2D(width, height, format, mipChain, linear);
-
         public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
-
-        public bool LoadImage(byte[] data) => ImageConversion.LoadImage(this, data, false);
-
-        public bool LoadImage(byte[] data, bool markNonReadable) => ImageConversion.LoadImage(this, data, markNonReadable);
 
         // ImageConversion's way in: the decoded image replaces size, format and pixels.
         internal void SetDecoded(int w, int h, Color32[] px, bool hasAlpha, bool markNonReadable)
@@ -816,93 +645,13 @@ namespace UnityEngine
             m_slices = new Color32[depth][];
         }
 
-        public Texture2DArray(int width, int height, int depth, GraphicsFormat format, TextureCreationFlags flags)
-            : this(width, height, depth, TextureFormatInfo.FromGraphicsFormat(format), (flags & TextureCreationFlags.MipChain) != 0, !GraphicsFormatUtility.IsSRGBFormat(format)) { }
-
         public int depth { get; }
-        public TextureFormat format => m_format;
         public override int mipmapCount => m_mipCount;
         public override bool isReadable => true;
         public override TextureDimension dimension => TextureDimension.Tex2DArray;
         public override GraphicsFormat graphicsFormat => TextureFormatInfo.ToGraphicsFormat(m_format, m_linear);
 
         internal override long GpuBytes() => TextureFormatInfo.ChainBytes(m_format, m_width, m_height, m_mipCount) * depth;
-
-        public void SetPixels(Color[] colors, int arrayElement) => SetPixels(colors, arrayElement, 0);
-
-        public void SetPixels(Color[] colors, int arrayElement, int miplevel)
-        {
-            var px = new Color32[colors.Length];
-            for (int i = 0; i < px.Length; i++) px[i] = colors[i];
-            if (miplevel == 0) m_slices[arrayElement] = px;
-        }
-
-        public void SetPixels32(Color32[] colors, int arrayElement) => SetPixels32(colors, arrayElement, 0);
-
-        public void SetPixels32(Color32[] colors, int arrayElement, int miplevel)
-        {
-            if (miplevel == 0) m_slices[arrayElement] = (Color32[])colors.Clone();
-        }
-
-        public Color[] GetPixels(int arrayElement) => GetPixels(arrayElement, 0);
-
-        public Color[] GetPixels(int arrayElement, int miplevel)
-        {
-            Color32[] px = m_slices[arrayElement] ?? new Color32[m_width * m_height];
-            var r = new Color[px.Length];
-            for (int i = 0; i < px.Length; i++) r[i] = px[i];
-            return r;
-        }
-
-        public void Apply() => Touch();
-        public void Apply(bool updateMipmaps) => Touch();
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) => Touch();
-    }
-
-    public struct RenderTextureDescriptor
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int msaaSamples { get; set; }
-        public int volumeDepth { get; set; }
-        public int mipCount { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
-        public GraphicsFormat graphicsFormat { get; set; }
-        public GraphicsFormat depthStencilFormat { get; set; }
-        public int depthBufferBits { get; set; }
-        public TextureDimension dimension { get; set; }
-        public bool sRGB { get; set; }
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; }
-        public bool enableRandomWrite { get; set; }
-        public bool bindMS { get; set; }
-        public bool useDynamicScale { get; set; }
-        public RenderTextureMemoryless memoryless { get; set; }
-        public VRTextureUsage vrUsage { get; set; }
-
-        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
-
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat) : this(width, height, colorFormat, 0) { }
-
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) : this()
-        {
-            this.width = width;
-            this.height = height;
-            this.colorFormat = colorFormat;
-            this.depthBufferBits = depthBufferBits;
-            msaaSamples = 1;
-            volumeDepth = 1;
-            mipCount = -1;
-            dimension = TextureDimension.Tex2D;
-            sRGB = QualitySettings.activeColorSpace == ColorSpace.Linear;
-            autoGenerateMips = true;
-            graphicsFormat = GraphicsFormat.R8G8B8A8_UNorm;
-        }
-
-        public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits) : this(width, height, RenderTextureFormat.Default, depthBufferBits)
-        {
-            graphicsFormat = colorFormat;
-        }
     }
 
     public class RenderTexture : Texture
@@ -914,8 +663,6 @@ namespace UnityEngine
         private bool m_inTemporaryPool;
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -929,23 +676,6 @@ namespace UnityEngine
             dimension2 = TextureDimension.Tex2D;
         }
 
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, int mipCount) : this(width, height, depth, format, RenderTextureReadWrite.Default)
-        {
-            useMipMap = mipCount != 1;
-        }
-
-        public RenderTexture(int width, int height, int depth, GraphicsFormat format) : this(width, height, depth, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default)
-        {
-            m_graphicsFormat = format;
-        }
-
-        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat, desc.sRGB ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear)
-        {
-            descriptor = desc;
-        }
-
-        public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.descriptor) { }
-
         private GraphicsFormat? m_graphicsFormat;
         private TextureDimension dimension2;
 
@@ -954,55 +684,13 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get => m_format; set { CheckNotCreated(); m_format = value; } }
         public override GraphicsFormat graphicsFormat => m_graphicsFormat ?? GraphicsFormatUtility.GetGraphicsFormat(m_format, sRGB ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear);
-        public GraphicsFormat depthStencilFormat { get; set; }
         public int antiAliasing { get; set; }
         public bool enableRandomWrite { get; set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public bool sRGB { get; private set; }
         public int volumeDepth { get; set; }
-        public bool useDynamicScale { get; set; }
-        public bool bindTextureMS { get; set; }
-        public RenderTextureMemoryless memorylessMode { get; set; }
-        public VRTextureUsage vrUsage { get; set; }
-        public new TextureDimension dimension { get => dimension2; set => dimension2 = value; }
         public override int mipmapCount => useMipMap ? TextureFormatInfo.MipCountFor(m_width, m_height) : 1;
-
-        public RenderTextureDescriptor descriptor
-        {
-            get => new RenderTextureDescriptor(m_width, m_height, m_format, depth)
-            {
-                msaaSamples = antiAliasing,
-                volumeDepth = volumeDepth,
-                enableRandomWrite = enableRandomWrite,
-                useMipMap = useMipMap,
-                autoGenerateMips = autoGenerateMips,
-                sRGB = sRGB,
-                dimension = dimension2,
-                useDynamicScale = useDynamicScale,
-                graphicsFormat = graphicsFormat,
-                memoryless = memorylessMode,
-                vrUsage = vrUsage
-            };
-            set
-            {
-                CheckNotCreated();
-                m_width = value.width;
-                m_height = value.height;
-                depth = value.depthBufferBits;
-                m_format = value.colorFormat == RenderTextureFormat.Default ? RenderTextureFormat.ARGB32 : value.colorFormat;
-                antiAliasing = Math.Max(1, value.msaaSamples);
-                volumeDepth = Math.Max(1, value.volumeDepth);
-                enableRandomWrite = value.enableRandomWrite;
-                useMipMap = value.useMipMap;
-                autoGenerateMips = value.autoGenerateMips;
-                sRGB = value.sRGB;
-                dimension2 = value.dimension == TextureDimension.None ? TextureDimension.Tex2D : value.dimension;
-                useDynamicScale = value.useDynamicScale;
-                memorylessMode = value.memoryless;
-                vrUsage = value.vrUsage;
-            }
-        }
 
         private void CheckNotCreated()
         {
@@ -1023,12 +711,6 @@ namespace UnityEngine
         }
 
         public bool IsCreated() => m_created;
-
-        public void DiscardContents() { m_pixels = null; }
-        public void DiscardContents(bool discardColor, bool discardDepth) { if (discardColor) m_pixels = null; }
-        public void MarkRestoreExpected() { }
-        public void GenerateMips() { }
-        public void ResolveAntiAliasedSurface() { }
 
         internal override long GpuBytes() =>
             m_created ? (long)m_width * m_height * TextureFormatInfo.RenderBytesPerPixel(m_format) * Math.Max(1, antiAliasing) + (depth > 0 ? (long)m_width * m_height * 4 : 0) : 0;
@@ -1058,22 +740,13 @@ namespace UnityEngine
 
         private static RenderTexture s_active;
 
-        public static RenderTexture active
-        {
-            get => s_active;
-            set => s_active = value;
-        }
-
         internal static void ResetStatics()
         {
             s_active = null;
             s_temporary.Clear();
         }
 
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default, 1);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(width, height, depthBuffer, format, readWrite, 1);
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
         {
@@ -1092,12 +765,6 @@ namespace UnityEngine
             return rt;
         }
 
-        public static RenderTexture GetTemporary(RenderTextureDescriptor desc)
-        {
-            RenderTexture rt = GetTemporary(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat, desc.sRGB ? RenderTextureReadWrite.sRGB : RenderTextureReadWrite.Linear, Math.Max(1, desc.msaaSamples));
-            return rt;
-        }
-
         public static void ReleaseTemporary(RenderTexture temp)
         {
             if (temp == null) return;
@@ -1109,10 +776,8 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         private Sprite() { }
 
@@ -1123,18 +788,11 @@ namespace UnityEngine
             if (texture == null) return null;
             return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
         }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            Create(texture, rect, pivot, pixelsPerUnit);
     }
-
-    public enum SpriteMeshType { FullRect, Tight }
 
     /// <summary>PNG coding of textures (8-bit grey, grey+alpha, RGB and RGBA; no interlace).</summary>
     public static class ImageConversion
     {
-        public static bool EnableLegacyPngGammaRuntimeLoadBehavior { get; set; }
-
         public static byte[] EncodeToPNG(this Texture2D tex)
         {
             Color32[] px = tex.ReadPixels32(0);
@@ -1168,9 +826,6 @@ namespace UnityEngine
             Chunk(ms, "IEND", Array.Empty<byte>());
             return ms.ToArray();
         }
-
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToPNG(tex);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => EncodeToPNG(tex);
 
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform m_parent;
@@ -32,24 +30,6 @@ namespace UnityEngine
                 return t;
             }
         }
-
-        public int childCount => m_children.Count;
-
-        public Transform GetChild(int index) => m_children[index];
-
-        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
-
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null) return;
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Math.Clamp(index, 0, m_parent.m_children.Count), this);
-        }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -78,11 +58,6 @@ namespace UnityEngine
 
         private static float Div(float a, float b) => b == 0f ? a : a / b;
 
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_children.ToArray()) c.SetParent(null, true);
-        }
-
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; t != null; t = t.m_parent)
@@ -105,8 +80,6 @@ namespace UnityEngine
             return t;
         }
 
-        public Transform FindChild(string n) => Find(n);
-
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
         public Vector3 localPosition
@@ -127,12 +100,6 @@ namespace UnityEngine
             set { m_localScale = value; hasChanged = true; }
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => m_localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 position
         {
             get => m_parent == null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
@@ -143,12 +110,6 @@ namespace UnityEngine
         {
             get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
-        }
-
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
         }
 
         public Vector3 lossyScale
@@ -191,86 +152,12 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             this.position = position;
             this.rotation = rotation;
-        }
-
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            if (relativeTo == Space.World) position += translation;
-            else position += TransformDirection(translation);
-        }
-
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-
-        public void Translate(Vector3 translation, Transform relativeTo)
-        {
-            position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
-        }
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = localRotation * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            if (relativeTo == Space.Self) localRotation = localRotation * q;
-            else rotation = q * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 dir = worldPosition - position;
-            if (dir.sqrMagnitude < 1e-12f) return;
-            rotation = Quaternion.LookRotation(dir, worldUp);
         }
 
         internal override void DestroyNow()

@@ -5,21 +5,15 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
-        MouseMove = 2,
-        MouseDrag = 3,
         KeyDown = 4,
         KeyUp = 5,
-        ScrollWheel = 6,
         Repaint = 7,
         Layout = 8,
-        Ignore = 11,
         Used = 12,
     }
 
     public sealed class Event
     {
-        public Event() { }
-
         internal Event(EventType type) { this.type = type; }
 
         public EventType type { get; set; }
@@ -35,13 +29,11 @@ namespace UnityEngine
         public Vector2 mousePosition
         {
             get => GuiState.LocalMouse;
-            set => GuiState.ScreenMouse = GuiState.ToScreen(value);
         }
 
         public static Event current
         {
             get => GuiState.Current;
-            set => GuiState.Current = value;
         }
 
         /// <summary>Marks the event as taken; Layout and Repaint stay what they are.</summary>

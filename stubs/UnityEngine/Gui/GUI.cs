@@ -37,7 +37,6 @@ namespace UnityEngine
         public static string tooltip
         {
             get => GuiState.Tooltip ?? "";
-            set => GuiState.Tooltip = value;
         }
 
         public static void SetNextControlName(string name) => GuiState.NextControlName = name;
@@ -122,7 +121,6 @@ namespace UnityEngine
         public static int hotControl
         {
             get => GuiState.HotControl;
-            set => GuiState.HotControl = value;
         }
 
         public static string systemCopyBuffer { get; set; } = "";

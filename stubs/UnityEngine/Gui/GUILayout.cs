@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     public sealed class GUILayoutOption
     {
-        internal enum Kind { Width, Height, MinWidth, MaxWidth, MinHeight, MaxHeight, ExpandWidth, ExpandHeight }
+        internal enum Kind { Width, Height, MinWidth, MaxWidth, MinHeight, MaxHeight, ExpandWidth }
 
         internal readonly Kind kind;
         internal readonly float value;

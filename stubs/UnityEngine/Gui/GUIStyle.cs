@@ -7,20 +7,15 @@ namespace UnityEngine
     {
         UpperLeft = 0,
         UpperCenter = 1,
-        UpperRight = 2,
         MiddleLeft = 3,
         MiddleCenter = 4,
         MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8,
     }
 
     public enum FontStyle
     {
         Normal = 0,
         Bold = 1,
-        Italic = 2,
         BoldAndItalic = 3,
     }
 
@@ -63,8 +58,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public static readonly GUIContent none = new GUIContent("");
-
-        public GUIContent() : this("") { }
 
         public GUIContent(string text) : this(text, null) { }
 
