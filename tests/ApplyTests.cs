@@ -50,6 +50,10 @@ namespace GraphicsOverdrive.Tests
             s.Do("frames 3", "play", "frames 20");
             GameCamera cam = GameCamera.instance;
             PostProcessingBehaviour post = CameraEffects.instance.GetComponent<PostProcessingBehaviour>();
+            // The new world's camera, its effects and the grass carry the dials within a few frames, with no click.
+            Assert.Equal(80f, GameCamera.instance.m_fov);
+            Assert.Equal(1.7f, post.profile.bloom.settings.bloom.intensity);
+            Assert.Equal(100f, ClutterSystem.instance.m_distance);
             AmplifyOcclusionEffect ao = CameraEffects.instance.GetComponent<AmplifyOcclusionEffect>();
             float gameFog = FogAfterSetEnv() / 0.5f;
             float gameBloom = BloomModel.Settings.defaultSettings.bloom.intensity;
@@ -147,6 +151,36 @@ namespace GraphicsOverdrive.Tests
         }
 
         [Fact]
+        public void OneGrassChangeRebuildsTheGrassWithinASecond()
+        {
+            using var game = new GameFolder();
+            using var s = new GameRun.Running(game);
+            s.Do("frames 3", "play", "key F11", "click Expert", "click Foliage", "frames 60");
+            InstanceRenderer[] grass = UnityEngine.Object.FindObjectsOfType<InstanceRenderer>();
+            Assert.NotEmpty(grass);
+            // The first field of the Foliage tab is the grass distance.
+            s.Do("type 100", "key Return", "frames 40");
+            Assert.Equal(100f, ClutterSystem.instance.m_distance);
+            Assert.All(grass, g => Assert.True(g == null));
+        }
+
+        [Fact]
+        public void TheGamesOwnApplyIsFollowedByTheDials()
+        {
+            using var game = new GameFolder();
+            using var s = new GameRun.Running(game);
+            s.Do("frames 3", "play", "frames 20");
+            int lights = LightLod.m_lightLimit, shadows = LightLod.m_shadowLimit;
+            float distance = ClutterSystem.instance.m_distance;
+            // VSync Off saves through the game's graphics settings, which apply the game's own light limits and grass.
+            s.Do("key F11", "click Off", "frames 2");
+            Assert.False(GraphicsSettingsManager.Instance.ActiveSettings.m_presentSettings.m_vsync);
+            Assert.Equal(lights, LightLod.m_lightLimit);
+            Assert.Equal(shadows, LightLod.m_shadowLimit);
+            Assert.Equal(distance, ClutterSystem.instance.m_distance);
+        }
+
+        [Fact]
         public void CameraDialsYieldToAnotherModAndGiveBackOnlyTheirOwnValues()
         {
             using var game = new GameFolder();
@@ -240,6 +274,29 @@ namespace GraphicsOverdrive.Tests
             // 60 Hz, even pacing: the game renders at most half of the shown 60 fps.
             Assert.Equal(30, Application.targetFrameRate);
             Assert.Contains("frame generation on, one frame halfway, up to 60 fps shown, half refresh off, Vsync off: the game renders at most 30 fps", GameRun.Log(game));
+        }
+
+        [Fact]
+        public void PacedFramesQueueTwoWithoutTheGuardPuttingTheSettingBack()
+        {
+            using var game = new GameFolder();
+            WriteCfg(game, "[4 - LOD & Streaming]\nMaxQueuedFrames = 1\n");
+            using var s = new GameRun.Running(game);
+            string engine = s.Do("frames 3", "key F11", "click Expert", "click Engine", "frames 60", "screen");
+            Assert.Equal(2, QualitySettings.maxQueuedFrames);
+            Assert.Contains("queued frames 2", engine);
+            Assert.DoesNotContain("Put back: Max queued frames", engine);
+        }
+
+        [Fact]
+        public void WithTheMasterSwitchOffTheFramesAreNotPaced()
+        {
+            using var game = new GameFolder();
+            game.Write(GameRun.Cfg, "[0 - Master]\nMasterEnable = false\n\n[4 - LOD & Streaming]\nMaxQueuedFrames = 3\n\n[Display]\nHalfRefreshRate = true\n");
+            using var s = new GameRun.Running(game);
+            s.Do("frames 10");
+            Assert.NotEqual(30, Application.targetFrameRate);
+            Assert.NotEqual(3, QualitySettings.maxQueuedFrames);
         }
 
         [Fact]

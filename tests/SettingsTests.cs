@@ -255,6 +255,20 @@ namespace GraphicsOverdrive.Tests
         }
 
         [Fact]
+        public void ASavedPresetLoadedFromTheOverlayIsTheOneAppliedAtTheNextStart()
+        {
+            using var game = new GameFolder();
+            GameRun.Play(game, "frames 3", "key F11", "frames 1", "click Expert", "click Overdrive Ultra", "click Shadows", "type 275",
+                "click Presets", "type Night Run", "click Save Preset", "click Balanced Fidelity", "frames 1", "click 📁 Night Run", "frames 1", "quit");
+            Assert.Equal("1920x1080:Night Run", Value(game.Read(GameRun.Cfg), "ResolutionPresetsMap"));
+            GameRun.Play(game, "frames 5", "quit");
+            Assert.Contains("Auto-applying last preset 'Night Run'...", GameRun.Log(game));
+            string cfg = game.Read(GameRun.Cfg);
+            Assert.Equal("Night Run", Value(cfg, "CurrentPreset"));
+            Assert.Equal("275", Value(cfg, "ShadowDistance"));
+        }
+
+        [Fact]
         public void BuiltInPresetFromTheBasicPageWritesItsValues()
         {
             using var game = new GameFolder();
@@ -308,12 +322,15 @@ namespace GraphicsOverdrive.Tests
         }
 
         [Fact]
-        public void ExclusiveControlPutsBackAQualityValueTheGameChanged()
+        public void ExclusiveControlPutsBackAQualityValueAnotherModChanged()
         {
             using var game = new GameFolder();
-            // VSync off is saved through the game's graphics settings, which write their own shadow distance and LOD bias.
-            string screen = GameRun.Play(game, "frames 3", "key F11", "frames 1", "click Off", "frames 2",
-                "click Expert", "click Engine", "frames 1", "screen", "quit");
+            using var run = new GameRun.Running(game);
+            run.Do("frames 3");
+            // Another mod writes its own shadow distance and LOD bias.
+            UnityEngine.QualitySettings.shadowDistance = 120f;
+            UnityEngine.QualitySettings.lodBias = 2f;
+            string screen = run.Do("key F11", "frames 1", "click Expert", "click Engine", "frames 1", "screen");
             string log = GameRun.Log(game);
             Assert.Contains("[Exclusive control] Shadow distance: was 120, set back to 220", log);
             Assert.Contains("[Exclusive control] LOD bias: was 2, set back to 2.5", log);
@@ -322,16 +339,16 @@ namespace GraphicsOverdrive.Tests
         }
 
         [Fact]
-        public void WithoutExclusiveControlTheGamesQualityValueStays()
+        public void WithoutExclusiveControlAnotherModsQualityValueStays()
         {
             using var game = new GameFolder();
             game.Write(GameRun.Cfg, "[0 - Master]\nExclusiveControl = false\n");
-            // (No other overlay click after it: any setting changed there makes the mod apply all its dials again.)
-            GameRun.Play(game, "frames 3", "key F11", "frames 1", "click Off", "frames 5", "quit");
-            Assert.Contains("Vsync off saved through the game's graphics settings", GameRun.Log(game));
+            using var run = new GameRun.Running(game);
+            run.Do("frames 3");
+            UnityEngine.QualitySettings.shadowDistance = 120f;
+            run.Do("frames 5");
             Assert.DoesNotContain("[Exclusive control]", GameRun.Log(game));
             Assert.Equal(120f, UnityEngine.QualitySettings.shadowDistance);
-            Assert.Equal(2f, UnityEngine.QualitySettings.lodBias);
         }
     }
 }

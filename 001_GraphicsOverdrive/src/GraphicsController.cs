@@ -90,7 +90,7 @@ namespace GraphicsOverdrive
         private static bool s_logThisPass;
 
         /// <summary>Called every frame: reapplies the render scale when the screen height changes, hands the graphics
-        /// back when the master switch goes off, and runs a requested apply.</summary>
+        /// back when the master switch goes off, runs a requested apply and a pending grass rebuild.</summary>
         public static void Tick()
         {
             int screenHeight = Screen.height;
@@ -114,6 +114,8 @@ namespace GraphicsOverdrive
             }
 
             if (s_applyRequested) ApplyAll();
+            // A grass change waits out ClutterRebuildDelay: the debounced rebuild is run from here.
+            if (s_clutterDirty && ClutterSystem.instance != null) ApplyClutter(ClutterSystem.instance);
         }
 
         /// <summary>
@@ -278,7 +280,7 @@ namespace GraphicsOverdrive
                 QualitySettings.skinWeights = SkinWeights.FourBones;
 
                 // Async GPU Upload
-                QualitySettings.maxQueuedFrames = GraphicsConfig.MaxQueuedFrames.Value;
+                QualitySettings.maxQueuedFrames = DisplayPacing.QueuedFrames;
                 QualitySettings.particleRaycastBudget = GraphicsConfig.ParticleRaycastBudget.Value;
                 QualitySettings.softParticles = GraphicsConfig.SoftParticles.Value;
                 QualitySettings.asyncUploadBufferSize = GraphicsConfig.AsyncUploadBufferSizeMB.Value;

@@ -1184,6 +1184,11 @@ namespace GraphicsOverdrive
                     m_presetStatusMsg =
                         $"Could not load '{blur}' (see the BepInEx log).";
                 }
+                else
+                {
+                    // Linked to this display as ApplyPreset does, so the next start applies it again.
+                    Presets.GraphicPresets.SaveResolutionPreset(blur);
+                }
             }
 
             string note = "Your saved preset.";
@@ -1651,6 +1656,7 @@ namespace GraphicsOverdrive
                         // The field is cleared only after a successful save, so a failed name can
                         // be fixed and tried again.
                         m_customPresetInput = "";
+                        Presets.GraphicPresets.SaveResolutionPreset(shown);
                     }
                     // The list must show this save.
                     m_presetNames = null;
@@ -1683,6 +1689,7 @@ namespace GraphicsOverdrive
                     if (GUILayout.Button((isCurrent ? "▶ " : "📁 ") + pName, m_btnStyle, GUILayout.Height(28)))
                     {
                         m_presetStatusOk = Presets.GraphicPresets.LoadCustomPreset(pName);
+                        if (m_presetStatusOk) Presets.GraphicPresets.SaveResolutionPreset(pName);
                         m_presetStatusMsg = m_presetStatusOk
                             ? $"Loaded preset '{pName}'."
                             : $"Could not load '{pName}' (see the BepInEx log).";

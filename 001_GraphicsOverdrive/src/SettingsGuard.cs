@@ -335,7 +335,7 @@ namespace GraphicsOverdrive
             Keep("LOD cross-fade", QualitySettings.enableLODCrossFade, GraphicsConfig.EnableLodCrossFade.Value, v => QualitySettings.enableLODCrossFade = v);
             Keep("Soft particles", QualitySettings.softParticles, GraphicsConfig.SoftParticles.Value, v => QualitySettings.softParticles = v);
             Keep("Particle raycast budget", QualitySettings.particleRaycastBudget, GraphicsConfig.ParticleRaycastBudget.Value, v => QualitySettings.particleRaycastBudget = v);
-            Keep("Max queued frames", QualitySettings.maxQueuedFrames, GraphicsConfig.MaxQueuedFrames.Value, v => QualitySettings.maxQueuedFrames = v);
+            Keep("Max queued frames", QualitySettings.maxQueuedFrames, DisplayPacing.QueuedFrames, v => QualitySettings.maxQueuedFrames = v);
             Keep("Anisotropic filtering", (int)QualitySettings.anisotropicFiltering, (int)GraphicsConfig.AnisotropicMode.Value, v => QualitySettings.anisotropicFiltering = (AnisotropicFiltering)v);
             // A mipmap limit of 0 means full-resolution textures. This is held only while the
             // option is on; otherwise the game's value is left alone.

@@ -15,6 +15,8 @@ namespace GraphicsOverdrive.Patches
                 {
                     // Records the new camera's own values before any dial is written to it.
                     CameraDials.OnCameraAwake(__instance);
+                    // The new world's camera, post-processing and grass then get the dials.
+                    GraphicsController.RequestApply();
                 }
                 catch (Exception ex)
                 {

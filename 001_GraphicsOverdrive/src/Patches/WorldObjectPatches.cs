@@ -264,6 +264,10 @@ namespace GraphicsOverdrive.Patches
             [HarmonyPostfix]
             public static void Postfix(PresentManager __instance, int targetFrameRate, ref int __result)
             {
+                if (!GraphicsConfig.MasterEnable.Value)
+                {
+                    return;
+                }
                 try
                 {
                     // Outside the stress test, DisplayPacing decides the limit. During it, the
