@@ -251,7 +251,7 @@ namespace GraphicsOverdrive.Tests
 
             // A texture pack's arrays fill the card (as a terrain pack does): the health is read
             // from the estimate, so it moves with the settings.
-            var array = new Texture2DArray(4096, 4096, 28, TextureFormat.RGBA32, true);
+            var array = new Texture2DArray(4096, 4096, 56, TextureFormat.RGBA32, true);
             string heavy = run.Do("frames 320", "screen");
             Assert.Contains("| Label \"Status: Moderate Load\"", heavy);
             string light = run.Do("click Vanilla", "frames 40", "screen");

@@ -605,8 +605,8 @@ namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        // The engine's graphics memory: textures and render targets.
-        public static long GetAllocatedMemoryForGraphicsDriver() => (long)Texture.currentTextureMemory;
+        // The engine's graphics memory: textures, texture arrays and render targets.
+        public static long GetAllocatedMemoryForGraphicsDriver() => (long)Texture.Resident(true);
 
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false) + GetAllocatedMemoryForGraphicsDriver();
     }

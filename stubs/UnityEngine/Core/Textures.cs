@@ -416,7 +416,9 @@ namespace UnityEngine
 
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         public static int masterTextureLimit { get; set; }
-        public static ulong currentTextureMemory { get { ulong s = 0; foreach (Texture t in s_textures) if (!t.m_destroyed) s += (ulong)t.GpuBytes(); return s; } }
+        // Unity's counter leaves texture arrays out; the driver's figure holds them too.
+        public static ulong currentTextureMemory => Resident(false);
+        internal static ulong Resident(bool arrays) { ulong s = 0; foreach (Texture t in s_textures) if (!t.m_destroyed && (arrays || !(t is Texture2DArray))) s += (ulong)t.GpuBytes(); return s; }
         public static ulong nonStreamingTextureCount { get { ulong n = 0; foreach (Texture t in s_textures) if (!t.m_destroyed) n++; return n; } }
         public static bool streamingTextureForceLoadAll { get; set; }
         public static bool streamingTextureDiscardUnusedMips { get; set; }
