@@ -91,6 +91,19 @@ namespace GraphicsOverdrive.Tests
         }
 
         [Fact]
+        public void Fsr3ShiftsTheMipBiasOfTheWorldsTexturesAndVanillaPutsItBack()
+        {
+            using var game = new GameFolder();
+            using var run = new GameRun.Running(game);
+            run.Do("frames 3", "play", "frames 60", "key F11", "click Expert", "click Scaling", "click FSR 3", "frames 40");
+            UnityEngine.Texture bark = System.Linq.Enumerable.First(UnityEngine.Resources.FindObjectsOfTypeAll<UnityEngine.Material>(), m => m.name == "beech_bark").mainTexture;
+            // Auto: log2 of the render width over the output width, minus one.
+            Assert.Equal(Math.Log(1280.0 / 1920.0, 2.0) - 1.0, bark.mipMapBias, 3);
+            run.Do("click Vanilla", "frames 2");
+            Assert.Equal(0f, bark.mipMapBias);
+        }
+
+        [Fact]
         public void DlssIsOfferedOnlyWithTheAddOnAndAnNvidiaDevice()
         {
             using var game = new GameFolder();

@@ -92,8 +92,9 @@ namespace GraphicsOverdrive.Tests
                 Light sun = EnvMan.instance.m_dirLight;
                 Assert.Contains(sun.GetCommandBuffers(LightEvent.AfterScreenspaceMask), b => b.name == "GraphicsOverdrive ray-traced shadows (shadow mask)");
 
-                // What the scene holds within the traced reach: every terrain cell, and the rocks, trunks and leaf
-                // cards within range + 30 m; the leaves are traced with the one mask of their texture.
+                // What the scene holds within the traced reach: every terrain cell, the rocks, trunks and leaf
+                // cards within range + 30 m, and the player's skinned body; the leaves are traced with the one mask
+                // of their texture.
                 Vector3 at = cam.transform.position;
                 float reach = 60f + 30f;
                 int terrain = Heightmap.Instances.OfType<Heightmap>().Count(h => !h.IsDistantLod && h.isActiveAndEnabled);
@@ -102,11 +103,13 @@ namespace GraphicsOverdrive.Tests
                         && r.GetComponent<MeshFilter>()?.sharedMesh != null && r.bounds.SqrDistance(at) <= reach * reach).ToArray();
                 int leaves = casters.Count(r => r.sharedMaterial.name == "beech_leaf");
                 Assert.True(leaves > 0);
-                Assert.Contains("running: " + (terrain + casters.Length) + " objects traced", screen);
+                Assert.Contains("running: " + (terrain + casters.Length + 1) + " objects traced (1 skinned: characters)", screen);
                 Assert.Contains("leaves: " + leaves + " with 1 alpha masks", screen);
-                // The materials reach the router too, the leaves' with the tile read from their texture; the full
-                // line is logged 5 s after the start.
-                Assert.Matches(@"\[RayTracing\] shadows Hybrid, GI \+ reflections \+ water \+ 5 point lights .* records 5, materials [1-9]\d* \(1 tiles", log);
+                // The materials reach the router too, with the tiles read from the leaves', the bark's and the
+                // body's textures; the body's skinned vertices reach it each frame. The full line is logged 5 s
+                // after the start.
+                Assert.Matches(@"\[RayTracing\] shadows Hybrid, GI \+ reflections \+ water \+ 5 point lights .* records 5, materials [1-9]\d* \(3 tiles", log);
+                Assert.Matches(@"router skin builds 1 refits [1-9]\d* refused 0", log);
 
                 // Taken over: while the game camera renders, Unity lights none of the five torches and fires
                 // near the start, and every one is back on after the frame.

@@ -167,6 +167,15 @@ public static class GameStandIn
         Rigidbody body = go.AddComponent<Rigidbody>();
         body.position = point;
         go.AddComponent<BoxCollider>();
+        // The character's body: one skinned mesh on the character's bones, with its textured material.
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        SkinnedMeshRenderer skin = visual.AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = BoxMesh("body", new Vector3(0.6f, 1.8f, 0.4f));
+        skin.rootBone = go.transform;
+        skin.bones = new[] { go.transform, visual.transform };
+        skin.sharedMaterial = new Material(Shader.Find("Custom/Player")) { name = "PlayerMaterial" };
+        skin.sharedMaterial.SetTexture("_MainTex", MipmappedTexture("body_d", new Color32(150, 110, 80, 255), new Color32(90, 60, 40, 255)));
         Player player = go.AddComponent<Player>();
         go.AddComponent<PlayerController>();
         Player.m_localPlayer = player;
@@ -175,6 +184,34 @@ public static class GameStandIn
             GameCamera.instance.transform.position = point + new Vector3(0f, 2.5f, -4f);
         }
         return player;
+    }
+
+    /// <summary>A box standing on its base, with UVs.</summary>
+    private static Mesh BoxMesh(string name, Vector3 size)
+    {
+        var vertices = new Vector3[8];
+        var uvs = new Vector2[8];
+        for (int i = 0; i < 8; i++)
+        {
+            vertices[i] = new Vector3(((i & 1) - 0.5f) * size.x, ((i >> 1) & 1) * size.y, (((i >> 2) & 1) - 0.5f) * size.z);
+            uvs[i] = new Vector2(i & 1, (i >> 1) & 1);
+        }
+        var mesh = new Mesh { name = name, vertices = vertices, uv = uvs };
+        mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+        mesh.RecalculateNormals();
+        mesh.RecalculateBounds();
+        return mesh;
+    }
+
+    /// <summary>A texture with its whole mip chain, as the game's own textures come: a check of two colours.</summary>
+    internal static Texture2D MipmappedTexture(string name, Color32 a, Color32 b)
+    {
+        var texture = new Texture2D(64, 64, TextureFormat.RGBA32, true) { name = name };
+        var pixels = new Color32[64 * 64];
+        for (int i = 0; i < pixels.Length; i++) pixels[i] = (i % 64 / 8 + i / 512) % 2 == 0 ? a : b;
+        texture.SetPixels32(pixels);
+        texture.Apply(true, true);
+        return texture;
     }
 
     /// <summary>After a logout: the world scene goes and the main menu comes back.</summary>

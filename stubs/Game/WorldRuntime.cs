@@ -689,6 +689,7 @@ public class ZoneSystem : MonoBehaviour
     {
         m_barkMaterial = new Material(Shader.Find("Custom/Vegetation")) { name = "beech_bark" };
         m_barkMaterial.SetFloat("_Cull", 2f);
+        m_barkMaterial.SetTexture("_MainTex", GameStandIn.MipmappedTexture("beech_bark_d", new Color32(95, 75, 55, 255), new Color32(70, 55, 40, 255)));
         var trunkMesh = new Mesh { name = "beech_trunk" };
         var trunkVertices = new Vector3[8];
         var trunkUvs = new Vector2[8];

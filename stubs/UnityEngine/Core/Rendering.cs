@@ -419,6 +419,9 @@ namespace UnityEngine
 
         internal byte[] m_data;
         private bool m_valid = true;
+        // A stable handle per buffer, standing in for the native buffer pointer.
+        private static long s_nextHandle = 0x40000000;
+        private readonly IntPtr m_handle = (IntPtr)System.Threading.Interlocked.Add(ref s_nextHandle, 16);
 
         public Target target { get; }
         public int count { get; }
@@ -442,7 +445,7 @@ namespace UnityEngine
 
         public void Release() => Dispose();
 
-        public IntPtr GetNativeBufferPtr() => IntPtr.Zero;
+        public IntPtr GetNativeBufferPtr() => m_valid ? m_handle : IntPtr.Zero;
 
         internal static void Copy(GraphicsBuffer source, GraphicsBuffer dest)
         {
