@@ -125,8 +125,7 @@ namespace GameHost
             EngineLoop.Boot(BepInEx.Paths.GameRootPath, BepInEx.Paths.ProcessName);
             GameStandIn.OpenMainMenu();
             BepInEx.Bootstrap.Chainloader.Reset();
-            BepInEx.Bootstrap.Chainloader.LoadPlugins(context.LoadFromAssemblyPath(
-                Path.Combine(BepInEx.Paths.PluginPath, ModFolder, "GraphicsOverdrive.dll")));
+            BepInEx.Bootstrap.Chainloader.LoadPlugins(context.LoadFromAssemblyPath);
         }
 
         /// <summary>Runs one script line; false once the game has quit.</summary>

@@ -1,6 +1,7 @@
-// Stand-in for the BepInEx mod loader's chainloader: finds the [BepInPlugin] types of an assembly and starts each as a component.
+// Stand-in for the BepInEx mod loader's chainloader: loads every assembly in the plug-ins folder and starts each [BepInPlugin] type as a component.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -15,9 +16,27 @@ namespace BepInEx.Bootstrap
         /// <summary>The object the plug-ins live on.</summary>
         public static GameObject ManagerObject { get; private set; }
 
+        /// <summary>Loads every assembly in Paths.PluginPath and its folders (in path order) with the given loader, and
+        /// starts the plug-ins of each.</summary>
+        public static void LoadPlugins(Func<string, Assembly> load)
+        {
+            foreach (string file in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+            {
+                Assembly assembly;
+                try { assembly = load(file); }
+                catch (Exception e)
+                {
+                    Log.LogWarning("Skipping " + file + ": it is not a plug-in assembly (" + e.Message + ")");
+                    continue;
+                }
+                LoadPlugins(assembly);
+            }
+            Log.LogMessage("Chainloader startup complete");
+        }
+
         /// <summary>Adds each [BepInPlugin] type of the assembly as a component of the "BepInEx_Manager" object
         /// (kept across scene loads) and records it in PluginInfos. A GUID already loaded is skipped.</summary>
-        public static void LoadPlugins(Assembly assembly)
+        private static void LoadPlugins(Assembly assembly)
         {
             if (assembly == null) throw new ArgumentNullException(nameof(assembly));
             Type[] types;
@@ -53,7 +72,6 @@ namespace BepInEx.Bootstrap
                     Log.LogError("Error loading [" + metadata.Name + " " + metadata.Version + "]: " + (e.InnerException ?? e));
                 }
             }
-            Log.LogMessage("Chainloader startup complete");
         }
 
         /// <summary>Forgets every loaded plug-in and the manager object, for a new run in this process.</summary>
