@@ -1,10 +1,7 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using BepInEx;
-using BepInEx.Bootstrap;
 using GameHost;
 using UnityEngine;
 using Xunit;
@@ -302,15 +299,23 @@ namespace GraphicsOverdrive.Tests
             }
         }
 
-        /// <summary>The HD pack's data file: its directory of textures (name, size, data length).</summary>
-        private static void WritePackDirectory(GameFolder game, params (string Name, int Size)[] entries)
+        /// <summary>Installs a stand-in plug-in built beside the tests into the game's plug-ins folder.</summary>
+        private static void InstallPlugin(GameFolder game, string name)
         {
+            Directory.CreateDirectory(game.File("BepInEx/plugins/" + name));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, name + ".dll"), game.File("BepInEx/plugins/" + name + "/" + name + ".dll"));
+        }
+
+        /// <summary>The HD pack with its loader: the data file's directory of textures (name, size, data length), then their data.</summary>
+        private static void WritePack(GameFolder game, params (string Name, int Size, long Length)[] entries)
+        {
+            InstallPlugin(game, "HDValheimTextures");
             game.Write("BepInEx/plugins/HDValheimTexturesData/Textures.dat", "");
             using var w = new BinaryWriter(File.Create(game.File("BepInEx/plugins/HDValheimTexturesData/Textures.dat")));
             w.Write(Encoding.ASCII.GetBytes("BVTB"));
             w.Write((byte)0);
             w.Write(entries.Length);
-            foreach (var (name, size) in entries)
+            foreach (var (name, size, length) in entries)
             {
                 w.Write(Encoding.ASCII.GetBytes(name));
                 w.Write((byte)0);
@@ -318,24 +323,26 @@ namespace GraphicsOverdrive.Tests
                 w.Write(size);
                 w.Write((byte)1);
                 w.Write(0L);
-                w.Write(ChainBytes(size));
+                w.Write(length);
             }
+            foreach (var entry in entries) w.Write(new byte[entry.Length]);
         }
+
+        private static Texture2D Loaded(string name) => Array.Find(Resources.FindObjectsOfTypeAll<Texture2D>(), t => t.name == name);
 
         [Fact]
         public void ATextureLoadedAfterThePackIsFittedAsThePackFitSettingSays()
         {
             using var game = new GameFolder();
-            WritePackDirectory(game, ("rock_d", 2048), ("wood_d", 2048));
+            // Data that is not the texture's full mip chain is left to the loader at full size.
+            WritePack(game, ("rock_d", 2048, ChainBytes(2048)), ("wood_d", 2048, ChainBytes(2048) + 16));
             Texture2D rock, wood;
             using (var run = new GameRun.Running(game))
             {
-                // The pack's loader is installed (the chainloader lists it) and loads its textures after this mod.
-                Chainloader.PluginInfos["Badgers.HDValheimTextures"] = new BepInEx.PluginInfo();
+                // The pack's loader loads its textures at the start, after this mod.
                 run.Do("frames 3");
-                rock = NS_HDValheimTextures.PackLoader.Load("rock_d", 2048, new byte[ChainBytes(2048)]);
-                // Data that is not the texture's full mip chain is left to the loader at full size.
-                wood = NS_HDValheimTextures.PackLoader.Load("wood_d", 2048, new byte[ChainBytes(2048) + 16]);
+                rock = Loaded("rock_d");
+                wood = Loaded("wood_d");
                 string screen = run.Do("frames 200", "key F11", "click Expert", "click Scaling", "screen");
                 Assert.Equal(1024, rock.width);
                 Assert.Equal(11, rock.mipmapCount);
@@ -343,46 +350,40 @@ namespace GraphicsOverdrive.Tests
                 string log = GameRun.Log(game);
                 Assert.Contains("[Textures] pack fit: Willybach's pack: 2 textures, 11 MB at full size, this GPU has 8.0 GB: textures above 1024 px load at 1024 px (3 MB) ([Resolution & AA] TexturePackFit = Max1024)", log);
                 Assert.Contains("[Textures] pack fit: 1 textures loaded at up to 1024 px: 1 MB instead of 5 MB (1 left at full size: their data was not a full mip chain)", log);
-                Assert.Contains("Texture packs: Willybach's HD loader (HDValheimTextures) (texture data 0 MB + 0 MB) • fitted to this GPU: 1 textures loaded at up to 1024 px (1 MB instead of 5 MB)", screen);
+                Assert.Contains("Texture packs: Willybach's HD loader (HDValheimTextures) (texture data 11 MB + 0 MB) • fitted to this GPU: 1 textures loaded at up to 1024 px (1 MB instead of 5 MB)", screen);
                 Assert.Contains("textures above 1024 px load at 1024 px (3 MB)\"", screen);
             }
 
             // With the fit Off the loader is left alone.
             using var off = new GameFolder();
-            WritePackDirectory(off, ("rock_d", 2048), ("wood_d", 2048));
+            WritePack(off, ("rock_d", 2048, ChainBytes(2048)), ("wood_d", 2048, ChainBytes(2048)));
             WriteCfg(off, "6 - Resolution & AA", "TexturePackFit = Off");
             using (var run = new GameRun.Running(off))
             {
-                Chainloader.PluginInfos["Badgers.HDValheimTextures"] = new BepInEx.PluginInfo();
                 run.Do("frames 3");
-                rock = NS_HDValheimTextures.PackLoader.Load("rock_d", 2048, new byte[ChainBytes(2048)]);
-                run.Do("frames 3");
-                Assert.Equal(2048, rock.width);
+                Assert.Equal(2048, Loaded("rock_d").width);
                 Assert.Contains("[Textures] pack fit: Willybach's pack: 2 textures, 11 MB at full size, this GPU has 8.0 GB: it fits ([Resolution & AA] TexturePackFit = Off)", GameRun.Log(off));
             }
         }
 
-        /// <summary>What a PNG pack loader does: decodes the file into a new texture and puts it on a world material.</summary>
-        private static Texture2D LoadPng(GameFolder game, string file, bool markNonReadable, out Material material)
+        /// <summary>A PNG pack: its loader and one 1024 px file, with the saver set to Always.</summary>
+        private static void WritePngPack(GameFolder game)
         {
-            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = Path.GetFileNameWithoutExtension(file) };
-            Assert.True(ImageConversion.LoadImage(tex, File.ReadAllBytes(game.File(file)), markNonReadable));
-            material = new Material(Shader.Find("Custom/Heightmap")) { name = "terrain pack" };
-            material.mainTexture = tex;
-            return tex;
+            InstallPlugin(game, "CustomTextures");
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(game.File("BepInEx/plugins/CustomTextures/CustomTextures")).FullName, "wood_d.png"), Png(1024));
+            WriteCfg(game, "6 - Resolution & AA", "TextureSaver = Always");
         }
 
         [Fact]
         public void TheTextureSaverCompressesALoadedPackTexture()
         {
             using var game = new GameFolder();
-            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(game.File(TerrainTiles)).FullName, "terraintile0.png"), Png(1024));
+            WritePngPack(game);
             using var run = new GameRun.Running(game);
-            run.Do("frames 3", "key F11", "click Expert", "click Scaling", "click Always", "key F11");
-            Assert.Equal("Always", CfgValue(game, "TextureSaver"));
+            run.Do("frames 1");
 
             // The loader asks for a non-readable texture: the saver keeps it readable until it is compressed.
-            Texture2D tex = LoadPng(game, TerrainTiles + "terraintile0.png", true, out Material material);
+            Texture2D tex = Loaded("wood_d");
             Assert.True(tex.isReadable);
             Assert.Equal(TextureFormat.RGBA32, tex.format);
             run.Do("frames 120");
@@ -392,19 +393,18 @@ namespace GraphicsOverdrive.Tests
             Assert.Equal(TextureFormat.DXT5, tex.format);
             Assert.False(tex.isReadable);
             Assert.Contains("[Textures] saver: 1 textures compressed (4 MB saved", GameRun.Log(game));
-            GC.KeepAlive(material);
         }
 
         [Fact]
         public void CompressNowCompressesWhatTheSaverLeftAlone()
         {
             using var game = new GameFolder();
-            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(game.File(TerrainTiles)).FullName, "terraintile0.png"), Png(1024));
+            WritePngPack(game);
             using var run = new GameRun.Running(game);
-            run.Do("frames 3");
-            Texture2D tex = LoadPng(game, TerrainTiles + "terraintile0.png", false, out Material material);
-            run.Do("frames 200");
-            // The saver is off: the texture was left as it came.
+            run.Do("frames 1", "play", "frames 300");
+            // In a world the saver leaves the texture as it came.
+            Texture2D tex = Loaded("wood_d");
+            Assert.NotNull(Player.m_localPlayer);
             Assert.Equal(TextureFormat.RGBA32, tex.format);
 
             string page = run.Do("key F11", "click Expert", "click Scaling", "screen");
@@ -413,23 +413,6 @@ namespace GraphicsOverdrive.Tests
             string done = run.Do("click Compress PNG pack textures now", "frames 90", "screen");
             Assert.Equal(TextureFormat.DXT5, tex.format);
             Assert.Contains("1 textures made from PNG files: 1 MB (1 compressed, 4 MB saved)", done);
-            GC.KeepAlive(material);
-        }
-    }
-}
-
-namespace NS_HDValheimTextures
-{
-    /// <summary>Stands in for the HD pack's loader: it makes each texture at its full size and uploads the pack's DXT5 data.</summary>
-    internal static class PackLoader
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Texture2D Load(string name, int size, byte[] data)
-        {
-            var tex = new Texture2D(size, size, TextureFormat.DXT5, true);
-            tex.name = name;
-            tex.LoadRawTextureData(data);
-            return tex;
         }
     }
 }
