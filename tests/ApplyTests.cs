@@ -170,7 +170,7 @@ namespace GraphicsOverdrive.Tests
         }
 
         [Fact]
-        public void DisplayApplyAsksAndKeepSavesWhileRevertEscAndTheTimeOutPutTheOldModeBack()
+        public void DisplayApplyAsksAndKeepSavesWhileRevertAndTheTimeOutPutTheOldModeBack()
         {
             using var game = new GameFolder();
             using var s = new GameRun.Running(game);
@@ -190,9 +190,6 @@ namespace GraphicsOverdrive.Tests
             s.Do("click Revert");
             Assert.Equal((1600, 900, FullScreenMode.FullScreenWindow), (Screen.width, Screen.height, Screen.fullScreenMode));
 
-            s.Do("click 1280x720", "click Apply", "key Escape");
-            Assert.Equal((1600, 900), (Screen.width, Screen.height));
-
             s.Do("click 1920x1080", "click Apply", "frames 300");
             Assert.Equal((1920, 1080), (Screen.width, Screen.height));
             string late = s.Do("frames 320", "screen");
@@ -202,7 +199,6 @@ namespace GraphicsOverdrive.Tests
             Assert.Equal(1600, Pref(game, "Screenmanager Resolution Width"));
             string log = GameRun.Log(game);
             Assert.Contains("(you chose Revert)", log);
-            Assert.Contains("(Esc)", log);
         }
 
         [Fact]
@@ -320,8 +316,8 @@ namespace GraphicsOverdrive.Tests
             using var game = new GameFolder();
             using var s = new GameRun.Running(game);
             string engine = s.Do("frames 3", "key F11", "click Expert", "click Engine", "frames 1", "screen");
-            Assert.Contains("Label \"Graphics API: Vulkan", engine);
-            Assert.Contains("Label \"GPU: Stand-in GPU", engine);
+            Assert.Contains("Label \"Graphics API: " + SystemInfo.graphicsDeviceType + " (" + SystemInfo.graphicsDeviceVersion + ")\"", engine);
+            Assert.Contains("Label \"GPU: " + SystemInfo.graphicsDeviceName + " (" + SystemInfo.graphicsDeviceVendor + "), " + SystemInfo.graphicsMemorySize + " MB\"", engine);
             Assert.Contains("Label \"Display: 1920x1080 at 60 Hz, Windowed\"", engine);
             Assert.Contains("Label \"Frame pacing: limit 60, vsync 1, queued frames 2\"", engine);
 

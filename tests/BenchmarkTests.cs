@@ -190,7 +190,7 @@ namespace GraphicsOverdrive.Tests
         }
 
         [Fact]
-        public void WorldBenchmarkFliesTheSetsForthAndBackOneRoundEach()
+        public void WorldBenchmarkRoundsTakeTheSetsForthAndBackOneEach()
         {
             // A round of the Quick tour is 19 minutes of flight (about 70 000 frames here), too long for a test run;
             // the order the rounds take the sets in is checked on the code that picks it.
