@@ -193,7 +193,7 @@ namespace GraphicsOverdrive.Tests
             public float FrameMs => 8f + 0.12f * Scale.Value;
             public double Now { get; private set; }
             public IReadOnlyList<SegmentInfo> Segments { get; } = new[] { new SegmentInfo { Name = "meadows" }, new SegmentInfo { Name = "swamp" } };
-            public float LoopSeconds => 120f;
+            public float LoopSeconds { get; set; } = 120f;
             public string Fingerprint => Scale.Value.ToString("0") + "/" + Grass.Value;
             public bool HasFullLoop(string fingerprint) => true;
             public string CurrentPlace => "meadows";
@@ -371,6 +371,39 @@ namespace GraphicsOverdrive.Tests
             bench.Rig.BlockerText = null;
             bench.Engine.Start();
             Assert.Equal(AutoTuneState.Proposal, bench.Engine.State);
+        }
+
+        [Fact]
+        public void TheTimeLeftCountsAConfirmingRoundOnlyWhenItFitsAndNeverExceedsTheLimit()
+        {
+            using var bench = new EngineBench();
+            // A round of the tour takes 42 minutes: a 10-minute limit has no room for a confirming round of it.
+            bench.Rig.LoopSeconds = 42 * 60f;
+            var options = new AutoTuneOptions { CapSeconds = 600f };
+            var engine = new AutoTuneEngine(bench.Rig, options, () => 60f, () => AutoTuneHold.Low1);
+            double startedAt = 0;
+            var figures = new List<(string Progress, float Seconds, double Left)>();
+            engine.Changed += () => figures.Add((engine.Progress, engine.RemainingSeconds, options.CapSeconds - (bench.Rig.Now - startedAt)));
+
+            // 14 ms at 50 % holds 71 FPS, over the target with room to spare: grass is raised, which costs nothing,
+            // and confirming the raised settings takes one lap (4 s) and no round.
+            bench.Rig.Scale.Value = 50f;
+            bench.Rig.Grass.Value = 0;
+            startedAt = bench.Rig.Now;
+            engine.Start();
+            Assert.Equal(AutoTuneState.Proposal, engine.State);
+            var confirming = figures.Last(f => f.Progress.StartsWith("Confirming the raised settings"));
+            Assert.Equal(4f, confirming.Seconds);
+            Assert.Equal("Confirming the raised settings · less than a minute left", confirming.Progress);
+            engine.Discard();
+
+            // With a limit of half a minute, two raise probes and a lap (36 s) are more than it leaves.
+            options.CapSeconds = 30f;
+            figures.Clear();
+            startedAt = bench.Rig.Now;
+            engine.Start();
+            Assert.Contains(figures, f => f.Progress.StartsWith("Going to the slowest place"));
+            Assert.All(figures, f => Assert.True(f.Seconds <= f.Left, f.Progress + ": " + f.Seconds + " s with " + f.Left + " s left"));
         }
     }
 }

@@ -1083,14 +1083,16 @@ namespace GraphicsOverdrive.Tune
                 seconds += trip;
                 seconds += raiseProbes * probe;
             }
-            if (reconfirm) seconds += lapSeconds + round;
+            if (reconfirm) seconds += lapSeconds + (m_fullConfirm ? round : 0f);
             return seconds;
         }
 
         private void Remaining(bool findLoop, int measureProbes, int searchSteps, bool confirm,
             int raiseProbes, bool reconfirm)
         {
-            m_remainingSeconds = Plan(findLoop, measureProbes, searchSteps, confirm, raiseProbes, reconfirm);
+            // Never more than the time the limit leaves.
+            m_remainingSeconds = Math.Min(Plan(findLoop, measureProbes, searchSteps, confirm, raiseProbes, reconfirm),
+                (float)Math.Max(TimeLeft(), 0d));
             RefreshProgress();
         }
 
@@ -1098,7 +1100,8 @@ namespace GraphicsOverdrive.Tune
         {
             int reprobesLater = Math.Max(stepsAfter - 1, 0)
                 * Math.Min(m_reprobeNow, Math.Max(candidates, 1));
-            m_remainingSeconds = PlanExact(false, 0, reprobesNow + reprobesLater, true, 0, false);
+            m_remainingSeconds = Math.Min(PlanExact(false, 0, reprobesNow + reprobesLater, true, 0, false),
+                (float)Math.Max(TimeLeft(), 0d));
             RefreshProgress();
         }
 
