@@ -131,6 +131,22 @@ namespace GraphicsOverdrive.Tests
             }
         }
 
+        [Fact]
+        public void AskingForTheStressTestWhileItRunsIsRefused()
+        {
+            using var game = new GameFolder();
+            using var run = new GameRun.Running(game);
+            run.Do("frames 3");
+            run.Do(OpenEngineTab.Concat(new[] { "click Run the menu scene stress test", "click START STRESS TEST", "frames 150" }).ToArray());
+            // The overlay reopened during the tour: its button does nothing, so no question waits for the run's end.
+            string flying = run.Do(OpenEngineTab.Concat(new[] { "click Run the menu scene stress test", "frames 1", "screen" }).ToArray());
+            Assert.Contains("Leg 1/6: Main -> Start game", flying);
+            string card = run.Do("frames 1300", "screen");
+            Assert.Contains("MENU SCENE STRESS TEST SCORECARD", card);
+            Assert.DoesNotContain("MENU SCENE GRAPHICS STRESS TEST", card);
+            Assert.DoesNotContain("START STRESS TEST", card);
+        }
+
         // ---- the world benchmark ----
 
         [Fact]

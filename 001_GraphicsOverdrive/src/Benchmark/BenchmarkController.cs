@@ -165,6 +165,9 @@ namespace GraphicsOverdrive.Benchmark
         /// </summary>
         public static void RequestBenchmarkConfirmation()
         {
+            // A request made while a run is in progress is refused.
+            if (IsRunning) return;
+
             if (!IsAvailable)
             {
                 Instance?.SetStatusNotice("The stress test runs on the main menu scene. Leave the world and open Settings from the main menu.");
