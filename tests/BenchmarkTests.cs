@@ -147,6 +147,23 @@ namespace GraphicsOverdrive.Tests
             Assert.DoesNotContain("START STRESS TEST", card);
         }
 
+        [Fact]
+        public void ARayTracingSettingChangedDuringARunGivesTheSegmentsAfterItAFingerprintOfTheirOwn()
+        {
+            // Every run records the fingerprint that tells a world benchmark's settings sets apart (a round of those
+            // takes minutes here). It is watched on the stress test: after the first leg, ray tracing goes to Low
+            // (traced sun shadows) from the overlay, and the legs after it were measured with other settings.
+            using var game = new GameFolder();
+            using var run = new GameRun.Running(game);
+            run.Do("frames 3");
+            string low = run.Do(OpenEngineTab.Concat(new[] { "click Run the menu scene stress test", "click START STRESS TEST", "frames 400",
+                "key F11", "click Basic", "frames 1", "click Low", "frames 1", "screen" }).ToArray());
+            Assert.Contains("Label \"Low: sun shadows.\"", low);
+            run.Do("key F11", "frames 1300");
+            string summary = File.ReadAllText(Path.Combine(Assert.Single(RunFolders(game, "menu")), "summary.txt"));
+            Assert.Matches(@"Dials: fingerprints [0-9A-F]{8}, [0-9A-F]{8} \(the settings changed while this set was measured\)", summary);
+        }
+
         // ---- the world benchmark ----
 
         [Fact]

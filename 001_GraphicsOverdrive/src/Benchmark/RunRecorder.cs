@@ -583,18 +583,27 @@ namespace GraphicsOverdrive.Benchmark
             return GraphicsConfig.CurrentPreset != null ? GraphicsConfig.CurrentPreset.Value : "";
         }
 
-        /// <summary>FNV-1a over every graphics dial: two segments with the same fingerprint were
-        /// measured with identical settings, so their numbers should agree within the noise.</summary>
+        /// <summary>FNV-1a over every graphics dial and ray-tracing setting: two segments with the
+        /// same fingerprint were measured with identical settings, so their numbers should agree
+        /// within the noise.</summary>
         static string DialFingerprint()
         {
             var data = GraphicPresets.CaptureCurrentSettings("");
             // 32-bit FNV-1a offset basis and prime, hashed over each UTF-16 char of "Name=value;"
-            // for every dial, in s_dialFields order. Values use the invariant culture so the same
-            // settings hash the same on any locale. The result is 8 upper-case hex digits.
-            uint hash = 2166136261u;
+            // for every dial, in s_dialFields order, then, where ray tracing is offered, for every
+            // entry of its section (no preset field holds those), in config order. Values use the
+            // invariant culture so the same settings hash the same on any locale. The result is 8
+            // upper-case hex digits.
+            var entries = new List<string>();
             foreach (var field in s_dialFields)
+                entries.Add(field.Name + "=" + Convert.ToString(field.GetValue(data), Inv) + ";");
+            if (BasicMode.RtOffered)
+                foreach (var pair in GraphicsConfig.RtSunShadows.ConfigFile)
+                    if (pair.Key.Section == GraphicsConfig.RtSunShadows.Definition.Section)
+                        entries.Add(pair.Key.Key + "=" + Convert.ToString(pair.Value.BoxedValue, Inv) + ";");
+            uint hash = 2166136261u;
+            foreach (string entry in entries)
             {
-                string entry = field.Name + "=" + Convert.ToString(field.GetValue(data), Inv) + ";";
                 foreach (char ch in entry)
                 {
                     hash ^= ch;
