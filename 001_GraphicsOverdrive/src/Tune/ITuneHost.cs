@@ -18,6 +18,7 @@ namespace GraphicsOverdrive.Tune
         string EnterQuestion();
         bool Enter();
         int PendingRestartChanges { get; }
+        System.Collections.Generic.IReadOnlyList<TuneChange> RestartChanges();
         bool RestartToApply();
         string EntryValue(string section, string key);
         System.Collections.Generic.IReadOnlyList<TuneChange> Changes();

@@ -41,10 +41,10 @@ namespace GraphicsOverdrive
                 : n + " changed values take effect after a restart:";
         }
 
-        /// <summary>One line per change of the session that needs a restart.</summary>
+        /// <summary>One line per value that <see cref="PendingRestart"/> counts.</summary>
         public static List<string> RestartLines()
         {
-            var changes = new List<TuneChange>(TuneHost.Current.Changes());
+            var changes = new List<TuneChange>(TuneHost.Current.RestartChanges());
             return RestartLines(changes.ToArray());
         }
 

@@ -483,11 +483,13 @@ namespace GraphicsOverdrive.Tune
             return result;
         }
 
-        private static int RestartChangeCount()
+        // Each restart key whose value differs from this process's start: start value before, the
+        // value now after.
+        private static List<TuneChange> ComputeRestartChanges()
         {
+            var changes = new List<TuneChange>();
             // Without a process-start snapshot nothing counts as pending.
-            if (s_processStart.Count == 0 || Cfg == null) return 0;
-            int n = 0;
+            if (s_processStart.Count == 0 || Cfg == null) return changes;
             foreach (var entry in Entries())
             {
                 var id = TuneRows.Id(entry.Definition.Section, entry.Definition.Key);
@@ -495,9 +497,10 @@ namespace GraphicsOverdrive.Tune
                 // Only restart keys are in the snapshot; other keys are skipped.
                 if (!s_processStart.TryGetValue(id, out start)) continue;
                 var now = entry.GetSerializedValue();
-                if (now != start && TuneFlow.NeedsRestart(entry.Definition.Section, entry.Definition.Key, start, now, s_presenterPreloaded)) n++;
+                if (now != start && TuneFlow.NeedsRestart(entry.Definition.Section, entry.Definition.Key, start, now, s_presenterPreloaded))
+                    changes.Add(new TuneChange { Section = entry.Definition.Section, Key = entry.Definition.Key, Before = start, Now = now, NeedsRestart = true });
             }
-            return n;
+            return changes;
         }
 
         private static void SubscribeToConfig()

@@ -115,7 +115,10 @@ namespace GraphicsOverdrive.Tune
 
         // ---------- the change flow ----------
         // Rows that differ from the process-start snapshot AND need a restart.
-        public static int PendingRestartChanges { get { return RestartChangeCount(); } }
+        public static int PendingRestartChanges { get { return ComputeRestartChanges().Count; } }
+
+        // The rows PendingRestartChanges counts, each from its process-start value to its value now.
+        public static IReadOnlyList<TuneChange> RestartChanges() { return ComputeRestartChanges(); }
 
         public static bool RestartToApply()
         {

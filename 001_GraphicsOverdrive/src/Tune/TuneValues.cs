@@ -44,6 +44,11 @@ namespace GraphicsOverdrive.Tune
 
         public int PendingRestartChanges => TuneSession.PendingRestartChanges;
 
+        public System.Collections.Generic.IReadOnlyList<TuneChange> RestartChanges()
+        {
+            return TuneSession.RestartChanges();
+        }
+
         public bool RestartToApply()
         {
             return TuneSession.RestartToApply();
