@@ -303,6 +303,54 @@ namespace GraphicsOverdrive.Tests
             Assert.True(InventoryGui.IsVisible());
         }
 
+        [Fact]
+        public void AbortLeavesAtOnceWhenTheRestartValueWasNeverApplied()
+        {
+            // The session started by hand, so this process runs with the value the abort puts back: no restart is due.
+            using var game = new GameFolder();
+            GameRun.Play(game, "frames 1");
+            WriteSession(game, "pending", 0, "",
+                new[] { Row("6 - Resolution & AA", "TexturePackFit", "Max1024") }, new[] { Row("6 - Resolution & AA", "TexturePackFit", "Max2048") });
+            using var run = new GameRun.Running(game);
+            string ask = run.Do(UntilFlyBy, "click Abort", "frames 1", "screen");
+            Assert.Contains("| Label \"TexturePackFit: Max2048 → Max1024  (restart)\"", ask);
+            string leaving = run.Do("click Throw away", "frames 1", "screen", "frames 200", "screen");
+            Assert.Contains("[Tune] Test and Tune session over.", GameRun.Log(game));
+            Assert.Contains("| Label \"Putting everything back and going to the main menu…\"", leaving);
+            Assert.DoesNotContain("Aborted. Everything is back.", leaving);
+            Assert.DoesNotContain("Restart now", leaving);
+        }
+
+        [Fact]
+        public void AbortAfterARestartToApplyShowsTheValueThatNeedsARestartAsDoesTheSettingsWindow()
+        {
+            using var game = new GameFolder();
+            // The first game enters; the second changes the texture pack fit and restarts to apply it; the third, which
+            // runs with it, aborts, which puts the value of the entry back: it comes back only with a restart.
+            string output = PlayRestarting(game, new[]
+            {
+                "frames 3", "key F11", "click Test and Tune", "frames 1", "click Restart into Test and Tune", "key F11",
+                UntilFlyBy, "key Tab", "click Expert", "click Scaling", "click 2048", "frames 2", "key Tab",
+                "click Restart to apply", "frames 2",
+                "click Abort", "frames 1", "click Throw away", "frames 200", "screen",
+                "key F11", "frames 1", "screen", "click Later", "frames 1", "screen", "quit",
+            }, TimeSpan.FromMinutes(4), out _);
+
+            string[] games = output.Split("GraphicsOverdrive 1.2.3 loading");
+            Assert.Equal(4, games.Length);
+            Assert.Contains("[Tune] Test and Tune session started (by its restart): 2 session value(s) applied", games[3]);
+            Assert.Contains("[Tune] Test and Tune session over.", games[3]);
+            List<string> screens = Screens(games[3]);
+            Assert.Equal(3, screens.Count);
+            Assert.Contains("| Label \"Aborted. Everything is back.\"\n| Label \"1 value that needs a restart goes back at the next start:\"\n"
+                + "| Label \"TexturePackFit: Max2048 → Max1024\"\n| Button \"Restart now\"\n| Button \"Later\"", screens[0]);
+            Assert.Contains("| Label \"1 changed value takes effect after a restart:\"\n| Label \"TexturePackFit: Max2048 → Max1024\"\n"
+                + "| Button \"Restart now\"", screens[1]);
+            Assert.DoesNotContain("Aborted. Everything is back.", screens[2]);
+            Assert.Contains("| Label \"TexturePackFit: Max2048 → Max1024\"", screens[2]);
+            Assert.Equal("Max1024", CfgValue(game, "TexturePackFit"));
+        }
+
         // ---- a session whose process died ----
 
         [Fact]

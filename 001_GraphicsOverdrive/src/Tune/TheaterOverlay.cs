@@ -105,6 +105,8 @@ public class TheaterOverlay : MonoBehaviour
     private Vector2 _biomeScroll;
     private float _workingAt;
     private string _workingText = "";
+    /// <summary>Set once Abort is asked; Leave decides the acknowledgement screen, once the values are back.</summary>
+    private bool _aborting;
     private Snap _snap;
 
     internal float SlideAmount
@@ -182,6 +184,10 @@ public class TheaterOverlay : MonoBehaviour
         ReleaseBHold();
         ReleaseUiBlock();
         ResetUi();
+        // After an abort the values are back by now. The acknowledgement screen belongs to the one case that has
+        // something to say: settings that only come back with a restart. Everything else leaves instantly to the menu.
+        if (_aborting && TuneHost.Current.PendingRestartChanges > 0) _dialog = Dialog.Aborted;
+        _aborting = false;
     }
 
     /// <summary>One frame of time: the panel's slide and the Working dialog's safety end.</summary>
@@ -357,7 +363,8 @@ public class TheaterOverlay : MonoBehaviour
 
     private void OnGUI()
     {
-        if (!Up) return;
+        // The acknowledgement of an abort stays over the menu until it is answered.
+        if (!Up && _dialog != Dialog.Aborted) return;
         DrawFrame();
     }
 
@@ -405,7 +412,8 @@ public class TheaterOverlay : MonoBehaviour
             // screen.
             bool dialogUp = _drawDialog != Dialog.None;
             bool enabledBefore = GUI.enabled;
-            if (!_drawHidden)
+            // Without the loop (an abort's acknowledgement over the menu) there is no strip to show.
+            if (!_drawHidden && Up)
             {
                 GUI.enabled = enabledBefore && !dialogUp;
                 Guarded("panel", DrawSlot);
@@ -790,9 +798,9 @@ public class TheaterOverlay : MonoBehaviour
                 try
                 {
                     host.Abort();
-                    // The acknowledgement screen belongs to the one case that has something to say: settings that
-                    // only come back with a restart. Everything else leaves instantly to the menu.
-                    if (host.PendingRestartChanges > 0) _dialog = Dialog.Aborted;
+                    // The values go back only after the fly-by has stopped, so Leave decides the acknowledgement
+                    // screen.
+                    _aborting = true;
                 }
                 catch (Exception e) { Plugin.LogWarning("[Tune] Abort failed: " + e.GetType().Name + ": " + e.Message); _dialog = Dialog.None; }
             }
@@ -1296,8 +1304,9 @@ public class TheaterOverlay : MonoBehaviour
         // The table and the change list are copied only while something on screen shows them.
         s.Table = (_drawSlotOn && _drawSlot == Slot.Table) || _drawDialog == Dialog.Save
             ? ToArray<TuneSegmentRow>(host.Table) : Array.Empty<TuneSegmentRow>();
-        s.Changes = _drawDialog == Dialog.Save || _drawDialog == Dialog.Abort || _drawDialog == Dialog.Aborted
-            ? ToArray<TuneChange>(host.Changes()) : Array.Empty<TuneChange>();
+        s.Changes = _drawDialog == Dialog.Save || _drawDialog == Dialog.Abort
+            ? ToArray<TuneChange>(host.Changes()) : _drawDialog == Dialog.Aborted
+            ? ToArray<TuneChange>(host.RestartChanges()) : Array.Empty<TuneChange>();
         if (_drawSlotOn && _drawSlot == Slot.AutoTune)
         {
             s.AutoTarget = host.AutoTargetFps;
