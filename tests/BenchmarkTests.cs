@@ -131,6 +131,39 @@ namespace GraphicsOverdrive.Tests
             }
         }
 
+        [Fact]
+        public void AskingForTheStressTestWhileItRunsIsRefused()
+        {
+            using var game = new GameFolder();
+            using var run = new GameRun.Running(game);
+            run.Do("frames 3");
+            run.Do(OpenEngineTab.Concat(new[] { "click Run the menu scene stress test", "click START STRESS TEST", "frames 150" }).ToArray());
+            // The overlay reopened during the tour: its button does nothing, so no question waits for the run's end.
+            string flying = run.Do(OpenEngineTab.Concat(new[] { "click Run the menu scene stress test", "frames 1", "screen" }).ToArray());
+            Assert.Contains("Leg 1/6: Main -> Start game", flying);
+            string card = run.Do("frames 1300", "screen");
+            Assert.Contains("MENU SCENE STRESS TEST SCORECARD", card);
+            Assert.DoesNotContain("MENU SCENE GRAPHICS STRESS TEST", card);
+            Assert.DoesNotContain("START STRESS TEST", card);
+        }
+
+        [Fact]
+        public void ARayTracingSettingChangedDuringARunGivesTheSegmentsAfterItAFingerprintOfTheirOwn()
+        {
+            // Every run records the fingerprint that tells a world benchmark's settings sets apart (a round of those
+            // takes minutes here). It is watched on the stress test: after the first leg, ray tracing goes to Low
+            // (traced sun shadows) from the overlay, and the legs after it were measured with other settings.
+            using var game = new GameFolder();
+            using var run = new GameRun.Running(game);
+            run.Do("frames 3");
+            string low = run.Do(OpenEngineTab.Concat(new[] { "click Run the menu scene stress test", "click START STRESS TEST", "frames 400",
+                "key F11", "click Basic", "frames 1", "click Low", "frames 1", "screen" }).ToArray());
+            Assert.Contains("Label \"Low: sun shadows.\"", low);
+            run.Do("key F11", "frames 1300");
+            string summary = File.ReadAllText(Path.Combine(Assert.Single(RunFolders(game, "menu")), "summary.txt"));
+            Assert.Matches(@"Dials: fingerprints [0-9A-F]{8}, [0-9A-F]{8} \(the settings changed while this set was measured\)", summary);
+        }
+
         // ---- the world benchmark ----
 
         [Fact]
