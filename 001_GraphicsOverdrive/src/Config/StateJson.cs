@@ -84,6 +84,10 @@ namespace GraphicsOverdrive.Config
             {
                 sb.Append(double.IsNaN(db) || double.IsInfinity(db) ? "0" : db.ToString("R", CultureInfo.InvariantCulture));
             }
+            else if (v is char ch)
+            {
+                WriteString(sb, ch.ToString());
+            }
             else if (t.IsPrimitive || v is decimal)
             {
                 // Invariant culture keeps the decimal point a '.', so 1.5 is never written as 1,5.
@@ -334,7 +338,7 @@ namespace GraphicsOverdrive.Config
             }
             // Nested objects need a public parameterless constructor. Keys missing from the JSON
             // keep the defaults that constructor sets.
-            if (raw is Dictionary<string, object> obj && type.IsClass && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null)
+            if (raw is Dictionary<string, object> obj && (type.IsValueType || (type.IsClass && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null)))
             {
                 object inner = Activator.CreateInstance(type);
                 Fill(inner, obj);
