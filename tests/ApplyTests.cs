@@ -285,14 +285,20 @@ namespace GraphicsOverdrive.Tests
         }
 
         [Fact]
-        public void WithTheMasterSwitchOffTheFramesAreNotPaced()
+        public void WithTheMasterSwitchOffNeitherThePacingNorTheRenderScaleApplies()
         {
             using var game = new GameFolder();
-            game.Write(GameRun.Cfg, "[0 - Master]\nMasterEnable = false\n\n[4 - LOD & Streaming]\nMaxQueuedFrames = 3\n\n[Display]\nHalfRefreshRate = true\n");
+            game.Write(GameRun.Cfg, "[0 - Master]\nMasterEnable = false\n\n[4 - LOD & Streaming]\nMaxQueuedFrames = 3\n\n[Display]\nHalfRefreshRate = true\n\n[6 - Resolution & AA]\nCustomRenderScalePercent = 67\n");
             using var s = new GameRun.Running(game);
             s.Do("frames 10");
             Assert.NotEqual(30, Application.targetFrameRate);
             Assert.NotEqual(3, QualitySettings.maxQueuedFrames);
+
+            // A new window size leaves the 3D view to the game's own setting, which is full size.
+            s.Do("play", "frames 3");
+            Screen.SetResolution(1600, 900, FullScreenMode.Windowed);
+            s.Do("frames 2");
+            Assert.False(UnityEngine.Object.FindObjectsOfType<FrameBufferScaler>().Single().GetComponent<RawImage>().enabled);
         }
 
         [Fact]

@@ -104,6 +104,17 @@ namespace GraphicsOverdrive.Tests
         }
 
         [Fact]
+        public void SwitchingTheModOffWhileFsr3RunsHandsTheRenderSizeBackToTheGame()
+        {
+            using var game = new GameFolder();
+            Configure(game, ("CustomRenderScalePercent", "67"));
+            using var run = new GameRun.Running(game);
+            run.Do("frames 3", "play", "frames 60", "key F11", "click Expert", "click Scaling", "click FSR 3", "frames 40");
+            run.Do("click Engine", "click Graphics Overdrive on", "frames 5");
+            Assert.False(System.Linq.Enumerable.Single(UnityEngine.Object.FindObjectsOfType<FrameBufferScaler>()).GetComponent<UnityEngine.UI.RawImage>().enabled);
+        }
+
+        [Fact]
         public void DlssIsNotOfferedWithoutTheAddOnNorOnADeviceThatCannotRunIt()
         {
             using var game = new GameFolder();

@@ -744,6 +744,8 @@ namespace GraphicsOverdrive
         {
             // The native upscaler owns the internal scale while it runs: hands off.
             if (Native.NativeUpscaler.IsActive) return;
+            // Master switched off: the game's own 3D resolution setting stays in charge.
+            if (!GraphicsConfig.MasterEnable.Value) return;
 
             // At 100% the game's own 3D resolution setting is handed back; otherwise GameFrameBuffer
             // renders the 3D view at the chosen percentage of the screen height.
@@ -789,9 +791,9 @@ namespace GraphicsOverdrive
         {
             try
             {
-                // A custom percentage stays in force after the upscaler stops; only at 100% is the
-                // game's own resolution put back.
-                if (GraphicsConfig.CustomRenderScalePercent.Value != 100)
+                // A custom percentage stays in force after the upscaler stops; only at 100%, or with
+                // the master switch off, is the game's own resolution put back.
+                if (GraphicsConfig.MasterEnable.Value && GraphicsConfig.CustomRenderScalePercent.Value != 100)
                 {
                     ApplyRenderScale();   // the custom percentage stays with the engine.
                     return;
