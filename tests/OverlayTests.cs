@@ -412,5 +412,25 @@ namespace GraphicsOverdrive.Tests
             Assert.Equal(TextureFormat.DXT5, tex.format);
             Assert.Contains("1 textures made from PNG files: 1 MB (1 compressed, 4 MB saved)", done);
         }
+
+        [Fact]
+        public void OnAutoATextureLeftAloneWhileMemoryIsNotTightStaysReadyToCompress()
+        {
+            using var game = new GameFolder();
+            WritePngPack(game);
+            WriteCfg(game, "6 - Resolution & AA", "TextureSaver = Auto");
+            using var run = new GameRun.Running(game);
+            // Textures in use reach a third of the card: Auto keeps the pack's textures readable.
+            var big = new RenderTexture(16384, 16384, 24, RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear);
+            big.Create();
+            run.Do("frames 250");
+            Texture2D tex = Loaded("wood_d");
+            Assert.Contains("1 left alone, 0 do not qualify (1 video memory is not tight)", GameRun.Log(game));
+            Assert.True(tex.isReadable);
+
+            run.Do("key F11", "click Expert", "click Scaling", "click Compress PNG pack textures now", "frames 90");
+            Assert.Equal(TextureFormat.DXT5, tex.format);
+            big.Release();
+        }
     }
 }

@@ -790,7 +790,7 @@ namespace GraphicsOverdrive
 
         private static void Finish(int index, Tracked t, State state, string why)
         {
-            if (t.tex != null) MakeNonReadable(t);
+            if (t.tex != null && state != State.Kept) MakeNonReadable(t);
             t.state = state;
             t.why = why;
             s_pending.RemoveAt(index);
