@@ -73,7 +73,7 @@ namespace GraphicsOverdrive.Tune
         }
 
         private readonly IAutoTuneRig m_rig;
-        private readonly AutoTuneOptions m_o;
+        private readonly AutoTuneOptions m_options;
         private readonly Func<float> m_target;
         private readonly Func<AutoTuneHold> m_hold;
 
@@ -164,7 +164,7 @@ namespace GraphicsOverdrive.Tune
             Func<AutoTuneHold> hold)
         {
             m_rig = rig;
-            m_o = options ?? new AutoTuneOptions();
+            m_options = options ?? new AutoTuneOptions();
             m_target = targetFps ?? (() => TuneStats.TargetFps);
             m_hold = hold ?? (() => AutoTuneHold.Low1);
         }
@@ -248,7 +248,7 @@ namespace GraphicsOverdrive.Tune
             m_capHit = false;
             m_confirmed = false;
             m_finalHoldFps = 0f;
-            m_reprobeNow = m_o.Reprobe;
+            m_reprobeNow = m_options.Reprobe;
             m_measureLimit = int.MaxValue;
             m_fullConfirm = true;
             m_baselineHeld = false;
@@ -256,7 +256,7 @@ namespace GraphicsOverdrive.Tune
             m_atPlace = "";
             m_measure = null;
             m_measurePlace = "";
-            m_goSeconds = m_o.GoToSeconds;
+            m_goSeconds = m_options.GoToSeconds;
             m_findSeconds = 0f;
             m_waitFull = null;
             m_waitFullResume = null;
@@ -346,7 +346,7 @@ namespace GraphicsOverdrive.Tune
             CheckWaitFull();
             if (!IsRunning) return;
             double now = m_rig.Now;
-            if (!m_capHit && now - m_startedAt >= m_o.CapSeconds)
+            if (!m_capHit && now - m_startedAt >= m_options.CapSeconds)
             {
                 m_capHit = true;
                 Log.Add("cap reached after " + (now - m_startedAt).ToString("0", Inv) + " s");
@@ -657,7 +657,7 @@ namespace GraphicsOverdrive.Tune
             }
             if (!wrote) return;
             double now = m_rig.Now;
-            if (now - m_lastSwitchAt < m_o.MinSwitchGapSeconds - 0.05)
+            if (now - m_lastSwitchAt < m_options.MinSwitchGapSeconds - 0.05)
             {
                 SwitchViolations++;
                 Log.Add("switch after only " + (now - m_lastSwitchAt).ToString("0.00", Inv) + " s");
@@ -860,9 +860,9 @@ namespace GraphicsOverdrive.Tune
         /// </summary>
         private Starter ProbeStep(Knob knob, int toStep)
         {
-            int rounds = m_o.EffectiveRounds;
+            int rounds = m_options.EffectiveRounds;
             int laps = rounds * 2;
-            float lapSeconds = m_o.EffectiveLapSeconds;
+            float lapSeconds = m_options.EffectiveLapSeconds;
             int[] A = Logical();
             int[] B = (int[])A.Clone();
             B[knob.Index] = toStep;
@@ -889,7 +889,7 @@ namespace GraphicsOverdrive.Tune
             int[] current = Logical();
             bool fade = BrightnessDiffers(Physical(), current);
             ApplyLaps++;
-            return RunProbe(1, m_o.EffectiveLapSeconds, fade, new[] { current }, new bool[1], "apply");
+            return RunProbe(1, m_options.EffectiveLapSeconds, fade, new[] { current }, new bool[1], "apply");
         }
 
         private Starter RunProbe(int laps, float lapSeconds, bool fade, int[][] lapState, bool[] isB, string what)
@@ -1046,12 +1046,12 @@ namespace GraphicsOverdrive.Tune
         /// </summary>
         private bool Useful(Measure m)
         {
-            return m.Ok && m.SavedMs > Math.Max(m_o.MinSavingMs, m.NoiseMs * 0.5f);
+            return m.Ok && m.SavedMs > Math.Max(m_options.MinSavingMs, m.NoiseMs * 0.5f);
         }
 
         private float ProbeSeconds()
         {
-            return m_o.EffectiveRounds * 2 * m_o.EffectiveLapSeconds;
+            return m_options.EffectiveRounds * 2 * m_options.EffectiveLapSeconds;
         }
 
         private float Plan(bool findLoop, int measureProbes, int searchSteps, bool confirm,
@@ -1071,7 +1071,7 @@ namespace GraphicsOverdrive.Tune
             float probe = ProbeSeconds();
             float round = RoundWait();
             float trip = m_goSeconds;
-            float lapSeconds = m_o.EffectiveLapSeconds;
+            float lapSeconds = m_options.EffectiveLapSeconds;
             float seconds = 0f;
             if (findLoop) seconds += m_findSeconds;
             seconds += trip;
@@ -1127,13 +1127,13 @@ namespace GraphicsOverdrive.Tune
             float trip;
             try { trip = m_rig.TripSeconds(place); }
             catch (Exception) { trip = -1f; }
-            return trip >= 0f ? trip : m_o.GoToSeconds;
+            return trip >= 0f ? trip : m_options.GoToSeconds;
         }
 
         private float AverageTrip()
         {
             var segments = m_rig.Segments;
-            if (segments == null || segments.Count == 0) return m_o.GoToSeconds;
+            if (segments == null || segments.Count == 0) return m_options.GoToSeconds;
             float total = 0f;
             int n = 0;
             foreach (var s in segments)
@@ -1143,7 +1143,7 @@ namespace GraphicsOverdrive.Tune
                 catch (Exception) { trip = -1f; }
                 if (trip > 0f) { total += trip; n++; }
             }
-            return n > 0 ? total / n : m_o.GoToSeconds;
+            return n > 0 ? total / n : m_options.GoToSeconds;
         }
 
         /// <summary>
@@ -1178,7 +1178,7 @@ namespace GraphicsOverdrive.Tune
             m_fullConfirm = overhead - (probe + 20f + RoundWait() * 1.15f) >= 4f * probe;
             double budget = overhead - ConfirmReserve();
             measure = eligible;
-            reprobe = Math.Min(m_o.Reprobe, Math.Max(eligible, 1));
+            reprobe = Math.Min(m_options.Reprobe, Math.Max(eligible, 1));
             int minMeasure = Math.Min(eligible, MinMeasured);
             while ((measure > minMeasure || reprobe > 1)
                 && (measure + Math.Max(steps - 1, 0) * Math.Min(reprobe, Math.Max(measure, 1))) * probe
@@ -1199,7 +1199,7 @@ namespace GraphicsOverdrive.Tune
             Budget(TimeLeft(), findLoop, eligible, steps, out measure, out reprobe);
             m_measureLimit = measure;
             m_reprobeNow = reprobe;
-            if (measure < eligible || reprobe < Math.Min(m_o.Reprobe, Math.Max(eligible, 1)))
+            if (measure < eligible || reprobe < Math.Min(m_options.Reprobe, Math.Max(eligible, 1)))
                 Log.Add("budget: " + measure.ToString(Inv) + " of " + eligible.ToString(Inv)
                     + " settings measured, " + reprobe.ToString(Inv) + " re-probes a step");
             return measure;
@@ -1338,7 +1338,7 @@ namespace GraphicsOverdrive.Tune
             float targetMs = 1000f / Target;
             if (holdMs <= targetMs) return 0;
             return Math.Min(Math.Max((int)Math.Ceiling((holdMs - targetMs) / (0.05f * holdMs)), 1),
-                m_o.MaxSearchSteps);
+                m_options.MaxSearchSteps);
         }
 
         private int RaisableCount()
@@ -1359,15 +1359,15 @@ namespace GraphicsOverdrive.Tune
         {
             var costs = new List<float[]>();
             foreach (var c in cands)
-                if (c.SavedMs > m_o.MinSavingMs) costs.Add(new[] { c.SavedMs, c.Knob.Weight, c.Knob.Step });
+                if (c.SavedMs > m_options.MinSavingMs) costs.Add(new[] { c.SavedMs, c.Knob.Weight, c.Knob.Step });
             float saving = holdMs - targetMs;
             int steps = 0;
-            while (saving > 0f && steps < m_o.MaxSearchSteps)
+            while (saving > 0f && steps < m_options.MaxSearchSteps)
             {
                 float[] best = null;
                 foreach (var c in costs)
                 {
-                    if (c[2] <= 0f || c[0] <= m_o.MinSavingMs) continue;
+                    if (c[2] <= 0f || c[0] <= m_options.MinSavingMs) continue;
                     if (best == null || c[0] / c[1] > best[0] / best[1]) best = c;
                 }
                 if (best == null) break;
@@ -1419,22 +1419,22 @@ namespace GraphicsOverdrive.Tune
                 m_goSeconds = TripEstimate();
                 if (settled && slowest > 0f && slowest >= target)
                 {
-                    int raised = slowest >= target * (1f + m_o.Headroom)
-                        ? Math.Min(m_o.MaxRaiseProbes, eligibleUp) : 0;
-                    return Math.Min(PlanExact(false, 0, 0, false, raised, raised > 0), m_o.CapSeconds);
+                    int raised = slowest >= target * (1f + m_options.Headroom)
+                        ? Math.Min(m_options.MaxRaiseProbes, eligibleUp) : 0;
+                    return Math.Min(PlanExact(false, 0, 0, false, raised, raised > 0), m_options.CapSeconds);
                 }
                 float finish = settled ? 0f : m_rig.SecondsToFullRound(fingerprint);
-                bool finishFits = !settled && finish > 0f && FinishFits(m_o.CapSeconds, finish);
+                bool finishFits = !settled && finish > 0f && FinishFits(m_options.CapSeconds, finish);
                 bool collecting = !settled && !finishFits && m_holdHave < ThinLimit(m_holdTotal);
                 // Collecting is planned as half the cap, the same share Run uses from the time
                 // left.
-                m_findSeconds = finishFits ? finish : collecting ? m_o.CapSeconds * 0.5f : 0f;
+                m_findSeconds = finishFits ? finish : collecting ? m_options.CapSeconds * 0.5f : 0f;
                 bool findLoop = finishFits || collecting;
                 int steps = GuessSteps(slowest);
                 int measure, reprobe;
-                Budget(m_o.CapSeconds, findLoop, eligible, steps, out measure, out reprobe);
+                Budget(m_options.CapSeconds, findLoop, eligible, steps, out measure, out reprobe);
                 return Math.Min(PlanExact(findLoop, measure, Math.Max(steps - 1, 0)
-                    * Math.Min(reprobe, Math.Max(measure, 1)), true, 0, false), m_o.CapSeconds);
+                    * Math.Min(reprobe, Math.Max(measure, 1)), true, 0, false), m_options.CapSeconds);
             }
             catch (Exception) { return 0f; }
         }
@@ -1477,9 +1477,9 @@ namespace GraphicsOverdrive.Tune
                 SlowestHold(fingerprint);
                 string coverage = m_holdHave.ToString(Inv) + " of " + m_holdTotal.ToString(Inv)
                     + " places";
-                bool fits = FinishFits(m_o.CapSeconds, finish);
+                bool fits = FinishFits(m_options.CapSeconds, finish);
                 if (!fits && m_holdHave < ThinLimit(m_holdTotal))
-                    return "About " + Minutes(estimate) + ": the first " + Minutes(m_o.CapSeconds * 0.5f)
+                    return "About " + Minutes(estimate) + ": the first " + Minutes(m_options.CapSeconds * 0.5f)
                         + " collect numbers along the tour, then Auto-tune works from the slowest places found.";
                 return "About " + Minutes(estimate) + (fits
                     ? ", about " + Minutes(finish) + " of it to finish the round (there are numbers for "
@@ -1493,7 +1493,7 @@ namespace GraphicsOverdrive.Tune
 
         private double TimeLeft()
         {
-            return m_o.CapSeconds - (m_rig.Now - m_startedAt);
+            return m_options.CapSeconds - (m_rig.Now - m_startedAt);
         }
 
         /// <summary>
@@ -1583,9 +1583,9 @@ namespace GraphicsOverdrive.Tune
                 bool already = m_atPlace == place || m_rig.CurrentPlace == place && Trip(place) <= 0f;
                 m_goSeconds = already ? 0f : Trip(place);
                 if (holdAtPlace >= Target)
-                    Remaining(false, 0, 0, false, holdAtPlace >= Target * (1f + m_o.Headroom)
-                        ? Math.Min(m_o.MaxRaiseProbes, RaisableCount()) : 0,
-                        holdAtPlace >= Target * (1f + m_o.Headroom) && RaisableCount() > 0);
+                    Remaining(false, 0, 0, false, holdAtPlace >= Target * (1f + m_options.Headroom)
+                        ? Math.Min(m_options.MaxRaiseProbes, RaisableCount()) : 0,
+                        holdAtPlace >= Target * (1f + m_options.Headroom) && RaisableCount() > 0);
                 else
                     Remaining(false, ApplyBudget(false, EligibleKnobs(true).Count, GuessSteps(holdAtPlace)),
                         GuessSteps(holdAtPlace), true, 0, false);
@@ -1620,7 +1620,7 @@ namespace GraphicsOverdrive.Tune
                     Log.Add("held at " + place);
                     retry = ChoosePlace(m_rig.Compare(m_startFp, m_startFp));
                     if (retry != null && HoldOf(retry) < Target
-                        && m_disprovals < m_o.MaxRepeats + 2 && !OutOfSearchTime())
+                        && m_disprovals < m_options.MaxRepeats + 2 && !OutOfSearchTime())
                     {
                         m_disprovals++;
                         place = retry.Name;
@@ -1637,7 +1637,7 @@ namespace GraphicsOverdrive.Tune
                 // Repeats at the new worst place only while unconfirmed, within MaxRepeats, when
                 // the last search changed something, when time remains for the reserve plus three
                 // probes, and when the place is within reach.
-                if (m_confirmed || repeat >= m_o.MaxRepeats || m_worstPlace.Length == 0
+                if (m_confirmed || repeat >= m_options.MaxRepeats || m_worstPlace.Length == 0
                     || searched && m_taken.Count == takenBefore
                     || TimeLeft() < ConfirmReserve() + 3f * ProbeSeconds() || Trip(m_worstPlace)
                     > Math.Max(FarSeconds, (float)TimeLeft() * 0.2f))
@@ -1651,7 +1651,7 @@ namespace GraphicsOverdrive.Tune
             // measured may be slower than the ones seen.
             if (m_confirmed && m_partialStart)
             {
-                if (m_finalHoldFps >= Target * (1f + m_o.Headroom))
+                if (m_finalHoldFps >= Target * (1f + m_options.Headroom))
                     m_note = (m_note.Length > 0 ? m_note + " " : "")
                         + "Nothing was raised: the table does not cover every place yet, and the places not seen may be slower.";
             }
@@ -1733,7 +1733,7 @@ namespace GraphicsOverdrive.Tune
             int predicted = PredictSteps(cands, holdMs, targetMs);
             RemainingSearch(0, predicted, cands.Count);
             bool outOfTime = false;
-            while (holdMs > targetMs && steps < m_o.MaxSearchSteps)
+            while (holdMs > targetMs && steps < m_options.MaxSearchSteps)
             {
                 if (steps > 0 && OutOfSearchTime())
                     break;
@@ -1804,7 +1804,7 @@ namespace GraphicsOverdrive.Tune
             Candidate best = null;
             foreach (var c in cands)
             {
-                if (c.SavedMs <= m_o.MinSavingMs) continue;
+                if (c.SavedMs <= m_options.MinSavingMs) continue;
                 if (best == null || c.Score > best.Score) best = c;
             }
             return best;
@@ -1813,7 +1813,7 @@ namespace GraphicsOverdrive.Tune
         private List<Candidate> TopCandidates(List<Candidate> cands, int n)
         {
             var left = new List<Candidate>();
-            foreach (var c in cands) if (c.SavedMs > m_o.MinSavingMs) left.Add(c);
+            foreach (var c in cands) if (c.SavedMs > m_options.MinSavingMs) left.Add(c);
             left.Sort((x, y) => y.Score.CompareTo(x.Score));
             if (left.Count > n) left.RemoveRange(n, left.Count - n);
             return left;
@@ -1906,7 +1906,7 @@ namespace GraphicsOverdrive.Tune
         /// </summary>
         private IEnumerable<Starter> Raise()
         {
-            float needed = Target * (1f + m_o.Headroom);
+            float needed = Target * (1f + m_options.Headroom);
             if (m_finalHoldFps < needed) yield break;
             bool already = m_atPlace == m_worstPlace;
             m_goSeconds = already ? 0f : Trip(m_worstPlace);
@@ -1923,8 +1923,8 @@ namespace GraphicsOverdrive.Tune
             var rejected = new HashSet<Knob>();
             float holdFps = m_finalHoldFps;
             int probes = 0;
-            while (probes < m_o.MaxRaiseProbes && m_raisedSteps.Count < m_o.MaxRaiseSteps
-                && holdFps >= needed && TimeLeft() > ProbeSeconds() + 2 * m_o.EffectiveLapSeconds)
+            while (probes < m_options.MaxRaiseProbes && m_raisedSteps.Count < m_options.MaxRaiseSteps
+                && holdFps >= needed && TimeLeft() > ProbeSeconds() + 2 * m_options.EffectiveLapSeconds)
             {
                 Knob best = null;
                 float bestCost = -1f;
@@ -1940,14 +1940,14 @@ namespace GraphicsOverdrive.Tune
 
                 SetState(AutoTuneState.Searching, "Trying " + best.K.Label + " one step higher");
                 Remaining(false, 0, 0, false,
-                    Math.Max(1, Math.Min(m_o.MaxRaiseProbes - probes, eligibleUp)), true);
+                    Math.Max(1, Math.Min(m_options.MaxRaiseProbes - probes, eligibleUp)), true);
                 probes++;
                 RaiseProbes++;
                 yield return ProbeStep(best, best.Step + 1);
                 if (Done) yield break;
                 var m = m_measure;
                 float cost2 = Math.Max(-m.SavedMs, 0f);
-                bool costs = m.Ok && m.SavedMs > Math.Max(m_o.MinSavingMs, m.NoiseMs * 0.5f);
+                bool costs = m.Ok && m.SavedMs > Math.Max(m_options.MinSavingMs, m.NoiseMs * 0.5f);
                 if (costs) Log.Add("not raised (a step up is faster): " + best.K.Label);
                 if (m.Ok && !costs && m.HoldFpsB >= needed)
                 {
@@ -2095,7 +2095,7 @@ namespace GraphicsOverdrive.Tune
 
         private string CapText()
         {
-            float s = m_o.CapSeconds;
+            float s = m_options.CapSeconds;
             return s >= 120f ? Math.Round(s / 60f).ToString("0", Inv) + " minutes" : Math.Round(s).ToString("0", Inv) + " seconds";
         }
 

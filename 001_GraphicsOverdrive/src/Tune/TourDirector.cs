@@ -73,11 +73,11 @@ namespace GraphicsOverdrive.Tune
         public const float ProbeMaxEntrySpeed = 27f;
         public const float ProbeApproachSpeed = 22f;  // a stop ahead of an armed probe
 
-        private readonly IRunHost m_h;
+        private readonly IRunHost m_host;
         private readonly TuneRoute m_route;
         private readonly TourPlan m_plan;
-        private readonly TuneControls m_c;
-        private readonly TourFlight m_f = new TourFlight();
+        private readonly TuneControls m_controls;
+        private readonly TourFlight m_flight = new TourFlight();
         private readonly int[] m_sectionSegment;
 
         private Mode m_mode;
@@ -125,10 +125,10 @@ namespace GraphicsOverdrive.Tune
 
         public TourDirector(IRunHost host, TuneRoute route, TuneControls controls)
         {
-            m_h = host;
+            m_host = host;
             m_route = route;
             m_plan = route.Plan;
-            m_c = controls;
+            m_controls = controls;
             m_sectionSegment = new int[m_plan.Sections.Count];
             RefreshSectionSegments();
         }
@@ -145,15 +145,15 @@ namespace GraphicsOverdrive.Tune
         public TourPlan Plan { get { return m_plan; } }
         public TuneRoute Route { get { return m_route; } }
         public Mode CurrentMode { get { return m_mode; } }
-        public float U { get { return m_f.U; } }
+        public float U { get { return m_flight.U; } }
 
         public float SMain { get { return m_sMain; } }
-        public float Speed { get { return m_f.Speed; } }
-        public Vector3 Position { get { return m_f.Position; } }
-        public float Yaw { get { return m_f.Yaw; } }
-        public float Pitch { get { return m_f.Pitch; } }
-        public float Roll { get { return m_f.Roll; } }
-        public float VerticalSpeed { get { return m_f.VerticalSpeed; } }
+        public float Speed { get { return m_flight.Speed; } }
+        public Vector3 Position { get { return m_flight.Position; } }
+        public float Yaw { get { return m_flight.Yaw; } }
+        public float Pitch { get { return m_flight.Pitch; } }
+        public float Roll { get { return m_flight.Roll; } }
+        public float VerticalSpeed { get { return m_flight.VerticalSpeed; } }
         public int Round { get { return m_round; } }
         public double DayFraction { get { return m_clock; } }
         public float LastConnectorRadius { get; private set; } = float.MaxValue;
@@ -185,18 +185,18 @@ namespace GraphicsOverdrive.Tune
             m_prevU = u;
             m_mode = Mode.Tour;
             Vector2 p = t.PositionAt(u);
-            float ground = m_h.GroundHeight(p.x, p.y);
+            float ground = m_host.GroundHeight(p.x, p.y);
             // The start height is at least 8 m above the ground.
             float y = Mathf.Max(m_plan.YPlanAt(u), ground + 8f);
-            m_f.Place(t, u, y, m_plan.SpeedAt(u));
+            m_flight.Place(t, u, y, m_plan.SpeedAt(u));
             string w = DesiredWeather();
             // Time and weather are set at once at the start, not blended.
             m_clock = AdjustForWeather(ScheduleTime(u), w);
-            m_h.SetDayFraction(m_clock);
-            m_h.SetWeatherInstant(w);
+            m_host.SetDayFraction(m_clock);
+            m_host.SetWeatherInstant(w);
             m_weatherApplied = w;
-            m_h.TakeCamera(m_f.Position, m_f.Yaw);
-            m_h.SetPose(m_f.Position, m_f.Yaw, m_f.Pitch, m_f.Roll);
+            m_host.TakeCamera(m_flight.Position, m_flight.Yaw);
+            m_host.SetPose(m_flight.Position, m_flight.Yaw, m_flight.Pitch, m_flight.Roll);
             m_started = true;
             m_segIndex = -1;
             m_goto = null;
@@ -237,7 +237,7 @@ namespace GraphicsOverdrive.Tune
             if (m_mode == Mode.Seek && m_seekFromGoto)
             {
                 m_mode = Mode.Tour; m_seekU = -1f; m_seekFromGoto = false;
-                m_sMain = m_f.U;   // the clock is re-stamped; the camera keeps its place
+                m_sMain = m_flight.U;   // the clock is re-stamped; the camera keeps its place
             }
         }
 
@@ -260,14 +260,14 @@ namespace GraphicsOverdrive.Tune
         {
             if (a == null) return;
             try { a(v); }
-            catch (Exception ex) { m_h.Warn("A callback of the fly-by failed: " + ex.GetType().Name + ": " + ex.Message); }
+            catch (Exception ex) { m_host.Warn("A callback of the fly-by failed: " + ex.GetType().Name + ": " + ex.Message); }
         }
 
         private void SafeInvoke(Action a)
         {
             if (a == null) return;
             try { a(); }
-            catch (Exception ex) { m_h.Warn("A callback of the fly-by failed: " + ex.GetType().Name + ": " + ex.Message); }
+            catch (Exception ex) { m_host.Warn("A callback of the fly-by failed: " + ex.GetType().Name + ": " + ex.Message); }
         }
 
         public int CurrentSectionIndex()
@@ -305,10 +305,10 @@ namespace GraphicsOverdrive.Tune
             // A long frame is cut to 0.25 s so a hitch cannot throw the camera far along the
             // track.
             dt = Mathf.Min(dt, 0.25f);
-            float desiredFactor = Mathf.Clamp(m_c.Speed, 0.25f, 4f);
+            float desiredFactor = Mathf.Clamp(m_controls.Speed, 0.25f, 4f);
             // At 1.5 per second, a change from 1 to 4 takes 2 s.
             m_speedFactor = Mathf.MoveTowards(m_speedFactor, desiredFactor, SpeedFactorRate * dt);   // it never jumps
-            bool stopped = m_c.Paused || Hold;
+            bool stopped = m_controls.Paused || Hold;
             // on a probe the camera is not the one being stopped
             if (m_probeActive) stopped = false;
             // The run factor ramps over half a second. Counting needs it back at 1, so
@@ -323,9 +323,9 @@ namespace GraphicsOverdrive.Tune
 
             float target = TargetSpeed(), height = TargetHeight(), aim = Aim();
             // When stopped, the camera brakes at PauseDecel instead of the usual 4.
-            m_f.Step(dt, stopped ? 0f : target, height, aim, stopped ? PauseDecel : 4f);
+            m_flight.Step(dt, stopped ? 0f : target, height, aim, stopped ? PauseDecel : 4f);
             AfterMove();
-            m_h.SetPose(m_f.Position, m_f.Yaw, m_f.Pitch, m_f.Roll);
+            m_host.SetPose(m_flight.Position, m_flight.Yaw, m_flight.Pitch, m_flight.Roll);
 
             UpdateSchedule(dt);
             UpdateSegment(first: false);
@@ -343,9 +343,9 @@ namespace GraphicsOverdrive.Tune
             // The target lies SeekPastStart metres past the segment's start, so arrival lands
             // inside it and not on its boundary.
             if (m_goto != null) { wanted = m_goto.Segment.StartU + SeekPastStart; goToDest = true; }
-            else if (m_c.NextPresses > 0)
+            else if (m_controls.NextPresses > 0)
             {
-                int n = m_c.NextPresses, total = m_plan.Sections.Count;
+                int n = m_controls.NextPresses, total = m_plan.Sections.Count;
                 // While seeking, presses count from the section being sought, so repeated presses
                 // keep stepping further along. The index wraps past the last section.
                 int from = m_mode == Mode.Seek && m_seekU >= 0f
@@ -354,13 +354,13 @@ namespace GraphicsOverdrive.Tune
                 wanted = m_plan.Sections[(from + n) % total].StartU + SeekPastStart;
                 // In a biome loop the press is kept. LeaveLoop runs first, and once the connector
                 // ends in Tour the same press is served from the track.
-                if (m_mode != Mode.Loop) m_c.ConsumeNext();
+                if (m_mode != Mode.Loop) m_controls.ConsumeNext();
                 // in a biome loop a press is not spent : the loop is left
                 // first, and the press is served from the track
             }
-            else if (!string.IsNullOrEmpty(m_c.Biome))
+            else if (!string.IsNullOrEmpty(m_controls.Biome))
             {
-                int wantedSec = SectionOfBiome(m_c.Biome);
+                int wantedSec = SectionOfBiome(m_controls.Biome);
                 if (wantedSec >= 0 && (!InSection(wantedSec) || (m_mode != Mode.Loop && m_mode != Mode.Tour)))
                 {
                     // A new biome target is set only when no seek is already running, so a running
@@ -382,7 +382,7 @@ namespace GraphicsOverdrive.Tune
                 m_seekU = wanted;
                 m_seekFromGoto = goToDest;
                 // The distance left is stored so AfterMove can detect a wrap past the stop.
-                m_seekRemaining = m_plan.Track.Ahead(m_f.U, m_seekU);
+                m_seekRemaining = m_plan.Track.Ahead(m_flight.U, m_seekU);
                 if (m_mode == Mode.Tour) m_mode = Mode.Seek;
                 return;
             }
@@ -390,12 +390,12 @@ namespace GraphicsOverdrive.Tune
             if (m_mode == Mode.Seek) return;   // it visits the stop and continues
 
             int wantedLoop = -1;
-            if (!string.IsNullOrEmpty(m_c.Biome))
+            if (!string.IsNullOrEmpty(m_controls.Biome))
             {
-                int s = SectionOfBiome(m_c.Biome);
+                int s = SectionOfBiome(m_controls.Biome);
                 if (s >= 0 && InSection(s)) wantedLoop = s;
             }
-            else if (m_c.StayHere)
+            else if (m_controls.StayHere)
             {
                 // Stay-here locks the section current at the first step and keeps it until the
                 // setting is cleared.
@@ -432,7 +432,7 @@ namespace GraphicsOverdrive.Tune
             // while the biome is chosen.
             if (s.Loop == null) return;
             m_loopSection = section;
-            float u = s.Loop.NearestU(m_f.Position.x, m_f.Position.z, 0f, 0f);
+            float u = s.Loop.NearestU(m_flight.Position.x, m_flight.Position.z, 0f, 0f);
             ConnectTo(s.Loop, u, Mode.Loop);
             // While looping, the place on the main track is pinned to the section's middle, so the
             // clock, weather and segment stay on that section's span.
@@ -446,7 +446,7 @@ namespace GraphicsOverdrive.Tune
             float hint = s != null ? (s.StartU + s.EndU) * 0.5f : m_sMain;
             // The rejoin point is searched near the section's middle within a 1500 m window, not
             // over the whole track.
-            float u = t.NearestU(m_f.Position.x, m_f.Position.z, hint, 1500f);
+            float u = t.NearestU(m_flight.Position.x, m_flight.Position.z, hint, 1500f);
             m_loopSection = -1;
             ConnectTo(t, u, Mode.Tour);
         }
@@ -461,12 +461,12 @@ namespace GraphicsOverdrive.Tune
         {
             // The arc must be at least five seconds long at the current speed. At 40 m/s that is
             // max(160, 200) = 200 m.
-            float min = fast ? ShortcutMinAhead : Mathf.Max(ConnectMinAhead, m_f.Speed * 5f);
-            float atSpeed = fast ? Mathf.Min(m_f.Speed, 24f) : m_f.Speed;   // a shortcut's turn is sized for a capped speed
+            float min = fast ? ShortcutMinAhead : Mathf.Max(ConnectMinAhead, m_flight.Speed * 5f);
+            float atSpeed = fast ? Mathf.Min(m_flight.Speed, 24f) : m_flight.Speed;   // a shortcut's turn is sized for a capped speed
             // The arc radius is at least v²/SeekBrake. A shortcut capped at 24 m/s needs 576 / 3.5
             // ≈ 165 m, while at 10 m/s the 80 m floor applies.
             float minRadius = Mathf.Max(ConnectMinRadius, atSpeed * atSpeed / SeekBrake);
-            TourTrack c = TourSpline.Connector(new Vector2(m_f.X, m_f.Z), m_f.LineHeading,
+            TourTrack c = TourSpline.Connector(new Vector2(m_flight.X, m_flight.Z), m_flight.LineHeading,
                                                target, uNear, min, minRadius, out float exitU, out float radius,
                                                fast ? 360f : 0f);
             m_connectFast = fast;
@@ -479,7 +479,7 @@ namespace GraphicsOverdrive.Tune
             m_afterU = exitU;
             m_afterMode = after;
             m_track = c;
-            m_f.Follow(c, 0f, 0f);
+            m_flight.Follow(c, 0f, 0f);
             m_mode = Mode.Connect;
         }
 
@@ -489,7 +489,7 @@ namespace GraphicsOverdrive.Tune
 
         public float ProbeLap { get { return m_probeLap; } }
 
-        public bool WantsToMove { get { return m_goto != null || m_c.NextPresses > 0 || !string.IsNullOrEmpty(m_c.Biome) || m_c.StayHere; } }
+        public bool WantsToMove { get { return m_goto != null || m_controls.NextPresses > 0 || !string.IsNullOrEmpty(m_controls.Biome) || m_controls.StayHere; } }
 
         /// <summary>
         /// Flies a circle to the left of the current heading, one lap taking
@@ -501,20 +501,20 @@ namespace GraphicsOverdrive.Tune
         public bool BeginProbe(float lapSeconds, float leadSeconds = 0f)
         {
             if (m_probeActive || m_mode == Mode.Connect) return false;
-            if (m_f.Speed > ProbeMaxEntrySpeed) return false;
-            float speed = Mathf.Clamp(m_f.Speed, 8f, 24f);
-            float settle = Mathf.Abs(speed - m_f.Speed);
+            if (m_flight.Speed > ProbeMaxEntrySpeed) return false;
+            float speed = Mathf.Clamp(m_flight.Speed, 8f, 24f);
+            float settle = Mathf.Abs(speed - m_flight.Speed);
             // Settling uses 3 m/s² to speed up and 4 m/s² to slow down, plus 0.3 s. Entering at 27
             // m/s with the speed capped at 24 takes 3/4 + 0.3 = 1.05 s.
-            float settleTime = settle > 0.5f ? settle / (speed > m_f.Speed ? 3f : 4f) + 0.3f : 0f;
+            float settleTime = settle > 0.5f ? settle / (speed > m_flight.Speed ? 3f : 4f) + 0.3f : 0f;
             float perim = speed * lapSeconds;
             // The radius comes from one lap at the probe speed. A 30 s lap at 20 m/s is 600 m,
             // giving r ≈ 95.5 m.
             float r = perim / (2f * Mathf.PI);
-            float h = m_f.LineHeading;
+            float h = m_flight.LineHeading;
             Vector2 fwd = new Vector2(Mathf.Sin(h), Mathf.Cos(h));
             Vector2 left = new Vector2(Mathf.Cos(h), -Mathf.Sin(h));
-            Vector2 center = new Vector2(m_f.X, m_f.Z) + left * r;   // left relative to the direction of travel
+            Vector2 center = new Vector2(m_flight.X, m_flight.Z) + left * r;   // left relative to the direction of travel
             // The circle has at least 96 points, and never more than 1.5 m apart.
             int n = Mathf.Max(96, Mathf.CeilToInt(perim / 1.5f));
             var pts = new List<Vector2>(n);
@@ -535,7 +535,7 @@ namespace GraphicsOverdrive.Tune
             m_probeClock = -leadSeconds - settleTime;
 
             m_track = m_probeTrack;
-            m_f.Follow(m_probeTrack, 0f, 0f);
+            m_flight.Follow(m_probeTrack, 0f, 0f);
             // The mode before the probe is kept so EndProbe can rejoin a loop or resume a seek.
             m_probeSavedMode = m_mode;
             m_mode = Mode.Probe;
@@ -551,13 +551,13 @@ namespace GraphicsOverdrive.Tune
             if (m_probeSavedMode == Mode.Loop && m_loopSection >= 0)
             {
                 TourSection s = m_plan.Sections[m_loopSection];
-                float u = s.Loop.NearestU(m_f.X, m_f.Z, 0f, 0f);
+                float u = s.Loop.NearestU(m_flight.X, m_flight.Z, 0f, 0f);
                 ConnectTo(s.Loop, u, Mode.Loop);
             }
             else
             {
                 float hint = m_sMain;
-                float u = t.NearestU(m_f.X, m_f.Z, hint, 1500f);
+                float u = t.NearestU(m_flight.X, m_flight.Z, hint, 1500f);
                 // A seek resumes after the probe only if it still has a target. Otherwise the
                 // camera rejoins the plain tour.
                 ConnectTo(t, u, m_probeSavedMode == Mode.Seek && m_seekU >= 0f ? Mode.Seek : Mode.Tour);
@@ -570,25 +570,25 @@ namespace GraphicsOverdrive.Tune
         {
             TourTrack t = m_plan.Track;
 
-            if (m_mode == Mode.Connect && m_f.EndReached)
+            if (m_mode == Mode.Connect && m_flight.EndReached)
             {
                 m_track = m_after;
                 // Distance flown past the connector's end is carried onto the target track, so the
                 // camera does not stop at the join.
-                m_f.Follow(m_after, m_afterU, m_f.Overshoot);
+                m_flight.Follow(m_after, m_afterU, m_flight.Overshoot);
                 m_mode = m_afterMode;
                 m_connectFast = false;
                 if (m_mode == Mode.Tour || m_mode == Mode.Seek)
                 {
-                    m_sMain = m_f.U;
-                    m_prevU = m_f.U;
-                    if (m_mode == Mode.Seek) m_seekRemaining = t.Ahead(m_f.U, m_seekU);
+                    m_sMain = m_flight.U;
+                    m_prevU = m_flight.U;
+                    if (m_mode == Mode.Seek) m_seekRemaining = t.Ahead(m_flight.U, m_seekU);
                 }
             }
 
             if (m_mode == Mode.Tour || m_mode == Mode.Seek)
             {
-                float u = m_f.U;
+                float u = m_flight.U;
                 m_sMain = u;
                 // The place on the main track drops by more than half its length only when it
                 // wraps past the end, so this counts one completed round. A short backward move
@@ -599,7 +599,7 @@ namespace GraphicsOverdrive.Tune
 
             if (m_mode == Mode.Seek)
             {
-                float ahead = t.Ahead(m_f.U, m_seekU);
+                float ahead = t.Ahead(m_flight.U, m_seekU);
                 // When the distance left grows by more than half the track length in one step, the
                 // stop is taken as passed, since it now lies almost a whole lap ahead. The seek
                 // then ends as if it had arrived, rather than flying another lap.
@@ -687,8 +687,8 @@ namespace GraphicsOverdrive.Tune
             if (m_segIndex >= 0 && ReferenceEquals(m_route.All[m_segIndex], segment) && m_mode == Mode.Tour) return 0f;   // already there
             TourTrack t = m_plan.Track;
             float target = segment.StartU + SeekPastStart;
-            float u = weaving ? m_f.U : m_sMain;
-            float speed = m_f.Speed;
+            float u = weaving ? m_flight.U : m_sMain;
+            float speed = m_flight.Speed;
             float before = 0f;
             if (!weaving)
             {
@@ -696,7 +696,7 @@ namespace GraphicsOverdrive.Tune
                 // the way back, comes first.
                 speed = Mathf.Max(speed, 8f);
                 before = (m_mode == Mode.Connect)
-                       ? Mathf.Max(0f, m_track.Length - m_f.U) / speed
+                       ? Mathf.Max(0f, m_track.Length - m_flight.U) / speed
                        : 12f;
                 speed = Mathf.Max(speed, m_plan.SpeedAt(u));
             }
@@ -724,11 +724,11 @@ namespace GraphicsOverdrive.Tune
             switch (m_mode)
             {
                 case Mode.Seek:
-                    s = SeekTarget(m_f.U, Mathf.Max(0f, m_plan.Track.Ahead(m_f.U, m_seekU)), m_seekU);
+                    s = SeekTarget(m_flight.U, Mathf.Max(0f, m_plan.Track.Ahead(m_flight.U, m_seekU)), m_seekU);
                     break;
                 case Mode.Loop:
                     s = Mathf.Min((m_loopSection >= 0 ? m_plan.Sections[m_loopSection].MeanSpeed : 16f)
-                                  * m_speedFactor, CurveCap(m_track, m_f.U));
+                                  * m_speedFactor, CurveCap(m_track, m_flight.U));
                     break;
                 case Mode.Connect:
                     if (m_connectFast)
@@ -736,23 +736,23 @@ namespace GraphicsOverdrive.Tune
                         // a shortcut spends what is left of its run the way a seek
                         // does, so the exit meets the track's own speed
                         float cruise = m_plan.SpeedAt(m_afterU);
-                        float remaining = Mathf.Max(0f, m_track.Length - m_f.U);
+                        float remaining = Mathf.Max(0f, m_track.Length - m_flight.U);
                         float withBrake = Mathf.Sqrt(cruise * cruise + 2f * SeekBrake * remaining);
                         // over high ground the shortcut is flown slower
-                        float top = m_h.GroundHeight(m_f.X, m_f.Z) > 31f ? LandSeekSpeed : SeekSpeed;
-                        s = Mathf.Min(top * m_speedFactor, withBrake, CurveCap(m_track, m_f.U));
+                        float top = m_host.GroundHeight(m_flight.X, m_flight.Z) > 31f ? LandSeekSpeed : SeekSpeed;
+                        s = Mathf.Min(top * m_speedFactor, withBrake, CurveCap(m_track, m_flight.U));
                         // The shortcut's speed is floored at the track speed at its exit, unless
                         // braking for the exit needs less.
                         s = Mathf.Max(s, Mathf.Min(m_plan.SpeedAt(m_afterU), withBrake));
                     }
-                    else s = Mathf.Min(m_plan.SpeedAt(m_sMain) * m_speedFactor, CurveCap(m_track, m_f.U));
+                    else s = Mathf.Min(m_plan.SpeedAt(m_sMain) * m_speedFactor, CurveCap(m_track, m_flight.U));
                     break;
                 case Mode.Probe:
                     // The zone factor and the probe-wanted cap do not apply to the probe's own
                     // speed.
                     return m_probeSpeed;   // the probe's own speed, set at BeginProbe
                 default:
-                    s = Mathf.Min(m_plan.SpeedAt(m_f.U) * m_speedFactor, BrakedCap(x => m_plan.CapAt(x), m_f.U, 360f));
+                    s = Mathf.Min(m_plan.SpeedAt(m_flight.U) * m_speedFactor, BrakedCap(x => m_plan.CapAt(x), m_flight.U, 360f));
                     break;
             }
             s *= m_zone;
@@ -763,19 +763,19 @@ namespace GraphicsOverdrive.Tune
 
         private float TargetHeight()
         {
-            float x = m_f.X, z = m_f.Z;
-            float ground = m_h.GroundHeight(x, z);
+            float x = m_flight.X, z = m_flight.Z;
+            float ground = m_host.GroundHeight(x, z);
             // what the terrain ahead will top out at, so the camera climbs
             // before getting there rather than chasing it late
-            float gHz = Mathf.Max(WeatherBlendSeconds, m_f.Speed * 3f);
-            ground = Mathf.Max(ground, m_h.GroundHeight(x + Mathf.Sin(m_f.LineHeading) * gHz * 0.5f,
-                                                        z + Mathf.Cos(m_f.LineHeading) * gHz * 0.5f));
-            ground = Mathf.Max(ground, m_h.GroundHeight(x + Mathf.Sin(m_f.LineHeading) * gHz,
-                                                        z + Mathf.Cos(m_f.LineHeading) * gHz));
-            string pos = m_c.Height;
+            float gHz = Mathf.Max(WeatherBlendSeconds, m_flight.Speed * 3f);
+            ground = Mathf.Max(ground, m_host.GroundHeight(x + Mathf.Sin(m_flight.LineHeading) * gHz * 0.5f,
+                                                        z + Mathf.Cos(m_flight.LineHeading) * gHz * 0.5f));
+            ground = Mathf.Max(ground, m_host.GroundHeight(x + Mathf.Sin(m_flight.LineHeading) * gHz,
+                                                        z + Mathf.Cos(m_flight.LineHeading) * gHz));
+            string pos = m_controls.Height;
             float target;
             if (m_mode == Mode.Tour || m_mode == Mode.Seek)
-                target = Mathf.Max(m_plan.YPlanAt(m_f.U), ground + 8f);
+                target = Mathf.Max(m_plan.YPlanAt(m_flight.U), ground + 8f);
             else if (m_mode == Mode.Connect && m_connectFast)
             {
                 float rise = ground;
@@ -783,26 +783,26 @@ namespace GraphicsOverdrive.Tune
                 {
                     // The connector is sampled six times ahead at steps of 0.7·max(v, 12). At 20
                     // m/s that gives 14 m to 84 m.
-                    Vector2 p = m_track.PositionAt(m_f.U + Mathf.Max(m_f.Speed, OffLineOverheadSeconds) * (i * 0.7f));
-                    rise = Mathf.Max(rise, m_h.GroundHeight(p.x, p.y));
+                    Vector2 p = m_track.PositionAt(m_flight.U + Mathf.Max(m_flight.Speed, OffLineOverheadSeconds) * (i * 0.7f));
+                    rise = Mathf.Max(rise, m_host.GroundHeight(p.x, p.y));
                 }
                 target = rise + Mathf.Max(20f, m_plan.ClearAt(m_sMain));
             }
             else
                 target = ground + Mathf.Max(8f, m_plan.ClearAt(m_sMain));
 
-            float floor = Mathf.Max(8f, m_plan.FloorAt(m_f.U));
+            float floor = Mathf.Max(8f, m_plan.FloorAt(m_flight.U));
             target = Mathf.Max(target, ground + floor);
 
             // the clearance above the ground is reduced by the fog allowance
-            float want = (m_mode == Mode.Tour || m_mode == Mode.Seek) ? m_plan.ClearAt(m_f.U) : Mathf.Max(20f, m_plan.ClearAt(m_sMain));
+            float want = (m_mode == Mode.Tour || m_mode == Mode.Seek) ? m_plan.ClearAt(m_flight.U) : Mathf.Max(20f, m_plan.ClearAt(m_sMain));
             // The clearance above the fog allowance is taken off the height. With clearance 60 and
             // allowance 30, the camera flies 30 m lower, but never below ground plus floor.
             float cap = Mathf.Max(0f, want - FogHeightCap());
             if (cap > 0f)
             {
                 target = Mathf.Max(ground + floor, target - cap);
-                if (m_mode == Mode.Tour || m_mode == Mode.Seek) target = Mathf.Max(target, m_plan.YFloorAt(m_f.U));
+                if (m_mode == Mode.Tour || m_mode == Mode.Seek) target = Mathf.Max(target, m_plan.YFloorAt(m_flight.U));
             }
 
             // Ground height is floor metres up when the floor exceeds 8, and otherwise 4 m up.
@@ -823,11 +823,11 @@ namespace GraphicsOverdrive.Tune
             foreach (TourStop st in section.Stops)
             {
                 if (st.Kind == TourStopKind.Camera || st.Kind == TourStopKind.Sea) continue;
-                float dx = st.X - m_f.X, dz = st.Z - m_f.Z;
+                float dx = st.X - m_flight.X, dz = st.Z - m_flight.Z;
                 float d = Mathf.Sqrt(dx * dx + dz * dz);
                 if (d > ShortcutWindow || d < 8f) continue;
                 float bearing = Mathf.Atan2(dx, dz);
-                float off = Mathf.DeltaAngle(m_f.LineHeading * Mathf.Rad2Deg, bearing * Mathf.Rad2Deg);
+                float off = Mathf.DeltaAngle(m_flight.LineHeading * Mathf.Rad2Deg, bearing * Mathf.Rad2Deg);
                 // Aim strength is 0 at 240 m and full at 140 m or closer. Stops under 8 m away are
                 // ignored.
                 float strength = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((ShortcutWindow - d) / 100f));
@@ -843,16 +843,16 @@ namespace GraphicsOverdrive.Tune
         {
             // The look distance is 80 + 0.8v, held within 90 to 130. It is 90 at rest, 104 at 30
             // m/s and 130 from 62.5 m/s.
-            float look = Mathf.Clamp(ConnectMinRadius + 0.8f * m_f.Speed, ZoneLookMeters, 130f);
-            Vector2 far = m_track.PositionAt(m_f.U + look);
-            Vector2 mid = m_track.PositionAt(m_f.U + look * 0.5f);
-            bool ready = m_h.ZoneLoaded(far.x, far.y) && m_h.ZoneLoaded(mid.x, mid.y);
+            float look = Mathf.Clamp(ConnectMinRadius + 0.8f * m_flight.Speed, ZoneLookMeters, 130f);
+            Vector2 far = m_track.PositionAt(m_flight.U + look);
+            Vector2 mid = m_track.PositionAt(m_flight.U + look * 0.5f);
+            bool ready = m_host.ZoneLoaded(far.x, far.y) && m_host.ZoneLoaded(mid.x, mid.y);
             float wanted = ready ? 1f : ZoneSlowFactor;
             // Slowing from 1 to 0.2 takes 0.8 s, and recovering takes 1.6 s.
             m_zone = Mathf.MoveTowards(m_zone, wanted, (ready ? 0.5f : 1f) * dt);
             // Stall time counts only when fully slowed and not paused. After ZoneStallSeconds the
             // camera reports Stalled.
-            if (!ready && m_zone <= ZoneSlowFactor + 0.01f && !m_c.Paused && !Hold) m_stall += dt;
+            if (!ready && m_zone <= ZoneSlowFactor + 0.01f && !m_controls.Paused && !Hold) m_stall += dt;
             else if (ready) m_stall = 0f;
         }
 
@@ -861,9 +861,9 @@ namespace GraphicsOverdrive.Tune
             m_stall = 0f;
             TourTrack t = m_track;
             // Closed tracks wrap, and open ones stop at their end.
-            float to = t.Closed ? t.Wrap(m_f.U + meters) : Mathf.Min(t.Length, m_f.U + meters);
-            m_f.Place(t, to, m_f.Height, m_f.Speed);
-            if (m_mode == Mode.Tour || m_mode == Mode.Seek) { m_sMain = m_f.U; m_prevU = m_f.U; }
+            float to = t.Closed ? t.Wrap(m_flight.U + meters) : Mathf.Min(t.Length, m_flight.U + meters);
+            m_flight.Place(t, to, m_flight.Height, m_flight.Speed);
+            if (m_mode == Mode.Tour || m_mode == Mode.Seek) { m_sMain = m_flight.U; m_prevU = m_flight.U; }
             // After a skip the speed starts from the slow factor and ramps up as the terrain
             // loads.
             m_zone = ZoneSlowFactor;
@@ -877,7 +877,7 @@ namespace GraphicsOverdrive.Tune
             // look ahead on the track : the time must already have changed when
             // the stop is reached, not later
             float ahead = m_mode == Mode.Tour || m_mode == Mode.Seek
-                        ? Mathf.Clamp(Mathf.Max(m_f.Speed, PauseDecel) * 18f, 150f, 900f) : 0f;
+                        ? Mathf.Clamp(Mathf.Max(m_flight.Speed, PauseDecel) * 18f, 150f, 900f) : 0f;
             TourLeg leg = m_plan.LegAt(u + ahead);
             double t = leg.TimeFraction;
             if (m_mode == Mode.Loop && m_loopSection >= 0)
@@ -922,26 +922,26 @@ namespace GraphicsOverdrive.Tune
         private string DesiredWeather()
         {
             // A chosen weather is used unless it is a thunderstorm and the run forbids thunder.
-            if (!string.IsNullOrEmpty(m_c.Weather) && (m_route.ThunderAllowed || !IsLightning(m_c.Weather)))
-                return m_c.Weather;
+            if (!string.IsNullOrEmpty(m_controls.Weather) && (m_route.ThunderAllowed || !IsLightning(m_controls.Weather)))
+                return m_controls.Weather;
             int seg = m_segIndex >= 0 ? m_segIndex : m_route.IndexAt(m_sMain);
-            if (m_mode == Mode.Tour || m_mode == Mode.Seek) seg = m_route.IndexAt(m_f.U);
+            if (m_mode == Mode.Tour || m_mode == Mode.Seek) seg = m_route.IndexAt(m_flight.U);
             return m_route.All[seg].Weather;
         }
 
         private void UpdateSchedule(float dt)
         {
             double target;
-            double named = TimeFractionOf(m_c.TimeOfDay);
+            double named = TimeFractionOf(m_controls.TimeOfDay);
             if (named >= 0) target = named;
             else
             {
                 bool playheadOnTrack = m_mode == Mode.Tour || m_mode == Mode.Seek;
-                double baseTime = ScheduleTime(playheadOnTrack ? m_f.U : m_sMain);
+                double baseTime = ScheduleTime(playheadOnTrack ? m_flight.U : m_sMain);
                 target = AdjustForWeather(baseTime, DesiredWeather());
             }
             m_clock = TourClock.Approach(m_clock, target, dt);
-            m_h.SetDayFraction(m_clock);
+            m_host.SetDayFraction(m_clock);
 
             string wanted = DesiredWeather();
             if (wanted != m_weatherApplied)
@@ -950,7 +950,7 @@ namespace GraphicsOverdrive.Tune
                 // then a correction, made with a faster blend
                 bool fleeing = m_weatherApplied != null && IsLightning(m_weatherApplied) && !m_route.ThunderAllowed;
                 m_weatherApplied = wanted;
-                m_h.BlendWeather(wanted, fleeing ? FastBlendSeconds : WeatherBlendSeconds);
+                m_host.BlendWeather(wanted, fleeing ? FastBlendSeconds : WeatherBlendSeconds);
             }
         }
 
@@ -971,7 +971,7 @@ namespace GraphicsOverdrive.Tune
             {
                 case Mode.Tour:
                 case Mode.Seek:
-                    index = m_route.IndexAt(m_f.U);
+                    index = m_route.IndexAt(m_flight.U);
                     break;
                 case Mode.Loop:
                     // the segment where the biome actually starts, not its middle
@@ -998,16 +998,16 @@ namespace GraphicsOverdrive.Tune
 
         private void UpdateCounting(float dt, float targetSpeed, bool holding)
         {
-            string pos = m_c.Height ?? "";
+            string pos = m_controls.Height ?? "";
             // Any manual weather, time or height setting keeps measurements from counting.
-            bool moving = !string.IsNullOrEmpty(m_c.Weather) || !string.IsNullOrEmpty(m_c.TimeOfDay)
+            bool moving = !string.IsNullOrEmpty(m_controls.Weather) || !string.IsNullOrEmpty(m_controls.TimeOfDay)
                        || string.Equals(pos, "ground", StringComparison.OrdinalIgnoreCase)
                        || string.Equals(pos, "high", StringComparison.OrdinalIgnoreCase);
             bool settled = (m_mode == Mode.Tour || m_mode == Mode.Loop) && !holding && !m_probeActive && !m_probeWanted && !moving
-                        && Mathf.Abs(m_c.Speed - 1f) < 0.001f && Mathf.Abs(m_speedFactor - 1f) < 0.001f
+                        && Mathf.Abs(m_controls.Speed - 1f) < 0.001f && Mathf.Abs(m_speedFactor - 1f) < 0.001f
                         && m_zone >= 0.999f
-                        && Mathf.Abs(m_f.Speed - targetSpeed) <= 0.1f * Mathf.Max(1f, targetSpeed) + 0.5f
-                        && m_run >= 0.999f && m_h.Fade <= 0.001f;
+                        && Mathf.Abs(m_flight.Speed - targetSpeed) <= 0.1f * Mathf.Max(1f, targetSpeed) + 0.5f
+                        && m_run >= 0.999f && m_host.Fade <= 0.001f;
             m_settle = settled ? m_settle + dt : 0f;
             // Counting starts only after SettleSeconds of continuously settled steps.
             Counting = settled && m_settle >= SettleSeconds;

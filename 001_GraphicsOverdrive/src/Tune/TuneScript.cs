@@ -30,10 +30,10 @@ namespace GraphicsOverdrive.Tune
         /// </summary>
         public const int MaxRecoveries = 5;
 
-        readonly IRunHost m_h;
-        readonly ITuneExtras m_x;
+        readonly IRunHost m_host;
+        readonly ITuneExtras m_extras;
         readonly TuneRoute m_route;
-        readonly TuneControls m_c;
+        readonly TuneControls m_controls;
         TourDirector m_dir;
         bool m_creaturesApplied;
         int m_crashes;
@@ -66,10 +66,10 @@ namespace GraphicsOverdrive.Tune
         public TuneScript(IRunHost host, ITuneExtras extras, TuneRoute route, TuneControls controls,
                           TuneState resume = null) : base(host)
         {
-            m_h = host;
-            m_x = extras;
+            m_host = host;
+            m_extras = extras;
             m_route = route;
-            m_c = controls;
+            m_controls = controls;
             // Resume from the saved position rather than from the loop's start.
             if (resume != null)
             {
@@ -91,7 +91,7 @@ namespace GraphicsOverdrive.Tune
                 TuneSegment seg = Segment;
                 // Null while the director exists but the start area is still loading.
                 if (seg == null || !m_started) return null;
-                return seg.Info(m_c.Creatures);
+                return seg.Info(m_controls.Creatures);
             }
         }
 
@@ -107,7 +107,7 @@ namespace GraphicsOverdrive.Tune
         public int Emergencies { get { return m_emergencies; } }
 
         // Lightning needs the player's consent: off while reduce-flashing-lights is on.
-        bool LightningAllowed { get { return m_c.Thunder && !m_x.ReduceFlashingLights; } }
+        bool LightningAllowed { get { return m_controls.Thunder && !m_extras.ReduceFlashingLights; } }
 
         // Every segment of the route.
         public List<TuneSegment> Visible() { return m_route.All; }
@@ -115,7 +115,7 @@ namespace GraphicsOverdrive.Tune
         public List<SegmentInfo> SegmentInfos()
         {
             var list = new List<SegmentInfo>();
-            foreach (TuneSegment seg in m_route.All) list.Add(seg.Info(m_c.Creatures));
+            foreach (TuneSegment seg in m_route.All) list.Add(seg.Info(m_controls.Creatures));
             return list;
         }
 
@@ -185,7 +185,7 @@ namespace GraphicsOverdrive.Tune
         {
             if (a == null) return;
             try { a(value); }
-            catch (Exception e) { m_h.Warn("A callback of the fly-by failed: " + e.GetType().Name + ": " + e.Message); }
+            catch (Exception e) { m_host.Warn("A callback of the fly-by failed: " + e.GetType().Name + ": " + e.Message); }
         }
 
         // The same for the events: one handler throwing must not keep the others from
@@ -196,14 +196,14 @@ namespace GraphicsOverdrive.Tune
             foreach (Delegate d in e.GetInvocationList())
             {
                 try { ((Action)d)(); }
-                catch (Exception x) { m_h.Warn("A listener of the fly-by failed: " + x.GetType().Name + ": " + x.Message); }
+                catch (Exception x) { m_host.Warn("A listener of the fly-by failed: " + x.GetType().Name + ": " + x.Message); }
             }
         }
 
         public IEnumerable Run()
         {
-            m_x.SetCreatures(m_c.Creatures);
-            m_creaturesApplied = m_c.Creatures;
+            m_extras.SetCreatures(m_controls.Creatures);
+            m_creaturesApplied = m_controls.Creatures;
             while (!Stopping)
             {
                 // C# forbids a yield return inside a try that has a catch, so the loop is stepped
@@ -216,7 +216,7 @@ namespace GraphicsOverdrive.Tune
                     try { more = inner.MoveNext(); }
                     catch (Exception e)
                     {
-                        m_h.Warn(string.Format("The fly-by hit a problem and starts over from where it was: {0}", e));
+                        m_host.Warn(string.Format("The fly-by hit a problem and starts over from where it was: {0}", e));
                         crashed = true;
                         break;
                     }
@@ -227,7 +227,7 @@ namespace GraphicsOverdrive.Tune
                 }
                 if (!crashed) break;
                 // MaxRecoveries restarts are allowed over the whole run; the next crash ends it.
-                if (++m_crashes > MaxRecoveries) { m_h.Fail("The fly-by stopped after repeated problems (see the log)."); break; }
+                if (++m_crashes > MaxRecoveries) { m_host.Fail("The fly-by stopped after repeated problems (see the log)."); break; }
                 // Any probe in progress is answered, and the loop restarts from where the
                 // director last was.
                 CancelProbe();
@@ -239,7 +239,7 @@ namespace GraphicsOverdrive.Tune
                 m_started = false;
                 // The view goes black for the restart. Loop fades it back in once the start area
                 // is ready.
-                m_h.FadeTo(1f, 0.5f);
+                m_host.FadeTo(1f, 0.5f);
                 yield return null;
             }
             // Every exit, whether by stop, failure or the crash limit, goes through Cancel, so
@@ -260,35 +260,35 @@ namespace GraphicsOverdrive.Tune
             }
             // On this failure m_dir stays null and the loop ends without an exception, so Run
             // stops rather than retrying.
-            if (plan.Track == null || plan.Sections.Count == 0) { m_h.Fail("No part of the benchmark world could be used for the fly-by."); yield break; }
+            if (plan.Track == null || plan.Sections.Count == 0) { m_host.Fail("No part of the benchmark world could be used for the fly-by."); yield break; }
             // A fresh director is made on each start and restart. Its events are wired to this
             // one's and reach listeners through Raise.
-            m_dir = new TourDirector(m_h, m_route, m_c);
+            m_dir = new TourDirector(m_host, m_route, m_controls);
             m_dir.SegmentChanged += () => { Raise(SegmentChanged); };
             m_dir.LoopCompleted += () => { Raise(LoopCompleted); };
             // Called before Begin, so the segments carry the weathers of the current lightning
             // setting.
             UpdateThunder();
             m_dir.Begin(startU, m_round);
-            m_h.Status(m_dir.Segment != null ? m_dir.Segment.Label : "", "");
+            m_host.Status(m_dir.Segment != null ? m_dir.Segment.Label : "", "");
             foreach (object step in WaitAreaReady(m_dir.Position, StartAreaTimeoutSeconds)) yield return step;
             if (Stopping) yield break;
             m_started = true;
             // Forced, so the first settled position is saved even when nothing else changed.
             SaveState(true);
             Raise(SegmentChanged);
-            m_h.FadeTo(0f, 0.5f);
+            m_host.FadeTo(0f, 0.5f);
             while (true)
             {
                 if (Stopping) break;
                 UpdateThunder();
-                float dt = m_h.DeltaTime;
+                float dt = m_host.DeltaTime;
                 // The director steps first, so switches and probes below see this frame's position
                 // and probe clock.
                 m_dir.Step(dt);
                 StepSwitch();
                 string scene = Segment != null ? Segment.Label : "";
-                m_h.Status(scene, "");
+                m_host.Status(scene, "");
                 // One probe at a time; a queued request is started on this same frame.
                 if (m_probeIter != null || m_probeReq != null)
                 {
@@ -314,17 +314,17 @@ namespace GraphicsOverdrive.Tune
 
         void Feed()
         {
-            if (m_c.Creatures != m_creaturesApplied)
+            if (m_controls.Creatures != m_creaturesApplied)
             {
-                m_creaturesApplied = m_c.Creatures;
-                m_x.SetCreatures(m_c.Creatures);
+                m_creaturesApplied = m_controls.Creatures;
+                m_extras.SetCreatures(m_controls.Creatures);
                 // The settle restarts, so frames right after the creature change are not counted.
                 m_dir?.RestartSettle();
             }
             TrackClear();
             SegmentInfo cs = CurrentSegment;
             // Stats count a frame only while the director counts and no probe is timing it.
-            m_x.Stats(m_h.DeltaTime, cs, cs != null && m_dir.Counting && !m_dir.Probing);
+            m_extras.Stats(m_host.DeltaTime, cs, cs != null && m_dir.Counting && !m_dir.Probing);
         }
 
         // On the first settle of a fly-by, whenever the settings, segment or round change,
@@ -334,22 +334,22 @@ namespace GraphicsOverdrive.Tune
             if (StateChanged == null || m_dir == null) return;
             // Always the plain name, whichever variant is flown.
             string s = Segment != null ? Segment.Plain.Name : (m_startName ?? "");
-            bool due = m_h.Now - m_savedAt >= PositionSaveSeconds;
+            bool due = m_host.Now - m_savedAt >= PositionSaveSeconds;
             // Skipped unless forced, the throttle is due, or the settings version, segment or
             // round changed. The throttle alone still saves every PositionSaveSeconds, which keeps
             // U current.
-            if (!force && !due && m_savedVersion == m_c.Version && m_savedSegment == s && m_savedRound == m_dir.Round) return;
-            m_savedAt = m_h.Now;
-            m_savedVersion = m_c.Version;
+            if (!force && !due && m_savedVersion == m_controls.Version && m_savedSegment == s && m_savedRound == m_dir.Round) return;
+            m_savedAt = m_host.Now;
+            m_savedVersion = m_controls.Version;
             m_savedSegment = s;
             m_savedRound = m_dir.Round;
             try
             {
-                TuneState st = TuneState.From(m_c, s, m_dir.Round);
+                TuneState st = TuneState.From(m_controls, s, m_dir.Round);
                 st.U = m_dir.SMain;
                 StateChanged(st.Encode());
             }
-            catch (Exception e) { m_h.Warn("Saving the position of the fly-by failed: " + e.GetType().Name + ": " + e.Message); }
+            catch (Exception e) { m_host.Warn("Saving the position of the fly-by failed: " + e.GetType().Name + ": " + e.Message); }
         }
 
         protected override string Footer() { return ""; }
@@ -430,9 +430,9 @@ namespace GraphicsOverdrive.Tune
         {
             // A fade at or below 0.002 counts as fully clear. m_clearSince keeps the first clear
             // moment until the fade rises again.
-            if (m_h.Fade <= 0.002f)
+            if (m_host.Fade <= 0.002f)
             {
-                if (m_clearSince < 0f) m_clearSince = m_h.Now;
+                if (m_clearSince < 0f) m_clearSince = m_host.Now;
             }
             else m_clearSince = -1f;
         }
@@ -463,7 +463,7 @@ namespace GraphicsOverdrive.Tune
                     // A fading probe also waits until the view has been clear for
                     // FadeSwitchGapSeconds.
                     bool clearEnough = !req.Fade
-                        || (m_clearSince >= 0f && m_h.Now - m_clearSince >= FadeSwitchGapSeconds);
+                        || (m_clearSince >= 0f && m_host.Now - m_clearSince >= FadeSwitchGapSeconds);
                     // WantProbe is asserted on every waiting frame and withdrawn on every way out.
                     m_dir.WantProbe(true);
                     if (clearEnough && m_dir.BeginProbe(lap, lead))
@@ -472,9 +472,9 @@ namespace GraphicsOverdrive.Tune
                         break;
                     }
                     if (Stopping || m_ended) { m_dir.WantProbe(false); EndProbe(req, false); yield break; }
-                    waited += m_h.DeltaTime;
+                    waited += m_host.DeltaTime;
                     // Gives up after 120 s of frame time without a lap start.
-                    if (waited > 120f) { m_dir.WantProbe(false); m_h.Warn("The probe could not start: the camera never came onto a lap."); EndProbe(req, false); yield break; }
+                    if (waited > 120f) { m_dir.WantProbe(false); m_host.Warn("The probe could not start: the camera never came onto a lap."); EndProbe(req, false); yield break; }
                     yield return null;
                 }
             }
@@ -497,9 +497,9 @@ namespace GraphicsOverdrive.Tune
             {
                 if (Stopping) { EndProbe(req, false); yield break; }
                 TrackClear();
-                float t = m_h.Now;
+                float t = m_host.Now;
                 float clk = m_dir.ProbeClock;
-                float dt = m_h.DeltaTime;
+                float dt = m_host.DeltaTime;
                 float ms = dt * 1000f;
                 bool morePhases;
                 // Phases chain within one frame: a finished lap falls straight into the next lap's
@@ -513,18 +513,18 @@ namespace GraphicsOverdrive.Tune
                             // The fade-out completes by the boundary.
                             if (req.Fade && !fadeStarted && clk >= boundary - FadeSwitchOutSeconds)
                             {
-                                m_h.FadeTo(1f, FadeSwitchOutSeconds);
+                                m_host.FadeTo(1f, FadeSwitchOutSeconds);
                                 fadeStarted = true;
                             }
                             if (clk >= boundary)
                             {
                                 // A fade not yet black enough waits for another frame.
-                                if (!req.Fade || m_h.Fade >= BlackEnough)
+                                if (!req.Fade || m_host.Fade >= BlackEnough)
                                 {
                                     lapStartClock = clk;
                                     frames.Clear();
                                     try { req.AtLapStart?.Invoke(lapIndex); }
-                                    catch (Exception e) { m_h.Warn("The settings switch of a probe failed: " + e.GetType().Name + ": " + e.Message); }
+                                    catch (Exception e) { m_host.Warn("The settings switch of a probe failed: " + e.GetType().Name + ": " + e.Message); }
                                     // Without a fade, the lap goes straight to measuring.
                                     if (req.Fade) { switchedAt = t; phase = 1; }
                                     else phase = 2;
@@ -534,7 +534,7 @@ namespace GraphicsOverdrive.Tune
                         case 1:
                             if (t - switchedAt >= SwitchHoldSeconds)
                             {
-                                m_h.FadeTo(0f, FadeSwitchInSeconds);
+                                m_host.FadeTo(0f, FadeSwitchInSeconds);
                                 phase = 2;
                             }
                             break;
@@ -554,7 +554,7 @@ namespace GraphicsOverdrive.Tune
                             bool extended = clk > lapEnd + 0.0001f;
                             // A frame counts only when its whole span, from prevClk on, lies after
                             // measureFrom, and only while the view is fully clear.
-                            if (prevClk >= measureFrom - 0.0001f && m_h.Fade <= 0.002f)
+                            if (prevClk >= measureFrom - 0.0001f && m_host.Fade <= 0.002f)
                             {
                                 if (clk <= lapEnd + 0.0001f || (extended && frames.Count < MinProbeFrames))
                                     frames.Add(ms);
@@ -568,7 +568,7 @@ namespace GraphicsOverdrive.Tune
                                 {
                                     float[] done = frames.ToArray();
                                     try { req.Measured?.Invoke(lapIndex, done); }
-                                    catch (Exception e) { m_h.Warn("The numbers of a probe's lap could not be taken: " + e.GetType().Name + ": " + e.Message); }
+                                    catch (Exception e) { m_host.Warn("The numbers of a probe's lap could not be taken: " + e.GetType().Name + ": " + e.Message); }
                                     lapIndex++;
                                     // The next boundary is at least one lap on, and later when the
                                     // clock overran. Example: boundary 8, lap 4, lead 0.5: clk
@@ -595,9 +595,9 @@ namespace GraphicsOverdrive.Tune
 
             // A grace for the caller to queue the next probe or issue a GoTo before the
             // director leaves probing.
-            float graceStart = m_h.Now;
+            float graceStart = m_host.Now;
             // The grace ends early when a request arrives or the director wants to move.
-            while (m_probeReq == null && m_h.Now - graceStart < ProbeGraceSeconds)
+            while (m_probeReq == null && m_host.Now - graceStart < ProbeGraceSeconds)
             {
                 if (Stopping) yield break;
                 if (m_dir.WantsToMove) break;
@@ -660,14 +660,14 @@ namespace GraphicsOverdrive.Tune
             if (r.BlackRun) return;
             r.BlackRun = true;
             try { r.AtBlack?.Invoke(); }
-            catch (Exception e) { m_h.Warn("The settings switch behind a fade failed: " + e.GetType().Name + ": " + e.Message); }
+            catch (Exception e) { m_host.Warn("The settings switch behind a fade failed: " + e.GetType().Name + ": " + e.Message); }
         }
 
         // A switch's callback throwing is announced and does not stop the fade machinery.
         void RunSwitchDone(SwitchRequest r)
         {
             try { r.Done?.Invoke(); }
-            catch (Exception e) { m_h.Warn("The callback after a settings switch behind a fade failed: " + e.GetType().Name + ": " + e.Message); }
+            catch (Exception e) { m_host.Warn("The callback after a settings switch behind a fade failed: " + e.GetType().Name + ": " + e.Message); }
         }
 
         // A fly-by that ends mid-switch must still run them: their callers wait on
@@ -699,38 +699,38 @@ namespace GraphicsOverdrive.Tune
                 // in progress, or before the view has been clear for FadeSwitchGapSeconds.
                 if ((m_activeProbe != null && m_activeProbe.Fade)
                     || (m_probeReq != null && m_probeReq.Fade)
-                    || m_h.Fade > 0.002f
+                    || m_host.Fade > 0.002f
                     || m_clearSince < 0f
-                    || m_h.Now - m_clearSince < FadeSwitchGapSeconds) return;
+                    || m_host.Now - m_clearSince < FadeSwitchGapSeconds) return;
 
                 // The fade-out starts on the frame the switch is taken; the change waits for
                 // BlackEnough.
                 m_switchNow = m_switches.Dequeue();
                 m_switchPhase = 0;
-                m_h.FadeTo(1f, FadeSwitchOutSeconds);
+                m_host.FadeTo(1f, FadeSwitchOutSeconds);
                 return;
             }
             switch (m_switchPhase)
             {
                 case 0:
-                    if (m_h.Fade >= BlackEnough)
+                    if (m_host.Fade >= BlackEnough)
                     {
                         RunBlack(m_switchNow);
-                        m_switchAt = m_h.Now;
+                        m_switchAt = m_host.Now;
                         m_switchPhase = 1;
                     }
                     break;
                 case 1:
-                    if (m_h.Now - m_switchAt >= FadeSwitchHoldSeconds)
+                    if (m_host.Now - m_switchAt >= FadeSwitchHoldSeconds)
                     {
-                        m_h.FadeTo(0f, FadeSwitchInSeconds);
+                        m_host.FadeTo(0f, FadeSwitchInSeconds);
                         m_switchPhase = 2;
                     }
                     break;
                 default:
                     // done runs only once the view is fully clear again. The next switch then
                     // waits a further FadeSwitchGapSeconds.
-                    if (m_h.Fade <= 0.002f)
+                    if (m_host.Fade <= 0.002f)
                     {
                         SwitchRequest req = m_switchNow;
                         m_switchNow = null;
